@@ -67,8 +67,8 @@ namespace Support
                             SubPathIndex = subPath,
                             Points = points,
                             LengthMm = MeasureLength(points),
-                            BottomMm = points.Min(point => point.y),
-                            LeftMm = points.Min(point => point.x)
+                            BottomMm = points.Min(point => point.Y),
+                            LeftMm = points.Min(point => point.X)
                         });
                     }
                     else if (points.Count >= 4)

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using App.Geometry;
+using Localization;
 
 namespace Support
 {

@@ -95,6 +95,76 @@ namespace Support
             return unique;
         }
 
+        /// <summary>
+        /// Voegt collineaire segmenten samen die elkaar raken of overlappen binnen de tolerantie, zodat één naad die uit meerdere paren gevonden is één segment wordt.
+        /// </summary>
+        public static List<((double, double), (double, double))> MergeSegments(
+            IEnumerable<((double, double), (double, double))> segments,
+            double epsilonMm)
+        {
+            var merged = new List<((double, double), (double, double))>(segments);
+            // Each join shortens the list by one, so the passes end; a join can make a segment
+            // reach one it did not reach before, which is why the scan starts over.
+            for (bool joined = true; joined;)
+            {
+                joined = false;
+                for (int i = 0; i < merged.Count && !joined; i++)
+                {
+                    for (int j = i + 1; j < merged.Count && !joined; j++)
+                    {
+                        var union = JoinCollinear(merged[i], merged[j], epsilonMm);
+                        if (union.HasValue)
+                        {
+                            merged[i] = union.Value;
+                            merged.RemoveAt(j);
+                            joined = true;
+                        }
+                    }
+                }
+            }
+
+            return merged;
+        }
+
+        /// <summary>
+        /// The span of both segments along the first one's line, or null when they are not
+        /// collinear within the tolerance or a gap larger than the tolerance lies between them.
+        /// </summary>
+        private static ((double, double), (double, double))? JoinCollinear(
+            ((double, double) A, (double, double) B) left,
+            ((double, double) A, (double, double) B) right,
+            double epsilonMm)
+        {
+            double lenL = PointDistanceMm(left.A, left.B);
+            if (lenL < epsilonMm)
+            {
+                return null;
+            }
+
+            double ux = (left.B.Item1 - left.A.Item1) / lenL;
+            double uy = (left.B.Item2 - left.A.Item2) / lenL;
+            // Both ends of the right segment must lie on the left line.
+            double crossA = (right.A.Item1 - left.A.Item1) * uy - (right.A.Item2 - left.A.Item2) * ux;
+            double crossB = (right.B.Item1 - left.A.Item1) * uy - (right.B.Item2 - left.A.Item2) * ux;
+            if (Math.Abs(crossA) > epsilonMm || Math.Abs(crossB) > epsilonMm)
+            {
+                return null;
+            }
+
+            double tR0 = (right.A.Item1 - left.A.Item1) * ux + (right.A.Item2 - left.A.Item2) * uy;
+            double tR1 = (right.B.Item1 - left.A.Item1) * ux + (right.B.Item2 - left.A.Item2) * uy;
+            if (Math.Min(tR0, tR1) > lenL + epsilonMm || Math.Max(tR0, tR1) < -epsilonMm)
+            {
+                return null;
+            }
+
+            double tMin = Math.Min(0, Math.Min(tR0, tR1));
+            double tMax = Math.Max(lenL, Math.Max(tR0, tR1));
+            return (
+                (left.A.Item1 + ux * tMin, left.A.Item2 + uy * tMin),
+                (left.A.Item1 + ux * tMax, left.A.Item2 + uy * tMax));
+        }
+
         private static double PointDistanceMm((double X, double Y) left, (double X, double Y) right)
         {
             double dx = right.X - left.X;

@@ -1,4 +1,4 @@
-using App.Geometry;
+using Localization;
 using Corel.Interop.VGCore;
 using SheetMetal.Addon;
 

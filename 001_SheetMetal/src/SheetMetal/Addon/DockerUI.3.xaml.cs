@@ -27,8 +27,8 @@ namespace SheetMetal.Addon
 
             // Both secondary inputs show for the same two modes, the only ones whose flanges have
             // a second length per side.
-            bool showSecondaryLR = mode == BendMode.tShape || mode == BendMode.fullRing;
-            bool showSecondaryTB = mode == BendMode.tShape || mode == BendMode.fullRing;
+            bool showSecondaryLR = mode == BendMode.ThreeSides || mode == BendMode.FourSides;
+            bool showSecondaryTB = mode == BendMode.ThreeSides || mode == BendMode.FourSides;
             var thicknessDialog = new ThicknessDialog(mode.ToString(), showSecondaryLR, showSecondaryTB)
             {
                 Owner = _bendDlg ?? System.Windows.Window.GetWindow(this)
@@ -236,16 +236,16 @@ namespace SheetMetal.Addon
                                 bounds.rightMm = ovalMaxX;
                                 bounds.topMm = ovalMaxY;
                                 bounds.botMm = ovalMinY;
-                                // These side sets differ per mode. oneStraight supports only the
-                                // right side, tShape has no bottom, and special supports all four.
-                                bool supportsLeft = mode == BendMode.leftHalf || mode == BendMode.leftRight ||
-                                    mode == BendMode.tShape || mode == BendMode.fullRing || mode == BendMode.special;
-                                bool supportsRight = mode == BendMode.rightHalf || mode == BendMode.leftRight ||
-                                    mode == BendMode.tShape || mode == BendMode.fullRing || mode == BendMode.special || mode == BendMode.oneStraight;
-                                bool supportsTop = mode == BendMode.topHalf || mode == BendMode.topBottom ||
-                                    mode == BendMode.tShape || mode == BendMode.fullRing || mode == BendMode.special;
-                                bool supportsBottom = mode == BendMode.bottomHalf || mode == BendMode.topBottom ||
-                                    mode == BendMode.fullRing || mode == BendMode.special;
+                                // These side sets differ per mode. Pillar supports only the
+                                // right side, ThreeSides has no bottom, and PromoFourSides supports all four.
+                                bool supportsLeft = mode == BendMode.Left || mode == BendMode.LeftRight ||
+                                    mode == BendMode.ThreeSides || mode == BendMode.FourSides || mode == BendMode.PromoFourSides;
+                                bool supportsRight = mode == BendMode.Right || mode == BendMode.LeftRight ||
+                                    mode == BendMode.ThreeSides || mode == BendMode.FourSides || mode == BendMode.PromoFourSides || mode == BendMode.Pillar;
+                                bool supportsTop = mode == BendMode.Top || mode == BendMode.TopBottom ||
+                                    mode == BendMode.ThreeSides || mode == BendMode.FourSides || mode == BendMode.PromoFourSides;
+                                bool supportsBottom = mode == BendMode.Bottom || mode == BendMode.TopBottom ||
+                                    mode == BendMode.FourSides || mode == BendMode.PromoFourSides;
                                 // The original is included so the flange outlines are welded onto
                                 // it.
                                 bounds.weldParts = new List<Shape> { origin.origShape };
@@ -331,11 +331,11 @@ namespace SheetMetal.Addon
                                     Shape groupS = context.host.GroupShapesBySelection(groupShapes.ToArray());
                                     if (groupS != null) finalOval = groupS;
                                 }
-                                // Corner holes are cut only for tShape and fullRing, and only
+                                // Corner holes are cut only for ThreeSides and FourSides, and only
                                 // after grouping, so they are cut into the final group or shape.
                                 if (cornerHoleMm > 0)
                                 {
-                                    if (mode == BendMode.tShape || mode == BendMode.fullRing)
+                                    if (mode == BendMode.ThreeSides || mode == BendMode.FourSides)
                                     {
                                         // Bend points come from the outer subpath bounds, not the
                                         // shape's original bounds.
@@ -447,24 +447,24 @@ namespace SheetMetal.Addon
                             {
                                 // 沒有壓痕 → 在折彎邊的角落用紅色線畫 L 形暗示線
                                 double ml = 10;
-                                // These sets match the oval branch except that special gets no
+                                // These sets match the oval branch except that PromoFourSides gets no
                                 // hints here.
-                                bool showLeftL = mode == BendMode.leftHalf ||
-                                                 mode == BendMode.leftRight ||
-                                                 mode == BendMode.tShape ||
-                                                 mode == BendMode.fullRing;
-                                bool showRightL = mode == BendMode.rightHalf ||
-                                                  mode == BendMode.leftRight ||
-                                                  mode == BendMode.tShape ||
-                                                  mode == BendMode.fullRing ||
-                                                  mode == BendMode.oneStraight;
-                                bool showTopL = mode == BendMode.topHalf ||
-                                                mode == BendMode.topBottom ||
-                                                mode == BendMode.tShape ||
-                                                mode == BendMode.fullRing;
-                                bool showBottomL = mode == BendMode.bottomHalf ||
-                                                   mode == BendMode.topBottom ||
-                                                   mode == BendMode.fullRing;
+                                bool showLeftL = mode == BendMode.Left ||
+                                                 mode == BendMode.LeftRight ||
+                                                 mode == BendMode.ThreeSides ||
+                                                 mode == BendMode.FourSides;
+                                bool showRightL = mode == BendMode.Right ||
+                                                  mode == BendMode.LeftRight ||
+                                                  mode == BendMode.ThreeSides ||
+                                                  mode == BendMode.FourSides ||
+                                                  mode == BendMode.Pillar;
+                                bool showTopL = mode == BendMode.Top ||
+                                                mode == BendMode.TopBottom ||
+                                                mode == BendMode.ThreeSides ||
+                                                mode == BendMode.FourSides;
+                                bool showBottomL = mode == BendMode.Bottom ||
+                                                   mode == BendMode.TopBottom ||
+                                                   mode == BendMode.FourSides;
                                 if (showLeftL)
                                 {
                                     // AddMarkLine may return null. Nulls are kept here and
@@ -525,7 +525,7 @@ namespace SheetMetal.Addon
                             }
                             // finalShape may be the group, the main shape, or null when nothing
                             // was produced.
-                            if (cornerHoleMm > 0 && (mode == BendMode.tShape || mode == BendMode.fullRing))
+                            if (cornerHoleMm > 0 && (mode == BendMode.ThreeSides || mode == BendMode.FourSides))
                             {
                                 context.host.CutCornerHoles(finalShape,
                                     EnumerateBendPoints(origLeft, origRight, origTop, origBottom, mode),

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using App.Geometry;
+using Localization;
 using Corel.Interop.VGCore;
 using Support;
 using Window = System.Windows.Window;
@@ -293,7 +293,7 @@ namespace SheetMetal.Addon
                             // pack is kept so it can be grouped with the body.
                             if (dlg.UseThumbnailTag && selectableGeometry != null)
                             {
-                                var tagParts = TagBuilder.CreateThumbnailTagAsTwoParts(
+                                var tagParts = TagBuilder.CreateThumbnailPack(
                                      helper,
                                      layerName,
                                      selectableGeometry,
@@ -417,7 +417,7 @@ namespace SheetMetal.Addon
         private static bool PlaceFlangeEdges(
             VGCorelHost helper,
             string layerName,
-            SubPathInfo item,
+            OutlineExtractor.SubPathInfo item,
             List<((double X, double Y) Start, (double X, double Y) End, double LengthMm, double, double)> edges,
             OutlineFlangeDialog dlg,
             double currentX,
@@ -484,7 +484,7 @@ namespace SheetMetal.Addon
                 Shape? thumbnailPack = null;
                 if (dlg.UseThumbnailTag && finalBody != null)
                 {
-                    var tagParts = TagBuilder.CreateThumbnailTagAsTwoParts(helper, layerName, finalBody, item.ThumbnailPoints, edges[0].Start, false, dlg.TagSizeMm, currentX, currentY + dlg.EdgeWidthMm / 2);
+                    var tagParts = TagBuilder.CreateThumbnailPack(helper, layerName, finalBody, item.ThumbnailPoints, edges[0].Start, false, dlg.TagSizeMm, currentX, currentY + dlg.EdgeWidthMm / 2);
                     selectableBody = tagParts.MainBody;
                     thumbnailPack = tagParts.ThumbnailPack;
                 }
@@ -505,7 +505,7 @@ namespace SheetMetal.Addon
                 var geometry = createdSticks.FirstOrDefault();
                 if (geometry != null)
                 {
-                    var tagParts = TagBuilder.CreateThumbnailTagAsTwoParts(helper, layerName, geometry, item.ThumbnailPoints, edges[0].Start, false, dlg.TagSizeMm, currentX, currentY + dlg.EdgeWidthMm / 2);
+                    var tagParts = TagBuilder.CreateThumbnailPack(helper, layerName, geometry, item.ThumbnailPoints, edges[0].Start, false, dlg.TagSizeMm, currentX, currentY + dlg.EdgeWidthMm / 2);
                     var parts = new List<Shape>();
                     if (tagParts.MainBody != null) parts.Add(tagParts.MainBody);
                     if (tagParts.ThumbnailPack != null) parts.Add(tagParts.ThumbnailPack);
@@ -580,7 +580,7 @@ namespace SheetMetal.Addon
                         return;
                     }
 
-                    items = items.OrderBy(i => i.ThumbnailPoints[0].X).ThenBy(i => i.ThumbnailPoints[0].Y).ToList();
+                    items = items.OrderBy(i => i.Points[0].x).ThenBy(i => i.Points[0].y).ToList();
 
                     int successfulHoles = 0;
                     int successfulPipes = 0;

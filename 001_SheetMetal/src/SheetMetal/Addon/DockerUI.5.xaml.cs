@@ -94,7 +94,7 @@ namespace SheetMetal.Addon
             Shape finalizedStrip = null;
             if (dialog.UseThumbnailTag && combinedListForCut.Count > 0 && combinedListForCut[0] != null)
             {
-                var tagPack = TagBuilder.CreateThumbnailWithTag(
+                var tagPack = TagBuilder.CreateThumbnailPack(
                     host, layerName, combinedListForCut[0],
                     item.Points, item.Points[0], false,
                     dialog.TagSizeMm, startX, startY + dialog.StripWidthMm / 2.0);
@@ -507,7 +507,7 @@ namespace SheetMetal.Addon
             if (dialog.UseThumbnailTag && mainBody != null)
             {
                 double tagY = layout.rowBaseY + layout.backHeight / 2;
-                var tagPack = TagBuilder.CreateThumbnailWithTag(
+                var tagPack = TagBuilder.CreateThumbnailPack(
                     host, layerName, mainBody,
                     item.ThumbnailPoints, edges[0].Start, item.IsClosed,
                     dialog.TagSizeMm, startX, tagY);

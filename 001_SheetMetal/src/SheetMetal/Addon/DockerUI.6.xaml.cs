@@ -260,7 +260,7 @@ namespace SheetMetal.Addon
                                     {
                                         foreach (var edgeB in edges[j])
                                         {
-                                            var overlap = SegmentMerger.FindOverlap(edgeA, edgeB, tolerance);
+                                            var overlap = SegmentMerger.IntersectCollinearEdges(edgeA, edgeB, tolerance);
                                             if (overlap.HasValue)
                                                 joints.Add(overlap.Value);
                                         }

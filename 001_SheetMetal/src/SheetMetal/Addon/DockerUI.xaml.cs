@@ -18,19 +18,6 @@ namespace SheetMetal.Addon
         private DispatcherTimer _connectivityTimer;
         private System.Windows.Media.Color? _lastThemeBackground;
 
-        internal System.Windows.Controls.Button BendButton;
-        internal System.Windows.Controls.Button OutlineButton;
-        internal System.Windows.Controls.Button PipeHoleButton;
-        internal System.Windows.Controls.Button SlopedLetterButton;
-        internal System.Windows.Controls.Button FabricationButton;
-        internal System.Windows.Controls.Button AutoGroupButton;
-        internal System.Windows.Controls.Button ActivationButton;
-        internal System.Windows.Controls.TextBlock TitleText;
-        internal System.Windows.Controls.Border ResultBar;
-        internal System.Windows.Controls.TextBlock ResultIcon;
-        internal System.Windows.Controls.TextBlock ResultText;
-        internal System.Windows.Controls.TextBlock ResultCounts;
-
         private static void AddMicroLinkCurve(VGCorelHost host, string layer,
             System.Collections.Generic.List<Shape> target, (double X, double Y) start, (double X, double Y) end,
             double length = 15.0, double width = 5.0, double offset = 5.0)
@@ -42,7 +29,7 @@ namespace SheetMetal.Addon
         private void StartBendMode()
         {
             if (!RefreshActivationState()) return;
-            ProcessSelection(BendMode.FreeLeft, true);
+            ProcessSelection(BendMode.PromoFourSides, true);
         }
 
         private void ProcessSelection()
