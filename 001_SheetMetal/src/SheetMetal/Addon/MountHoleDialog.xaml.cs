@@ -29,14 +29,14 @@ namespace SheetMetal.Addon
                 Warn(EdgeOffsetBox, "请输入不小于 0 的边距数字。");
                 return;
             }
-            if (!int.TryParse(MinHolesBox.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int minHoles) || minHoles < 1)
+            if (!int.TryParse(MinHolesBox.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int minHoles) || minHoles < 0)
             {
-                Warn(MinHolesBox, "请输入不小于 1 的最少孔数。");
+                Warn(MinHolesBox, "请输入不小于 0 的最少孔数。");
                 return;
             }
-            if (!int.TryParse(MaxHolesBox.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int maxHoles) || maxHoles < minHoles)
+            if (!int.TryParse(MaxHolesBox.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int maxHoles) || maxHoles < 0)
             {
-                Warn(MaxHolesBox, "最多孔数不能小于最少孔数。");
+                Warn(MaxHolesBox, "请输入不小于 0 的最多孔数。");
                 return;
             }
             if (!TryRead(DiameterBox, out double diameter) || diameter <= 0)
