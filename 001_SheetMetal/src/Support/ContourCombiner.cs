@@ -12,25 +12,11 @@ namespace Support
     /// </summary>
     internal static class ContourCombiner
     {
-        internal readonly struct CombineResult
-        {
-            public CombineResult(int sources, int pieces, int skipped)
-            {
-                Sources = sources;
-                Pieces = pieces;
-                Skipped = skipped;
-            }
-
-            public int Sources { get; }
-            public int Pieces { get; }
-            public int Skipped { get; }
-        }
-
         /// <summary>
         /// Splits every selected shape. A shape without a closed contour is skipped and left as it
         /// is.
         /// </summary>
-        public static CombineResult CombineSelection(Application app)
+        public static (int Sources, int Pieces, int Skipped) CombineSelection(Application app)
         {
             var selection = app.ActiveSelection;
             var shapes = new List<Shape>();
@@ -38,7 +24,7 @@ namespace Support
                 for (int i = 1; i <= selection.Shapes.Count; i++)
                     shapes.Add(selection.Shapes[i]);
             if (shapes.Count == 0)
-                return new CombineResult(0, 0, 0);
+                return (0, 0, 0);
 
             var host = new VGCorelHost(app);
             int pieces = 0, skipped = 0;
@@ -62,7 +48,7 @@ namespace Support
                 }
             }
             host.Refresh();
-            return new CombineResult(shapes.Count, pieces, skipped);
+            return (shapes.Count, pieces, skipped);
         }
 
         /// <summary>
