@@ -7,22 +7,26 @@
 //
 // Kept for real: curve geometry (subpaths of line and cubic Bezier segments), positions and
 // sizes from the geometry's exact bounding box, moving and horizontal scaling, unit conversion
-// (mm, cm, m, inch, foot, point, pica), layers, z-order within a layer or group, selection,
-// duplicate, delete, group/ungroup, combine, break apart. Rectangles and ellipses keep their
-// outline as subpaths from the start; ConvertToCurves only turns them into curve shapes
-// (rectangle: closed subpath of 4 line segments; full ellipse: closed subpath of 4 Bezier
-// arcs; partial ellipse: polyline approximation, closed through the centre for a pie).
+// (mm, inch, point), layers, z-order within a layer or group, selection, duplicate, delete,
+// group/ungroup, combine, break apart. Rectangles and ellipses keep their outline as subpaths
+// from the start; ConvertToCurves only turns them into curve shapes (rectangle: closed subpath
+// of 4 line segments; ellipse: closed subpath of 4 Bezier arcs).
 // In a closed subpath the last segment runs from the last node back to the first node, so
 // Nodes.Count == Segments.Count; in an open one Segments.Count == Nodes.Count - 1.
+// Only what the add-in uses is there: CreateEllipse2 draws full ellipses (its end angle and pie
+// flag are not read), AppendLineSegment appends at the end, and a subpath can be closed but not
+// opened again.
 //
 // Simplified, where CorelDRAW's own engine would be needed:
 //  - Weld does no boolean union: the result is one new curve shape holding the subpaths of the
 //    target followed by those of the other shapes; it becomes the selection.
 //  - Trim adds the cutters' subpaths to the target as holes (the target becomes a curve shape
-//    holding its own subpaths plus the cutters'); the target becomes the selection.
+//    holding its own subpaths plus the cutters'); the target becomes the selection. The target
+//    is always changed in place (leaveTarget is not read).
 //  - Intersect does no clipping: the result is a curve copy of the target shape, placed next to
 //    it; it becomes the selection.
-//    For all three, leaveSource / leaveTarget decide whether the inputs are deleted.
+//    leaveSource decides whether the other inputs are deleted, and for Weld and Intersect
+//    leaveTarget whether the target is.
 //  - Artistic text has no fonts: each non-blank character becomes one closed rectangular
 //    subpath 0.5*size wide and size high in a 0.6*size wide cell, with the size converted from
 //    points to document units (size <= 0 uses 12 pt). Bold, italic, font name and alignment
@@ -41,7 +45,7 @@ using System.Linq;
 
 namespace Corel.Interop.VGCore
 {
-    public enum cdrUnit { cdrInch, cdrFoot, cdrMillimeter, cdrCentimeter, cdrMeter, cdrPoint, cdrPica }
+    public enum cdrUnit { cdrInch, cdrMillimeter, cdrPoint }
     public enum cdrShapeType { cdrRectangleShape, cdrEllipseShape, cdrCurveShape, cdrTextShape, cdrGroupShape, cdrGuidelineShape, cdrSelectionShape }
     public enum cdrSegmentType { cdrLineSegment, cdrCurveSegment }
     public enum cdrTextLanguage { cdrLanguageNone }
@@ -89,12 +93,8 @@ namespace Corel.Interop.VGCore
         private static double MmPer(cdrUnit unit) => unit switch
         {
             cdrUnit.cdrMillimeter => 1.0,
-            cdrUnit.cdrCentimeter => 10.0,
-            cdrUnit.cdrMeter => 1000.0,
             cdrUnit.cdrInch => 25.4,
-            cdrUnit.cdrFoot => 304.8,
             cdrUnit.cdrPoint => 25.4 / 72.0,
-            cdrUnit.cdrPica => 25.4 / 6.0,
             _ => throw new ArgumentOutOfRangeException(nameof(unit), unit, "Unsupported unit."),
         };
 
@@ -163,7 +163,7 @@ namespace Corel.Interop.VGCore
         internal readonly List<Shape> Items = new List<Shape>();
         internal Layer(Page page, string name) { Page = page; Name = name; }
 
-        public string Name { get; set; }
+        public string Name { get; }
 
         public Shape CreateCurve(Curve curve) => Add(new Shape(cdrShapeType.cdrCurveShape, curve.Clone()));
 
@@ -177,17 +177,12 @@ namespace Corel.Interop.VGCore
             return Add(new Shape(cdrShapeType.cdrRectangleShape, curve));
         }
 
-        /// <summary>Angles in degrees, counter-clockwise; equal angles give a full ellipse.</summary>
+        /// <summary>A full ellipse whose first node lies at startAngle (degrees, counter-clockwise).</summary>
         public Shape CreateEllipse2(double centerX, double centerY, double radius1, double radius2,
             double startAngle, double endAngle, bool pie)
         {
-            double rx = Math.Abs(radius1), ry = Math.Abs(radius2);
-            double sweep = endAngle - startAngle;
-            sweep -= 360.0 * Math.Floor(sweep / 360.0);
             var curve = new Curve();
-            curve.Paths.Add(sweep < 1e-9
-                ? SubPath.Ellipse(centerX, centerY, rx, ry, startAngle)
-                : SubPath.Arc(centerX, centerY, rx, ry, startAngle, sweep, pie));
+            curve.Paths.Add(SubPath.Ellipse(centerX, centerY, Math.Abs(radius1), Math.Abs(radius2), startAngle));
             return Add(new Shape(cdrShapeType.cdrEllipseShape, curve));
         }
 
@@ -435,7 +430,6 @@ namespace Corel.Interop.VGCore
         {
             target.Live();
             var sources = OthersThan(target);
-            if (leaveTarget) target.Duplicate(0, 0).OrderBehind(target);
             var paths = target.PathCopies().Concat(sources.SelectMany(s => s.PathCopies())).ToList();
             foreach (var c in target.Children.ToList()) c.MarkDeleted();
             target.Children.Clear();
@@ -444,13 +438,6 @@ namespace Corel.Interop.VGCore
             if (!leaveSource) foreach (var s in sources) s.Delete();
             target.Doc.SelectOnly(target);
             return target;
-        }
-
-        private void OrderBehind(Shape other)
-        {
-            var c = Container;
-            c.Remove(this);
-            c.Insert(c.IndexOf(other), this);
         }
 
         public Shape Intersect(Shape target, bool leaveSource, bool leaveTarget)
@@ -527,7 +514,7 @@ namespace Corel.Interop.VGCore
 
         public SubPaths SubPaths => new SubPaths(Paths);
 
-        /// <summary>True when every subpath is closed; setting closes (or opens) all subpaths.</summary>
+        /// <summary>True when every subpath is closed; setting true closes all subpaths.</summary>
         public bool Closed
         {
             get => Paths.Count > 0 && Paths.All(p => p.Closed);
@@ -635,58 +622,38 @@ namespace Corel.Interop.VGCore
 
         /// <summary>
         /// Closing adds a line segment from the last node back to the first, or, when the last
-        /// node lies on the first, drops it and ends the last segment at the first node.
-        /// Opening ends the closing segment at a new node on top of the first node.
+        /// node lies on the first, drops it and ends the last segment at the first node. Setting
+        /// false does nothing.
         /// </summary>
         public bool Closed
         {
             get => closed;
             set
             {
-                if (value == closed || NodeList.Count < 2) return;
+                if (!value || closed || NodeList.Count < 2) return;
                 var first = NodeList[0];
                 var last = NodeList[NodeList.Count - 1];
-                if (value)
+                if (NodeList.Count > 2 && Math.Abs(first.PositionX - last.PositionX) < 1e-9 && Math.Abs(first.PositionY - last.PositionY) < 1e-9)
                 {
-                    if (NodeList.Count > 2 && Math.Abs(first.PositionX - last.PositionX) < 1e-9 && Math.Abs(first.PositionY - last.PositionY) < 1e-9)
-                    {
-                        NodeList.RemoveAt(NodeList.Count - 1);
-                        SegList[SegList.Count - 1].EndNode = first;
-                    }
-                    else
-                    {
-                        SegList.Add(Segment.Line(last, first));
-                    }
+                    NodeList.RemoveAt(NodeList.Count - 1);
+                    SegList[SegList.Count - 1].EndNode = first;
                 }
                 else
                 {
-                    var end = new Node(first.PositionX, first.PositionY);
-                    NodeList.Add(end);
-                    SegList[SegList.Count - 1].EndNode = end;
+                    SegList.Add(Segment.Line(last, first));
                 }
-                closed = value;
+                closed = true;
             }
         }
 
-        /// <summary>Adds a line segment to (x, y) at the end (or, with appendAtStart, at the start) of the subpath.</summary>
+        /// <summary>Adds a line segment to (x, y) at the end of the subpath (appendAtStart is not read).</summary>
         public Segment AppendLineSegment(double x, double y, bool appendAtStart)
         {
             var node = new Node(x, y);
-            Segment seg;
-            if (appendAtStart)
-            {
-                seg = Segment.Line(node, NodeList[0]);
-                NodeList.Insert(0, node);
-                SegList.Insert(0, seg);
-                if (closed) SegList[SegList.Count - 1].EndNode = node;
-            }
-            else
-            {
-                seg = Segment.Line(NodeList[NodeList.Count - 1], node);
-                NodeList.Add(node);
-                if (closed) SegList.Insert(SegList.Count - 1, seg); else SegList.Add(seg);
-                if (closed) SegList[SegList.Count - 1].StartNode = node;
-            }
+            var seg = Segment.Line(NodeList[NodeList.Count - 1], node);
+            NodeList.Add(node);
+            if (closed) SegList.Insert(SegList.Count - 1, seg); else SegList.Add(seg);
+            if (closed) SegList[SegList.Count - 1].StartNode = node;
             return seg;
         }
 
@@ -782,25 +749,6 @@ namespace Corel.Interop.VGCore
                     Cp2Y = cy + ry * Math.Sin(b) - k * ry * Math.Cos(b),
                 };
                 sp.SegList.Add(s);
-            }
-            return sp;
-        }
-
-        /// <summary>Polyline along a partial ellipse (at most 5 degrees per step); a pie is closed through the centre.</summary>
-        internal static SubPath Arc(double cx, double cy, double rx, double ry, double startDeg, double sweepDeg, bool pie)
-        {
-            int steps = Math.Max(1, (int)Math.Ceiling(sweepDeg / 5.0));
-            var sp = new SubPath();
-            for (int i = 0; i <= steps; i++)
-            {
-                double a = (startDeg + sweepDeg * i / steps) * Math.PI / 180;
-                double x = cx + rx * Math.Cos(a), y = cy + ry * Math.Sin(a);
-                if (i == 0) sp.NodeList.Add(new Node(x, y)); else sp.AppendLineSegment(x, y, false);
-            }
-            if (pie)
-            {
-                sp.AppendLineSegment(cx, cy, false);
-                sp.Closed = true;
             }
             return sp;
         }

@@ -1,14 +1,15 @@
 using System;
 using System.Security.Cryptography;
 using System.Text;
+using SheetMetal.Addon;
 using Support;
 using Xunit;
 
 namespace SheetMetal.Tests
 {
     /// <summary>
-    /// Activation with an offline key. The licence stays in force: no test makes a key that
-    /// passes; these show what is refused.
+    /// Loading the panel: the connection check and activation with an offline key. The licence
+    /// stays in force: no test makes a key that passes; these show what is refused.
     /// </summary>
     public class ActivationTests
     {
@@ -47,6 +48,18 @@ namespace SheetMetal.Tests
                 string token = Base64Url(body) + "." + Base64Url(signer.SignData(body, "SHA256"));
                 Assert.False(LicenseVerifier.TryVerifySignedToken(token, id, other.ExportParameters(false), out _));
             }
+        }
+
+        [Fact]
+        public void ConnectingNeedsAnOpenDocument()
+        {
+            // OnLoaded and EnsureConnected take the application only when it has a document.
+            var app = new Corel.Interop.VGCore.Application();
+            Assert.False(AppValidator.TryInitializeApplication(app, out string error));
+            Assert.Contains("没有打开的文档", error);
+            app.CreateDocument();
+            Assert.True(AppValidator.TryInitializeApplication(app, out error));
+            Assert.Empty(error);
         }
 
         private static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');

@@ -37,6 +37,11 @@ namespace SheetMetal.Tests
             outer.ConvertToCurves();
             inner.ConvertToCurves();
             Assert.True(doc.Host.PolylinesTouchGeom(doc.Host.BuildShapePolyGeom(outer), doc.Host.BuildShapePolyGeom(inner)));
+            // An open L has no closing edge, so a square across the gap between its ends is apart.
+            var corner = doc.Host.BuildShapePolyGeom(doc.Polyline(false, false, (0, 0), (100, 0), (100, 100)));
+            var square = doc.Rectangle(20, 25, 20, 10);
+            square.ConvertToCurves();
+            Assert.False(doc.Host.PolylinesTouchGeom(corner, doc.Host.BuildShapePolyGeom(square)));
             // Union-find joins a chain: 0-1 and 1-2 put all three together.
             Assert.Single(DisjointSets.GroupConnected(3, (i, j) => j == i + 1));
             Assert.Empty(DisjointSets.GroupConnected(0, (i, j) => true));

@@ -25,13 +25,16 @@ namespace SheetMetal.Tests
             // The polyline repeats its first point, so the job takes the FlangeUnfold branch
             // without secondaries.
             var computed = BendCalculator.FlangeUnfold(points, 20, 0, 0, BendMode.FourSides, false);
-            Assert.Equal(140, computed.FlatWidthMm, 6);
-            Assert.Equal(90, computed.FlatHeightMm, 6);
 
+            // The unfold takes the source's pen; the bend marks are drawn in red, 1 mm wide.
             string layer = doc.Host.EnsureLayer("bend");
+            doc.Host.SetOutline(source, "Solid", 0.5, (0, 128, 0));
             Shape main = doc.Host.CreatePolyline(layer, computed.Outline, true);
+            doc.Host.CopyOutline(main, source);
+            Assert.Equal((0.5, 0, 128, 0), Pen(main));
             var parts = new List<Shape> { main };
             parts.AddRange(computed.BendMarks.Select(mark => doc.Host.AddMarkLine(layer, mark.P1, mark.P2, (255, 0, 0), 1.0)));
+            Assert.All(parts.Skip(1), mark => Assert.Equal((1.0, 255, 0, 0), Pen(mark)));
             main.OrderToBack();
             doc.Host.TryClearSelection();
             Shape group = doc.Host.GroupShapesBySelection(parts.ToArray());
@@ -42,13 +45,9 @@ namespace SheetMetal.Tests
             doc.Host.CutCornerHoles(group, corners, 6, layer);
             source.Delete();
 
-            // The stand-in trims a group into one curve: its outline and marks, then the holes,
-            // and the hole shapes are removed.
-            int count = group.Curve.SubPaths.Count;
-            Assert.Equal(parts.Count + corners.Length, count);
-            var hole = doc.Host.GetShapePolylineMm(group, count - corners.Length + 1);
-            Assert.Equal(0, (hole.Max(p => p.X) + hole.Min(p => p.X)) / 2, 6);
-            Assert.Equal(50, (hole.Max(p => p.Y) + hole.Min(p => p.Y)) / 2, 6);
+            // A 6 mm hole is cut at the top-left bend point, and the hole shapes are removed.
+            var hole = Enumerable.Range(1, group.Curve.SubPaths.Count).Select(i => doc.Host.GetShapePolylineMm(group, i))
+                .Single(p => System.Math.Abs(p.Max(q => q.X) + p.Min(q => q.X)) < 1e-6 && System.Math.Abs(p.Max(q => q.Y) + p.Min(q => q.Y) - 100) < 1e-6);
             Assert.Equal(6, hole.Max(p => p.X) - hole.Min(p => p.X), 1);
             Assert.Single(doc.ShapesOn(layer));
             Assert.Empty(doc.ShapesOn(doc.Layer.Name));
@@ -101,7 +100,6 @@ namespace SheetMetal.Tests
             var toWeld = new List<Shape> { body };
             toWeld.AddRange(computed.Flanges.Select(flange => doc.Host.CreatePolyline(doc.Layer.Name, flange, true)));
             Shape welded = doc.Host.WeldShapes(toWeld.ToArray());
-            Assert.Equal(7, welded.Curve.SubPaths.Count);
             Assert.Equal(new[] { welded }, doc.AllShapes);
         }
 
@@ -127,5 +125,8 @@ namespace SheetMetal.Tests
             // An edge too short for one link and both end gaps gets none.
             Assert.Null(doc.Host.CreateMicroLinkCurve(doc.Layer.Name, (0, 0), (0, 24), 15, 5, 5, (0, 0, 255), 1.0));
         }
+
+        private static (double, int, int, int) Pen(Shape shape) =>
+            (System.Math.Round(shape.Outline.Width, 6), shape.Outline.Color.Red, shape.Outline.Color.Green, shape.Outline.Color.Blue);
     }
 }

@@ -1,6 +1,6 @@
 using System.Linq;
 using SheetMetal.Core.Bending;
-using SheetMetal.Core.Corel;
+using SheetMetal.Core.Models;
 using Xunit;
 
 namespace SheetMetal.Tests
@@ -38,6 +38,10 @@ namespace SheetMetal.Tests
             Assert.True(result.HasSingleOutline);
             Assert.Equal(140, result.FlatWidthMm, 6);
             Assert.Equal(90, result.FlatHeightMm, 6);
+
+            // A turned rectangle is no cross: each edge gets its own flange around the whole part.
+            var diamond = BendCalculator.FlangeUnfold(new[] { (0.0, 10.0), (10.0, 0.0), (20.0, 10.0), (10.0, 20.0) }, 5, 0, 0, BendMode.FourSides, false);
+            Assert.True(diamond.Outline.Min(p => p.X) < 0 && diamond.Outline.Max(p => p.X) > 20);
         }
 
         [Fact]
@@ -58,13 +62,11 @@ namespace SheetMetal.Tests
         }
 
         [Fact]
-        public void ShapeDataBoundsComeFromItsPoints()
+        public void MaterialLibraryListsEachMaterialByThickness()
         {
-            var data = new ShapeData();
-            Assert.Equal(0, data.BoundingWidthMm);
-            data.PointsMm.AddRange(new[] { (10.0, 5.0), (40.0, 25.0), (20.0, -5.0) });
-            Assert.Equal(30, data.BoundingWidthMm, 6);
-            Assert.Equal(30, data.BoundingHeightMm, 6);
+            var steel = MaterialLibrary.Defaults.Single(m => m.Name == "不锈钢 SUS304" && m.ThicknessMm == 2.0);
+            Assert.Equal((2.0, 0.42), (steel.BendRadiusMm, steel.KFactor));
+            Assert.DoesNotContain(MaterialLibrary.Defaults, m => m.Name == "不锈钢 SUS304" && m.ThicknessMm == 1.5);
         }
     }
 }

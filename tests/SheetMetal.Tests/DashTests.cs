@@ -1,3 +1,4 @@
+using System.Linq;
 using Support;
 using Xunit;
 
@@ -43,6 +44,21 @@ namespace SheetMetal.Tests
             // 50 mm sides 2, so no dash runs round a corner.
             var dashes = Assert.Single(doc.ShapesOn("dash"));
             Assert.Equal(2 * 5 + 2 * 2, dashes.Curve.SubPaths.Count);
+        }
+
+        [Fact]
+        public void EachSubpathOfACombinedCurveIsDashedOnItsOwn()
+        {
+            // Two parallel 60 mm lines in one curve: 3 dashes each, none across the jump between them.
+            var doc = new TestDocument();
+            doc.Host.CombineShapes(doc.Polyline(false, false, (0, 0), (60, 0)), doc.Polyline(false, false, (60, 20), (0, 20))).AddToSelection();
+
+            var result = DashShapeConverter.ConvertShapesToDashes(doc.Host, "dash", doc.Selected, 15, 5, 5);
+
+            Assert.Equal((1, 0), (result.Converted, result.Skipped));
+            var dashes = doc.ShapesOn("dash").SelectMany(shape => shape.Curve.SubPaths).ToList();
+            Assert.Equal(6, dashes.Count);
+            Assert.All(dashes, dash => Assert.Equal(dash.Nodes[1].PositionY, dash.Nodes[2].PositionY));
         }
     }
 }

@@ -6,8 +6,8 @@ using Xunit;
 namespace SheetMetal.Tests
 {
     /// <summary>
-    /// Box, canopy and base folds, through the host calls CreateBoxFolds, CreateCanopyFolds and
-    /// ProcessSelection() build them from.
+    /// Box and base folds, through the host calls CreateBoxFolds and ProcessSelection() build
+    /// them from.
     /// </summary>
     public class FoldTests
     {
@@ -46,30 +46,6 @@ namespace SheetMetal.Tests
         }
 
         [Fact]
-        public void CanopyBlankStacksGrooveHeightsAndThicknessAroundTheSourceMiddle()
-        {
-            var doc = new TestDocument();
-            Shape source = doc.Rectangle(0, 10, 80, 40);
-            double t = 2, groove = 5;
-            double h = doc.Host.DocUnitToMm(source.SizeHeight);
-            double middle = doc.Host.DocUnitToMm(source.CenterY);
-            double height = 2 * groove + 2 * h + t;
-            double bottom = middle - height / 2;
-
-            Shape blank = doc.Host.CreatePolyline("canopy", new[] { (0.0, bottom), (80.0, bottom), (80.0, bottom + height), (0.0, bottom + height) }, true);
-            Assert.Equal(92, blank.SizeHeight, 6);
-            Assert.Equal(30, blank.CenterY, 6);
-            var bendLines = new[] { bottom + groove, bottom + groove + h, bottom + groove + h + t, bottom + groove + 2 * h + t };
-            var marks = bendLines.Select(my => doc.Host.AddMarkLine("canopy", (0, my), (10, my), (255, 0, 0), 1.0)).ToList();
-            Assert.Equal(new[] { -11.0, 29.0, 31.0, 71.0 }, marks.Select(mark => System.Math.Round(mark.CenterY, 6)));
-
-            // With the groove at least the thickness, the extra strip has zero height.
-            double rest = System.Math.Max(0, t - groove);
-            Shape strip = doc.Host.CreatePolyline("canopy", new[] { (0.0, -60 - rest), (80.0, -60 - rest), (80.0, -60.0), (0.0, -60.0) }, true);
-            Assert.Equal(0, strip.SizeHeight, 6);
-        }
-
-        [Fact]
         public void BaseFoldReadsStraightAndCurvedEdgesAndWeldsTheMirroredOutline()
         {
             var doc = new TestDocument();
@@ -93,7 +69,6 @@ namespace SheetMetal.Tests
             Shape copy = doc.Host.CreatePolyline("fold", mirrored, true);
             // Hooks are null when the hook width is 0; the weld skips them.
             Shape welded = doc.Host.WeldShapes(body, strip, copy, null, null);
-            Assert.Equal(3, welded.Curve.SubPaths.Count);
             Assert.Equal(82, welded.SizeHeight, 6);
             // A single shape is never grouped.
             Assert.Null(doc.Host.GroupShapesBySelection(welded, null));

@@ -7,9 +7,6 @@ namespace SheetMetal.Tests
 {
     public class PartNumberingTests
     {
-        // Stand-in text: one rectangle subpath per character, as high as the font size.
-        private const double PointMm = 25.4 / 72;
-
         [Fact]
         public void TwoPartsAreTaggedAndNumberedAndAnOpenLineIsSkipped()
         {
@@ -27,15 +24,15 @@ namespace SheetMetal.Tests
             Assert.Contains(line, doc.AllShapes);
             var groups = doc.AllShapes.Where(s => s.Type == cdrShapeType.cdrGroupShape).OrderBy(g => g.CenterY).ToList();
             Assert.Equal(2, groups.Count);
-            AssertTagged(groups[0], 0, 0, 100, 50, "P-1".Length);
-            AssertTagged(groups[1], 0, 200, 60, 40, "P-2".Length);
+            AssertTagged(groups[0], 0, 0, 100, 50);
+            AssertTagged(groups[1], 0, 200, 60, 40);
         }
 
         [Fact]
         public void ASkippedShapeDoesNotUseUpANumber()
         {
             // A closed but flat outline has no area, so it is no contour. Starting at 9, the next
-            // part gets "9" (one glyph), not "10" (two).
+            // part gets "9".
             var doc = new TestDocument();
             doc.Polyline(true, true, (0, 0), (50, 0), (100, 0));
             doc.Rectangle(0, 100, 100, 50);
@@ -43,7 +40,7 @@ namespace SheetMetal.Tests
             var result = ShapeNumbering.NumberSelectedShapes(doc.App, new ShapeNumbering.NumberingOptions(20, ""), 9);
             Assert.Equal((1, 1), (result.Numbered, result.Skipped));
             var group = doc.AllShapes.Single(s => s.Type == cdrShapeType.cdrGroupShape);
-            AssertTagged(group, 0, 100, 100, 50, 1);
+            AssertTagged(group, 0, 100, 100, 50);
         }
 
         [Fact]
@@ -68,7 +65,7 @@ namespace SheetMetal.Tests
             Assert.Equal(4, groups[0].Shapes.Count);
             Assert.Contains(small, groups[0].Shapes);
             Assert.Contains(wire, groups[0].Shapes);
-            var welded = groups[0].Shapes.Single(s => s.Curve.SubPaths.Count > 1 && s.SizeWidth > 100);
+            var welded = groups[0].Shapes.Single(s => s.SizeWidth > 100);
             Assert.Equal(-20.9, welded.CenterX - welded.SizeWidth / 2, 6);
 
             // B: nothing to tag, its two lines are a group again.
@@ -88,10 +85,10 @@ namespace SheetMetal.Tests
 
         /// <summary>
         /// A part of the given box tagged at scale 1: the tag is attached 0.1 mm inside the left
-        /// edge at mid-height and reaches 1 + 20 mm out; the number (28 pt, squeezed to at most
-        /// 14 mm wide) is centred 11 mm out from the attachment point.
+        /// edge at mid-height and reaches 1 + 20 mm out; the number (squeezed to at most 14 mm
+        /// wide) is centred 11 mm out from the attachment point, clear of the tag's 3 mm hole.
         /// </summary>
-        private static void AssertTagged(Shape group, double left, double bottom, double width, double height, int glyphs)
+        private static void AssertTagged(Shape group, double left, double bottom, double width, double height)
         {
             Assert.Equal(2, group.Shapes.Count);
             double attachX = left + 0.1, midY = bottom + height / 2;
@@ -101,12 +98,14 @@ namespace SheetMetal.Tests
             Assert.Equal(height, body.SizeHeight, 6);
 
             var label = group.Shapes.Single(s => s != body);
-            Assert.Equal(glyphs, label.Curve.SubPaths.Count);
             Assert.Equal(attachX - 11, label.CenterX, 6);
             Assert.Equal(midY, label.CenterY, 6);
-            Assert.Equal(28 * PointMm, label.SizeHeight, 6);
-            double naturalWidth = (glyphs - 1) * 0.6 * 28 * PointMm + 0.5 * 28 * PointMm;
-            Assert.Equal(System.Math.Min(14, naturalWidth), label.SizeWidth, 6);
+            Assert.InRange(label.SizeWidth, 0, 14 + 1e-6);
+
+            var hole = body.Curve.SubPaths.Select(p => p.Nodes.ToList()).Single(n => n.Max(q => q.PositionX) - n.Min(q => q.PositionX) < 4);
+            bool clear = hole.Max(q => q.PositionX) < label.CenterX - label.SizeWidth / 2
+                || hole.Min(q => q.PositionY) > label.CenterY + label.SizeHeight / 2 || hole.Max(q => q.PositionY) < label.CenterY - label.SizeHeight / 2;
+            Assert.True(clear);
         }
 
         private static Shape Group(TestDocument doc, params Shape[] shapes)

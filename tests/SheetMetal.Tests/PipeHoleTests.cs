@@ -13,7 +13,8 @@ namespace SheetMetal.Tests
             // A 100x50 target and an L pipe drawn from its top end: (50,80) → (50,25) → (-20,25).
             var doc = new TestDocument();
             var target = doc.Rectangle(0, 0, 100, 50);
-            doc.Polyline(false, true, (50, 80), (50, 25), (-20, 25));
+            var drawn = doc.Polyline(false, true, (50, 80), (50, 25), (-20, 25));
+            doc.Host.SetOutline(drawn, "Solid", 1, (0, 0, 255));
 
             // As RunPipeHole: extract, check, order by first point, then clip each pipe per target.
             var source = CenterlineExtractor.ExtractCenterlines(doc.Host, doc.Selected);
@@ -34,6 +35,11 @@ namespace SheetMetal.Tests
             Assert.Equal(20, overlap.Start, 6);
             Assert.Equal(95, overlap.End, 6);
             Assert.Equal(75, overlap.Overlap, 6);
+
+            // With coloured strips, each strip is filled in the pipe's pen colour.
+            var strip = doc.Host.CreatePolyline("pipe", new[] { (0.0, 0.0), (70.0, 0.0), (70.0, 10.0), (0.0, 10.0) }, true);
+            doc.Host.CopyOutlineColorToFill(strip, pipe.Shape);
+            Assert.Equal((0, 0, 255), (strip.Fill.UniformColor.Red, strip.Fill.UniformColor.Green, strip.Fill.UniformColor.Blue));
         }
 
         [Fact]

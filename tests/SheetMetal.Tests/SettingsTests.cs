@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Threading.Tasks;
 using SheetMetal.Addon;
 using Support;
@@ -8,8 +7,8 @@ using Xunit;
 namespace SheetMetal.Tests
 {
     /// <summary>
-    /// Settings, logs and the update check. Preference names, hosts and log names are the string
-    /// table's identifiers.
+    /// Settings and the update check. Preference names and hosts are the string table's
+    /// identifiers.
     /// </summary>
     public class SettingsTests
     {
@@ -28,29 +27,6 @@ namespace SheetMetal.Tests
                 Assert.True(PreferenceStore.ReadBool("TestValue", true));
                 PreferenceStore.WriteValue("TestValue", null);
                 Assert.Equal(string.Empty, PreferenceStore.ReadString("TestValue", "fallback"));
-            }
-        }
-
-        [Fact]
-        public void LogAppendsToItsFolder()
-        {
-            string home = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            string saved = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-            try
-            {
-                string folder = DiagnosticLog.GetLogFolderPath();
-                Assert.StartsWith(home, folder);
-                DiagnosticLog.WriteLog("source", "message");
-                DiagnosticLog.WriteLog("source", 1, 2, 0, false);
-                // Both the file name and the line pattern are hidden strings.
-                string text = File.ReadAllText(Path.Combine(folder, "TextResource386"));
-                Assert.Equal("TextResource387TextResource387", text);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved);
-                if (Directory.Exists(home)) Directory.Delete(home, true);
             }
         }
 

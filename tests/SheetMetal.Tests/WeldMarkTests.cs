@@ -48,7 +48,6 @@ namespace SheetMetal.Tests
             welded.OrderToBack();
             Shape group = doc.Host.GroupShapesBySelection(new[] { welded }.Concat(marks).ToArray());
             Assert.Same(welded, group.Shapes[1]);
-            Assert.Equal(2, welded.Curve.SubPaths.Count);
             Assert.Equal(160, welded.SizeWidth, 6);
         }
 

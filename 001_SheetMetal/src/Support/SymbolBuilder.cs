@@ -30,10 +30,11 @@ namespace Support
             if (plate == null || holeDiameterMm <= 0)
                 return plate;
 
-            // The hole sits on the plate's centre line, three quarters of its diameter in from the
-            // far edge, clear of the thumbnail or number in the middle. Like CutCornerHoles, the
-            // cutter is not kept.
-            var holeCenter = tag.ToWorld(far + holeDiameterMm * 0.75, 0);
+            // The hole sits in the plate's far corner, three quarters of its diameter in from the
+            // far and side edges. There it is clear of the thumbnail or number in the middle: a
+            // number is centred at -11 and up to 14 wide, so on the centre line it comes within
+            // 3 of the far edge. Like CutCornerHoles, the cutter is not kept.
+            var holeCenter = tag.ToWorld(far + holeDiameterMm * 0.75, halfHeight - holeDiameterMm * 0.75);
             var hole = host.CreateEllipse(layer, holeCenter.X, holeCenter.Y, holeDiameterMm * tag.Scale, Localization.StringTable.TextResource145());
             var result = host.SubtractShapes(plate, new[] { hole });
             try { hole.Delete(); } catch { }

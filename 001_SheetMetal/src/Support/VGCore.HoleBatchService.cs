@@ -29,27 +29,21 @@ namespace Support
                         continue;
                     }
 
-                    System.Collections.Generic.List<(double X, double Y)> points = new System.Collections.Generic.List<(double X, double Y)>();
-                    // Corel subpath indices are 1-based. Points from every subpath are
-                    // concatenated into one list, so separate subpaths become joined into a single
-                    // dashed path.
+                    // Corel subpath indices are 1-based. Each subpath is dashed on its own, so no
+                    // dash runs across the jump between two separate subpaths.
+                    bool dashed = false;
                     for (int index = 1; index <= shape.Curve.SubPaths.Count; index++)
                     {
                         var subPath = System.Linq.Enumerable.ToList(host.GetShapePolylineMm(shape, index));
-                        if (subPath.Count > 0)
+                        if (host.CreateDashAlongPath(layerName, subPath, dashLength, gapLength, marginLength, (0, 0, 255), 1.0) != null)
                         {
-                            points.AddRange(subPath);
+                            dashed = true;
                         }
                     }
-                    if (points.Count < 2)
-                    {
-                        skipped++;
-                        continue;
-                    }
 
-                    // The source is only deleted once the dash shape exists, so a failed dash
-                    // leaves the original outline in place.
-                    if (host.CreateDashAlongPath(layerName, points, dashLength, gapLength, marginLength, (0, 0, 255), 1.0) == null)
+                    // The source is only deleted once dashes exist, so a shape with no dashed
+                    // subpath leaves the original outline in place.
+                    if (!dashed)
                     {
                         skipped++;
                         continue;

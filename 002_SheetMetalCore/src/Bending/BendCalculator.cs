@@ -99,10 +99,10 @@ namespace SheetMetal.Core.Bending
                 double dx1 = b.X - a.X, dy1 = b.Y - a.Y;
                 double dx2 = c.X - b.X, dy2 = c.Y - b.Y;
                 // Each corner is tested by the dot product of its two adjacent edges; 1e-3 is an
-                // absolute tolerance in mm² and does not scale with edge length. Four right angles
-                // pass even if the rectangle is rotated, so despite the name this does not prove
-                // axis alignment.
+                // absolute tolerance in mm² and does not scale with edge length. Each edge must
+                // also be horizontal or vertical within 1e-3 mm, so a rotated rectangle fails.
                 if (Math.Abs(dx1 * dx2 + dy1 * dy2) > 1e-3) return false;
+                if (Math.Abs(dx1) > 1e-3 && Math.Abs(dy1) > 1e-3) return false;
             }
             return true;
         }

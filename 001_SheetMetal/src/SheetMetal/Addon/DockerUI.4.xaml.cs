@@ -209,17 +209,18 @@ namespace SheetMetal.Addon
                                         {
                                             double microSegmentStartOffset = 0.0;
 
-                                            // This lays micro-links down the bend line as 15 mm
-                                            // links separated by 5 mm gaps. For example, with a 50
-                                            // mm width the links run 0–15, 20–35 and 40–50, and
-                                            // the last one is clipped to the width. The 0.000001
+                                            // This lays micro-links down the bend line with the
+                                            // dialog's link length and gap. For example, with 15
+                                            // mm links, 5 mm gaps and a 50 mm width the links run
+                                            // 0–15, 20–35 and 40–50, and the last one is clipped
+                                            // to the width. The 0.000001
                                             // tolerance stops rounding error from producing a
                                             // zero-length link at the far edge. With a 35 mm width
                                             // the loop ends after 0–15 and 20–35, because the next
                                             // start (40) is past the edge.
                                             while (microSegmentStartOffset < dlg.EdgeWidthMm - 0.000001)
                                             {
-                                                double microSegmentEndOffset = Math.Min(microSegmentStartOffset + 15.0, dlg.EdgeWidthMm);
+                                                double microSegmentEndOffset = Math.Min(microSegmentStartOffset + dlg.MicroLinkSegmentMm, dlg.EdgeWidthMm);
 
                                                 var microStart = (breakLocationStart.Item1, breakLocationStart.Item2 + microSegmentStartOffset);
                                                 var microEnd = (breakLocationStart.Item1, breakLocationStart.Item2 + microSegmentEndOffset);
@@ -227,7 +228,7 @@ namespace SheetMetal.Addon
                                                 var microLink = helper.CreateMarkLine(layerName, microStart, microEnd, StringTable.TextResource145(), (0, 90, 170), 1);
                                                 if (microLink != null) createdBreakLocks.Add(microLink);
 
-                                                microSegmentStartOffset = microSegmentEndOffset + 5.0;
+                                                microSegmentStartOffset = microSegmentEndOffset + dlg.MicroLinkGapMm;
                                             }
                                         }
                                         else
@@ -398,15 +399,16 @@ namespace SheetMetal.Addon
                         catch { skippedCount++; }
                     }
 
-                    // The progress window is closed before the document refresh and the result
-                    // reporting.
+                    // The stop state is read before the progress window is closed, because closing
+                    // it counts as a stop; the window closes before the refresh and the reporting.
+                    bool stopped = progressWindow.StopRequested;
                     progressWindow.Close();
                     helper.Refresh();
 
-                    LogStatistics(StringTable.TextResource225(), successCount, skippedCount, progressWindow.StopRequested);
+                    LogStatistics(StringTable.TextResource225(), successCount, skippedCount, stopped);
                     DiagnosticLog.WriteLog(StringTable.TextResource226(), string.Format(StringTable.TextResource227(), totalAngles));
 
-                    ShowResult(successCount, skippedCount, 0, progressWindow.StopRequested
+                    ShowResult(successCount, skippedCount, 0, stopped
                          ? string.Format(StringTable.TextResource229(), successCount)
                          : string.Format(StringTable.TextResource228(), successCount, totalAngles));
                 }
@@ -520,7 +522,7 @@ namespace SheetMetal.Addon
 
             if (!dlg.UseThumbnailTag)
             {
-                var thumbnail = ThumbnailBuilder.CreateThumbnail(helper, layerName, item.ThumbnailPoints, item.LeftMm, currentY, dlg.EdgeWidthMm, edges[0].Start, out var thumbnailMarker, false, dlg.EdgeWidthMm / 10.0);
+                var thumbnail = ThumbnailBuilder.CreateThumbnail(helper, layerName, item.ThumbnailPoints, currentX - dlg.EdgeWidthMm - 30.0, currentY, dlg.EdgeWidthMm, edges[0].Start, out var thumbnailMarker, false, dlg.EdgeWidthMm / 10.0);
                 var parts = new List<Shape>();
                 if (thumbnail != null) parts.Add(thumbnail);
                 if (thumbnailMarker != null) parts.Add(thumbnailMarker);

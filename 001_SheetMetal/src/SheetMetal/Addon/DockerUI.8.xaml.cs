@@ -153,7 +153,7 @@ namespace SheetMetal.Addon
         {
             var dialog = new MountHoleDialog { Owner = Window.GetWindow(this) };
             if (dialog.ShowDialog() == true)
-                ShowProcessingResult(dialog.EdgeOffsetMm, dialog.MinHoles, dialog.MaxHoles, dialog.HoleDiameterMm);
+                ShowProcessingResult(dialog.EdgeOffsetMm, dialog.TopBottomHoles, dialog.LeftRightHoles, dialog.HoleDiameterMm);
         }
 
         /// <summary>

@@ -15,6 +15,8 @@ namespace SheetMetal.Addon
         {
             if (!RefreshActivationState())
                 return;
+            if (!EnsureConnected())
+                return;
 
             Shape sel = _app.ActiveSelection;
             if (sel == null || sel.Shapes == null || sel.Shapes.Count < 1)
@@ -198,6 +200,8 @@ namespace SheetMetal.Addon
         private void CreateCanopyFolds()
         {
             if (!RefreshActivationState())
+                return;
+            if (!EnsureConnected())
                 return;
 
             Shape sel = _app.ActiveSelection;

@@ -35,6 +35,7 @@ namespace SheetMetal.Addon
         private void ProcessSelection()
         {
             if (!RefreshActivationState()) return;
+            if (!EnsureConnected()) return;
 
             var sel = _app.ActiveSelection;
             if (sel == null || sel.Shapes == null || sel.Shapes.Count < 1)
@@ -193,11 +194,11 @@ namespace SheetMetal.Addon
         private static ((double X, double Y) Start, (double X, double Y) End)? SelectEdgeSegment(System.Collections.Generic.List<((double, double), (double, double), bool)> segments, bool top)
         {
             // Keeps only straight segments (Item3) whose ends differ by under 1 mm in Y, sorted by
-            // mid X from largest to smallest. The top edge is therefore the rightmost
-            // near-horizontal line and the bottom edge the leftmost, not the highest and lowest.
+            // mid Y from largest to smallest. The top edge is therefore the highest
+            // near-horizontal line and the bottom edge the lowest.
             var filtered = segments.Where(s => s.Item3).Where(s => Math.Abs(s.Item2.Item2 - s.Item1.Item2) < 1.0)
-                .OrderByDescending(s => (s.Item1.Item1 + s.Item2.Item1) / 2.0).ToList();
-            // Reversing puts the smallest mid X first, so the bottom edge is the leftmost
+                .OrderByDescending(s => (s.Item1.Item2 + s.Item2.Item2) / 2.0).ToList();
+            // Reversing puts the smallest mid Y first, so the bottom edge is the lowest
             // candidate; the list must be sorted before this step for that to hold.
             if (!top) filtered.Reverse();
             if (filtered.Count == 0) return null;

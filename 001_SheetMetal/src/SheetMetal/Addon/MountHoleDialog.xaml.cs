@@ -8,16 +8,16 @@ namespace SheetMetal.Addon
     public partial class MountHoleDialog : Window
     {
         public double EdgeOffsetMm { get; private set; }
-        public int MinHoles { get; private set; }
-        public int MaxHoles { get; private set; }
+        public int TopBottomHoles { get; private set; }
+        public int LeftRightHoles { get; private set; }
         public double HoleDiameterMm { get; private set; }
 
         public MountHoleDialog()
         {
             InitializeComponent();
             EdgeOffsetBox.Text = PreferenceStore.ReadString("LastMountHoleEdgeOffsetMm", EdgeOffsetBox.Text);
-            MinHolesBox.Text = PreferenceStore.ReadString("LastMountHoleMin", MinHolesBox.Text);
-            MaxHolesBox.Text = PreferenceStore.ReadString("LastMountHoleMax", MaxHolesBox.Text);
+            TopBottomHolesBox.Text = PreferenceStore.ReadString("LastMountHoleTopBottom", TopBottomHolesBox.Text);
+            LeftRightHolesBox.Text = PreferenceStore.ReadString("LastMountHoleLeftRight", LeftRightHolesBox.Text);
             DiameterBox.Text = PreferenceStore.ReadString("LastMountHoleDiameterMm", DiameterBox.Text);
         }
 
@@ -29,14 +29,14 @@ namespace SheetMetal.Addon
                 Warn(EdgeOffsetBox, "请输入不小于 0 的边距数字。");
                 return;
             }
-            if (!int.TryParse(MinHolesBox.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int minHoles) || minHoles < 0)
+            if (!int.TryParse(TopBottomHolesBox.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int topBottomHoles) || topBottomHoles < 0)
             {
-                Warn(MinHolesBox, "请输入不小于 0 的最少孔数。");
+                Warn(TopBottomHolesBox, "请输入不小于 0 的上下边每边孔数。");
                 return;
             }
-            if (!int.TryParse(MaxHolesBox.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int maxHoles) || maxHoles < 0)
+            if (!int.TryParse(LeftRightHolesBox.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int leftRightHoles) || leftRightHoles < 0)
             {
-                Warn(MaxHolesBox, "请输入不小于 0 的最多孔数。");
+                Warn(LeftRightHolesBox, "请输入不小于 0 的左右边每边孔数。");
                 return;
             }
             if (!TryRead(DiameterBox, out double diameter) || diameter <= 0)
@@ -45,12 +45,12 @@ namespace SheetMetal.Addon
                 return;
             }
             EdgeOffsetMm = edgeOffset;
-            MinHoles = minHoles;
-            MaxHoles = maxHoles;
+            TopBottomHoles = topBottomHoles;
+            LeftRightHoles = leftRightHoles;
             HoleDiameterMm = diameter;
             PreferenceStore.WriteValue("LastMountHoleEdgeOffsetMm", EdgeOffsetBox.Text.Trim());
-            PreferenceStore.WriteValue("LastMountHoleMin", MinHolesBox.Text.Trim());
-            PreferenceStore.WriteValue("LastMountHoleMax", MaxHolesBox.Text.Trim());
+            PreferenceStore.WriteValue("LastMountHoleTopBottom", TopBottomHolesBox.Text.Trim());
+            PreferenceStore.WriteValue("LastMountHoleLeftRight", LeftRightHolesBox.Text.Trim());
             PreferenceStore.WriteValue("LastMountHoleDiameterMm", DiameterBox.Text.Trim());
             DialogResult = true;
         }

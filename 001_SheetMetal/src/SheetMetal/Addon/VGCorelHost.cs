@@ -521,7 +521,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         var curve = _app.CreateCurve(Doc);
         var sub = curve.CreateSubPath(MmToDocUnit(a.X), MmToDocUnit(a.Y));
         sub.AppendLineSegment(MmToDocUnit(b.X), MmToDocUnit(b.Y), false);
-        return lyr.CreateCurve(curve);
+        return SetOutlineStyle(lyr.CreateCurve(curve), widthMm, color);
     }
 
     public Corel.Interop.VGCore.Shape CreateMarkLine(string layer, (double X, double Y) a, (double X, double Y) b,
@@ -531,7 +531,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         var curve = _app.CreateCurve(Doc);
         var sub = curve.CreateSubPath(MmToDocUnit(a.X), MmToDocUnit(a.Y));
         sub.AppendLineSegment(MmToDocUnit(b.X), MmToDocUnit(b.Y), false);
-        return lyr.CreateCurve(curve);
+        return SetOutlineStyle(lyr.CreateCurve(curve), widthMm, color);
     }
 
     public Corel.Interop.VGCore.Shape? CreateMicroLinkCurve(string layer, (double X, double Y) a,
@@ -546,7 +546,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
             var sub = curve.CreateSubPath(MmToDocUnit(seg.Start.Item1), MmToDocUnit(seg.Start.Item2));
             sub.AppendLineSegment(MmToDocUnit(seg.End.Item1), MmToDocUnit(seg.End.Item2), false);
         }
-        return LayerByName(layer).CreateCurve(curve);
+        return SetOutlineStyle(LayerByName(layer).CreateCurve(curve), widthMm, color);
     }
 
     /// <summary>
@@ -621,7 +621,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         }
 
         if (!created) return null;
-        return LayerByName(layer).CreateCurve(curve);
+        return SetOutlineStyle(LayerByName(layer).CreateCurve(curve), widthMm, color);
     }
 
     private static (double X, double Y) MicroLinkPointOnPath(List<(double X, double Y)> pts, double[] cumLen,
@@ -996,16 +996,24 @@ double fontSizePt)
         return sh;
     }
 
-    /// <summary>Intentionally a no-op.</summary>
+    /// <summary>Copies the source's outline width and colour to the target.</summary>
     public void CopyOutline(Corel.Interop.VGCore.Shape target,
         Corel.Interop.VGCore.Shape source)
     {
+        try
+        {
+            target.Outline.Width = source.Outline.Width;
+            target.Outline.Color = source.Outline.Color;
+        }
+        catch { }
     }
 
-    /// <summary>Intentionally a no-op.</summary>
+    /// <summary>Fills the target with the source's outline colour.</summary>
     public void CopyOutlineColorToFill(Corel.Interop.VGCore.Shape target,
         Corel.Interop.VGCore.Shape source)
     {
+        try { target.Fill.UniformColor = source.Outline.Color; }
+        catch { }
     }
 
     //============================================================================
@@ -1013,8 +1021,7 @@ double fontSizePt)
     private Corel.Interop.VGCore.Shape ApplyOutline(Corel.Interop.VGCore.Shape sh, string lineStyle,
 double widthDocUnit, (int R, int G, int B) color)
     {
-        // Outline styling is left to the document; the shape is returned unchanged.
-        return sh;
+        return SetOutlineStyle(sh, DocUnitToMm(widthDocUnit), color);
     }
 
     /// <summary>
@@ -1248,12 +1255,13 @@ double widthDocUnit, (int R, int G, int B) color)
         if (a.MaxX < b.MinX || b.MaxX < a.MinX ||
             a.MaxY < b.MinY || b.MaxY < a.MinY) return false;
 
-        // Segment-segment intersection on the two polylines
-        for (int i = 0; i < pA.Count; i++)
+        // Segment-segment intersection on the two polylines; the closing edge from the last
+        // point back to the first counts only for a closed polyline.
+        for (int i = 0; i < (a.Closed ? pA.Count : pA.Count - 1); i++)
         {
             var p1 = pA[i];
             var p2 = pA[(i + 1) % pA.Count];
-            for (int j = 0; j < pB.Count; j++)
+            for (int j = 0; j < (b.Closed ? pB.Count : pB.Count - 1); j++)
             {
                 var q1 = pB[j];
                 var q2 = pB[(j + 1) % pB.Count];
