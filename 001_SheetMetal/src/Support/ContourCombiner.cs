@@ -73,12 +73,12 @@ namespace Support
 
             var outlines = parts.Select(part => host.GetShapePolylineMm(part).ToList()).ToList();
             var closed = parts.Select((part, i) => outlines[i].Count >= 3 && part.Curve.SubPaths.Count > 0 && part.Curve.SubPaths[1].Closed).ToList();
-            var areas = outlines.Select(outline => Math.Abs(Area(outline))).ToList();
+            var areas = outlines.Select(outline => Math.Abs(ShapeNumbering.SignedArea(outline))).ToList();
 
             // A contour's depth is the number of larger closed contours around it: even depths are
             // outer contours, odd depths are holes.
             bool Encloses(int outer, int inner) =>
-                outer != inner && closed[outer] && areas[outer] > areas[inner] && Contains(outlines[outer], outlines[inner][0]);
+                outer != inner && closed[outer] && areas[outer] > areas[inner] && VGCorelHost.PointInPolygonCross(outlines[inner][0], outlines[outer]);
             var depth = Enumerable.Range(0, parts.Count)
                 .Select(i => Enumerable.Range(0, parts.Count).Count(j => Encloses(j, i)))
                 .ToList();
@@ -96,33 +96,6 @@ namespace Support
                 pieces++;
             }
             return pieces;
-        }
-
-        private static double Area(IReadOnlyList<(double X, double Y)> points)
-        {
-            double sum = 0;
-            for (int i = 0; i < points.Count; i++)
-            {
-                var a = points[i];
-                var b = points[(i + 1) % points.Count];
-                sum += a.X * b.Y - b.X * a.Y;
-            }
-            return sum / 2.0;
-        }
-
-        /// <summary>Even-odd ray cast toward +X.</summary>
-        private static bool Contains(IReadOnlyList<(double X, double Y)> polygon, (double X, double Y) point)
-        {
-            bool inside = false;
-            for (int i = 0, j = polygon.Count - 1; i < polygon.Count; j = i++)
-            {
-                var a = polygon[i];
-                var b = polygon[j];
-                if ((a.Y > point.Y) != (b.Y > point.Y) &&
-                    point.X < (b.X - a.X) * (point.Y - a.Y) / (b.Y - a.Y) + a.X)
-                    inside = !inside;
-            }
-            return inside;
         }
     }
 }

@@ -356,7 +356,7 @@ internal static class ShapeNumbering
         return dx * dx + dy * dy <= 1e-4;
     }
 
-    private static double SignedArea(System.Collections.Generic.IReadOnlyList<(double X, double Y)> points)
+    internal static double SignedArea(System.Collections.Generic.IReadOnlyList<(double X, double Y)> points)
     {
         int count = points.Count;
         if (count < 3)

@@ -268,18 +268,16 @@ namespace SheetMetal.Addon
         }
 
         /// <summary>
-        /// The corners where two flanged sides of the mode meet, in mm.
+        /// The corners where two flanged sides meet, in mm. Corner holes are cut only for
+        /// ThreeSides, which has no bottom flange, and FourSides.
         /// </summary>
         private static IEnumerable<(double X, double Y)> EnumerateBendPoints(double left, double right, double top, double bot, BendMode mode)
         {
-            bool hasLeft = mode == BendMode.Left || mode == BendMode.LeftRight || mode == BendMode.ThreeSides || mode == BendMode.FourSides || mode == BendMode.PromoFourSides;
-            bool hasRight = mode == BendMode.Right || mode == BendMode.LeftRight || mode == BendMode.ThreeSides || mode == BendMode.FourSides || mode == BendMode.PromoFourSides || mode == BendMode.Pillar;
-            bool hasTop = mode == BendMode.Top || mode == BendMode.TopBottom || mode == BendMode.ThreeSides || mode == BendMode.FourSides || mode == BendMode.PromoFourSides;
-            bool hasBottom = mode == BendMode.Bottom || mode == BendMode.TopBottom || mode == BendMode.FourSides || mode == BendMode.PromoFourSides;
-            if (hasLeft && hasTop) yield return (left, top);
-            if (hasRight && hasTop) yield return (right, top);
-            if (hasRight && hasBottom) yield return (right, bot);
-            if (hasLeft && hasBottom) yield return (left, bot);
+            yield return (left, top);
+            yield return (right, top);
+            if (mode == BendMode.ThreeSides) yield break;
+            yield return (right, bot);
+            yield return (left, bot);
         }
 
         private struct BendOptions

@@ -1635,7 +1635,7 @@ double widthDocUnit, (int R, int G, int B) color)
     }
 
     //  Ray-casting point-in-polygon test.
-    private static bool PointInPolygonCross((double X, double Y) p, List<(double X, double Y)> poly)
+    internal static bool PointInPolygonCross((double X, double Y) p, List<(double X, double Y)> poly)
     {
         bool inside = false;
         int n = poly.Count;
