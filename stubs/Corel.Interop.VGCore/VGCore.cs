@@ -20,13 +20,13 @@
 // Simplified, where CorelDRAW's own engine would be needed:
 //  - Weld does no boolean union: the result is one new curve shape holding the subpaths of the
 //    target followed by those of the other shapes; it becomes the selection.
-//  - Trim adds the cutters' subpaths to the target as holes (the target becomes a curve shape
-//    holding its own subpaths plus the cutters'); the target becomes the selection. The target
-//    is always changed in place (leaveTarget is not read).
+//  - Trim adds the cutters' subpaths to the target's as holes: like Weld, the result is one
+//    new curve shape holding the subpaths of the target followed by the cutters'; it becomes the
+//    selection.
 //  - Intersect does no clipping: the result is a curve copy of the target shape, placed next to
 //    it; it becomes the selection.
-//    leaveSource decides whether the other inputs are deleted, and for Weld and Intersect
-//    leaveTarget whether the target is.
+//    leaveSource decides whether the other inputs are deleted, and leaveTarget whether the
+//    target is.
 //  - Artistic text has no fonts: each non-blank character becomes one closed rectangular
 //    subpath 0.5*size wide and size high in a 0.6*size wide cell, with the size converted from
 //    points to document units (size <= 0 uses 12 pt). Bold, italic, font name and alignment
@@ -426,19 +426,7 @@ namespace Corel.Interop.VGCore
             return result;
         }
 
-        public Shape Trim(Shape target, bool leaveSource, bool leaveTarget)
-        {
-            target.Live();
-            var sources = OthersThan(target);
-            var paths = target.PathCopies().Concat(sources.SelectMany(s => s.PathCopies())).ToList();
-            foreach (var c in target.Children.ToList()) c.MarkDeleted();
-            target.Children.Clear();
-            target.Geom = Curve.FromPaths(paths);
-            target.Type = cdrShapeType.cdrCurveShape;
-            if (!leaveSource) foreach (var s in sources) s.Delete();
-            target.Doc.SelectOnly(target);
-            return target;
-        }
+        public Shape Trim(Shape target, bool leaveSource, bool leaveTarget) => Weld(target, leaveSource, leaveTarget);
 
         public Shape Intersect(Shape target, bool leaveSource, bool leaveTarget)
         {

@@ -42,14 +42,14 @@ namespace SheetMetal.Tests
             Assert.Same(main, group.Shapes[1]);
 
             var corners = new[] { (0.0, 50.0), (100.0, 50.0), (100.0, 0.0), (0.0, 0.0) };
-            doc.Host.CutCornerHoles(group, corners, 6, layer);
+            Shape cut = doc.Host.CutCornerHoles(group, corners, 6, layer);
             source.Delete();
 
             // A 6 mm hole is cut at the top-left bend point, and the hole shapes are removed.
-            var hole = Enumerable.Range(1, group.Curve.SubPaths.Count).Select(i => doc.Host.GetShapePolylineMm(group, i))
+            var hole = Enumerable.Range(1, cut.Curve.SubPaths.Count).Select(i => doc.Host.GetShapePolylineMm(cut, i))
                 .Single(p => System.Math.Abs(p.Max(q => q.X) + p.Min(q => q.X)) < 1e-6 && System.Math.Abs(p.Max(q => q.Y) + p.Min(q => q.Y) - 100) < 1e-6);
             Assert.Equal(6, hole.Max(p => p.X) - hole.Min(p => p.X), 1);
-            Assert.Single(doc.ShapesOn(layer));
+            Assert.Equal(new[] { cut }, doc.ShapesOn(layer));
             Assert.Empty(doc.ShapesOn(doc.Layer.Name));
         }
 

@@ -132,10 +132,8 @@ namespace Support
                     current.End = edges[next].End;
                     next = (next + 1) % edges.Count;
                 }
-                // An End still at the default (0,0) means no edge was merged in, so the edge keeps
-                // its own end point. A merged end that really lies at the origin would be treated
-                // the same way.
-                if (current.End == (0.0, 0.0))
+                // When no edge was merged in, the edge keeps its own end point.
+                if (next == (cursor + 1) % edges.Count)
                 {
                     current.End = edges[cursor].End;
                 }

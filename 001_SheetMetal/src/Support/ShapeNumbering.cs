@@ -137,23 +137,38 @@ internal static class ShapeNumbering
         // Положение бирки рассчитывается по найденному контуру.
         var tagGeometry = ComputeTagGeometry(host, contour, options.TagSizeMm);
         if (tagGeometry is null)
+        {
+            RestoreGroup(host, grouped, sourceShapes);
             return false;
+        }
 
         var mark = BuildTagRing(host, layerName, tagGeometry);
         if (mark is null)
+        {
+            RestoreGroup(host, grouped, sourceShapes);
             return false;
+        }
+
+        // The label text is the prefix followed by the number; for example, prefix "T-" and number
+        // 7 give "T-7". It is made before the weld, so a failed label leaves the contour untagged.
+        var label = BuildNumberLabel(app, host, layerName, options.Prefix + number.ToString(), tagGeometry);
+        if (label is null)
+        {
+            mark.Delete();
+            RestoreGroup(host, grouped, sourceShapes);
+            return false;
+        }
 
         // Бирка — часть трубы: объединяем её с контуром в одну форму. Если
         // объединение не удалось, бирка считается не созданной.
         var joinedContour = host.WeldShapes(new[] { contour, mark });
         if (joinedContour is null)
+        {
+            mark.Delete();
+            label.Delete();
+            RestoreGroup(host, grouped, sourceShapes);
             return false;
-
-        // The label text is the prefix followed by the number; for example, prefix "T-" and number
-        // 7 give "T-7".
-        var label = BuildNumberLabel(app, host, layerName, options.Prefix + number.ToString(), tagGeometry);
-        if (label is null)
-            return false;
+        }
 
         // Контур с биркой уходит на задний план и собирается в группу с номером
         // и остальными фигурами исходного объекта.
@@ -454,8 +469,8 @@ internal static class ShapeNumbering
         if (result is null)
             return null;
 
-        // The glyphs are welded into one curve, so the width limit and the grouping treat the
-        // number as a single shape.
+        // The glyphs are combined into one curve, so the width limit and the grouping treat the
+        // number as a single shape, and the counters of digits such as 0, 6, 8 and 9 stay open.
         result = MergeGlyphs(host, result);
         if (result is null)
             return null;
@@ -487,8 +502,8 @@ internal static class ShapeNumbering
             for (int index = 1; index <= range.Count; index++)
                 shapes.Add(range[index]);
 
-            // A single piece is returned as it is, since there is nothing to weld it to.
-            return shapes.Count == 1 ? shapes[0] : host.WeldShapes(shapes.ToArray());
+            // A single piece is returned as it is, since there is nothing to combine it with.
+            return shapes.Count == 1 ? shapes[0] : host.CombineShapes(shapes.ToArray());
         }
         catch
         {

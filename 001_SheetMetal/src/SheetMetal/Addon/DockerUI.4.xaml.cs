@@ -133,7 +133,8 @@ namespace SheetMetal.Addon
                                          edges,
                                          dlg,
                                          currentX,
-                                         currentY);
+                                         currentY,
+                                         ref totalAngles);
 
                                 if (!ok)
                                 {
@@ -396,7 +397,12 @@ namespace SheetMetal.Addon
                             RefreshProgress(progressWindow);
                             currentY += dlg.EdgeWidthMm + 50.0;
                         }
-                        catch { skippedCount++; }
+                        catch (Exception ex)
+                        {
+                            skippedCount++;
+                            DiagnosticLog.WriteLog(StringTable.TextResource226(), string.Format(StringTable.TextResource148(), itemIndex + 1, ex.Message));
+                            progressWindow.CompleteItem(itemIndex + 1, items.Count);
+                        }
                     }
 
                     // The stop state is read before the progress window is closed, because closing
@@ -423,7 +429,8 @@ namespace SheetMetal.Addon
             List<((double X, double Y) Start, (double X, double Y) End, double LengthMm, double, double)> edges,
             OutlineFlangeDialog dlg,
             double currentX,
-            double currentY)
+            double currentY,
+            ref int totalAngles)
         {
             if (edges.Count == 0) return false;
             // An open path's edges are reversed when needed so the strip starts at the same point
@@ -432,6 +439,7 @@ namespace SheetMetal.Addon
                 edges = ReverseEdges(edges);
 
             edges = MergeShortEdges(edges, dlg.IgnoreAngleDeg, out int ignoredJoints);
+            totalAngles += ignoredJoints;
             if (edges.Count == 0) return false;
 
             var createdSticks = new List<Shape>();

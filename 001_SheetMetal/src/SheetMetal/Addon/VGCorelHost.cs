@@ -840,7 +840,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
 
     /// <summary>
     /// Intersect a duplicate of a shape with an axis-aligned rectangle (mm bounds)
-    /// via Shape.Intersect on the active selection. The result is moved to the
+    /// via Shape.Intersect on the rectangle. The result is moved to the
     /// target layer; the source shape itself is left untouched.
     /// </summary>
     public Corel.Interop.VGCore.Shape? IntersectShape(
@@ -862,15 +862,14 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         rectSource.AddToSelection();
         rectBounding.AddToSelection();
 
-        // 4) Shape.Intersect(other, leaveSource, leaveTarget) on the active selection.
-        _app.ActiveSelection.Intersect(rectSource, false, true);
+        // 4) Shape.Intersect(other, leaveSource, leaveTarget) of the rectangle with the copy.
+        Corel.Interop.VGCore.Shape? result = rectBounding.Intersect(rectSource, false, true);
 
-        // 5) result is read from the ACTIVE SELECTION
-        Corel.Interop.VGCore.Shape? result = null;
+        // 5) without a returned shape, the result is read from the ACTIVE SELECTION
         try
         {
             var act = _app.ActiveSelection;
-            if (act != null && act.Shapes != null)
+            if (result == null && act != null && act.Shapes != null)
                 foreach (Corel.Interop.VGCore.Shape sh in act.Shapes)
                 {
                     result = sh;
@@ -896,8 +895,8 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
     }
 
     /// <summary>
-    /// Trim baseShape with each cutter in turn (via the active selection) and
-    /// return baseShape.
+    /// Trim baseShape with each cutter in turn and return the trimmed shape,
+    /// which takes baseShape's place.
     /// </summary>
     public Corel.Interop.VGCore.Shape? SubtractShapes(Corel.Interop.VGCore.Shape baseShape,
         IEnumerable<Corel.Interop.VGCore.Shape> cutters)
@@ -909,12 +908,12 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         {
             foreach (var cutter in valid)
             {
-                // The selection is cleared for every cutter, so each Trim sees exactly the cutter
-                // and baseShape.
+                // The selection is cleared for every cutter, so it holds exactly the cutter and
+                // baseShape. The cutter trims baseShape, and the next cutter trims the result.
                 TryClearSelection();
                 cutter.AddToSelection();
                 baseShape.AddToSelection();
-                _app.ActiveSelection.Trim(baseShape, false, false);
+                baseShape = cutter.Trim(baseShape, false, false);
             }
             return baseShape;
         }
@@ -1292,10 +1291,9 @@ double widthDocUnit, (int R, int G, int B) color)
     {
         // A null polygon or a margin of zero or less returns null, not the polygon unchanged.
         if (poly == null || marginMm <= 0) return null;
-        // Drop the repeated closing point(s)
-        var pts = poly;
-        // pts is the same list object as poly, so the repeated closing points are removed from the
-        // caller's list as well. The loop stops once one point remains.
+        // Drop the repeated closing point(s) from a copy, so the caller's list keeps them. The
+        // loop stops once one point remains.
+        var pts = new List<(double X, double Y)>(poly);
         while (pts.Count > 1 && Dist2(pts[0], pts[pts.Count - 1]) < 1e-6)
             pts.RemoveAt(pts.Count - 1);
         int n = pts.Count;
