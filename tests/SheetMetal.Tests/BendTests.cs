@@ -82,6 +82,24 @@ namespace SheetMetal.Tests
         }
 
         [Fact]
+        public void RectangleSecondariesTakeTheWidthOfTheirOwnSidesAndEveryFlangedSideIsMarked()
+        {
+            // Left/right secondaries are 5 mm, top/bottom ones 8 mm.
+            var rectangle = new[] { (0.0, 0.0), (100.0, 0.0), (100.0, 50.0), (0.0, 50.0) };
+            var top = BendCalculator.FlangeUnfold(rectangle, 20, 5, 8, BendMode.Top, false);
+            Assert.Equal((100, 78), (System.Math.Round(top.FlatWidthMm, 6), System.Math.Round(top.FlatHeightMm, 6)));
+            var threeSides = BendCalculator.FlangeUnfold(rectangle, 20, 5, 8, BendMode.ThreeSides, true);
+            Assert.Equal((150, 78), (System.Math.Round(threeSides.FlatWidthMm, 6), System.Math.Round(threeSides.FlatHeightMm, 6)));
+            Assert.Contains((8.0, 78.0), threeSides.Outline);
+
+            // The promo bar's rectangle is marked on all four sides and at the top/bottom secondary bends.
+            var promo = BendCalculator.FlangeUnfold(rectangle, 20, 5, 8, BendMode.PromoFourSides, false);
+            Assert.Equal((150, 106), (System.Math.Round(promo.FlatWidthMm, 6), System.Math.Round(promo.FlatHeightMm, 6)));
+            Assert.Equal(16, promo.BendMarks.Count);
+            Assert.Contains(((0.0, 70.0), (10.0, 70.0)), promo.BendMarks);
+        }
+
+        [Fact]
         public void ArcEdgesGetNoFlangeAndTheFlangesAreWeldedToTheBody()
         {
             var doc = new TestDocument();

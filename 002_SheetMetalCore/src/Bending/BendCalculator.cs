@@ -406,17 +406,17 @@ namespace SheetMetal.Core.Bending
 
             if (IsAxisAlignedRectangle(basePoly))
             {
-                // Only the left/right secondary reaches RectangleFlangeOutline; the top/bottom
-                // value is used there only in FourSides mode and for the bend marks.
+                // Left and right flanges take the left/right secondary, top and bottom flanges the
+                // top/bottom one, in the outline as in the bend marks.
                 double s1 = secondaryLeftRightMm;
                 double sTB = secondaryTopBottomMm;
-                if (mode == BendMode.FourSides)
+                if (mode == BendMode.FourSides || mode == BendMode.PromoFourSides)
                 {
                     r.Outline = FourSidesFlangeOutline(basePoly, flangeWidthMm, s1, sTB, chamfer);
                 }
                 else
                 {
-                    r.Outline = RectangleFlangeOutline(basePoly, flangeWidthMm, s1, mode, chamfer);
+                    r.Outline = RectangleFlangeOutline(basePoly, flangeWidthMm, s1, sTB, mode, chamfer);
                 }
                 r.BendMarks = ComputeBendMarks(basePoly, mode, flangeWidthMm, s1, sTB);
             }
@@ -475,7 +475,7 @@ namespace SheetMetal.Core.Bending
             r.FlatHeightMm = maxY2 - minY2;
             return r;
         }
-        static List<(double X, double Y)> RectangleFlangeOutline(IReadOnlyList<(double X, double Y)> rect, double w, double s, BendMode mode, bool chamfer = false)
+        static List<(double X, double Y)> RectangleFlangeOutline(IReadOnlyList<(double X, double Y)> rect, double w, double s, double sTB, BendMode mode, bool chamfer = false)
         {
             var pts = rect.OrderBy(p => p.Y).ThenBy(p => p.X).ToList();
             var p0 = pts[0];
@@ -488,6 +488,9 @@ namespace SheetMetal.Core.Bending
             double yBot = p0.Y;
             double xMax = p1.X;
             double yTop = p2.Y;
+            // s is the secondary of the flanged sides: the top/bottom one when only top or bottom
+            // is flanged. ThreeSides takes sTB for its top flange.
+            if (mode == BendMode.Top || mode == BendMode.Bottom || mode == BendMode.TopBottom) s = sTB;
 
             switch (mode)
             {
@@ -574,7 +577,7 @@ namespace SheetMetal.Core.Bending
                     double len = xMax - xMin + w;
                     return new List<(double, double)> { (xMin, yBot), (xMin + 2 * len, yBot), (xMin + 2 * len, yTop), (xMin, yTop) };
                 case BendMode.ThreeSides:
-                    if (s <= 0) return new List<(double, double)>
+                    if (s <= 0 && sTB <= 0) return new List<(double, double)>
                     {
                         (xMin - w, yBot),
                         (xMax + w, yBot),
@@ -585,7 +588,7 @@ namespace SheetMetal.Core.Bending
                         (xMin, yTop),
                         (xMin - w, yTop)
                     };
-                    if (chamfer) return new List<(double X, double Y)>
+                    if (chamfer) return DedupePolygon(new List<(double X, double Y)>
                     {
                         (xMin - w - s, yBot + s),
                         (xMin - w, yBot),
@@ -595,21 +598,21 @@ namespace SheetMetal.Core.Bending
                         (xMax + w, yTop),
                         (xMax, yTop),
                         (xMax, yTop + w),
-                        (xMax - s, yTop + w + s),
-                        (xMin + s, yTop + w + s),
+                        (xMax - sTB, yTop + w + sTB),
+                        (xMin + sTB, yTop + w + sTB),
                         (xMin, yTop + w),
                         (xMin, yTop),
                         (xMin - w, yTop),
                         (xMin - w - s, yTop - s)
-                    };
+                    });
                     return new List<(double, double)>
                     {
                         (xMin - w - s, yBot),
                         (xMax + w + s, yBot),
                         (xMax + w + s, yTop),
                         (xMax, yTop),
-                        (xMax, yTop + w + s),
-                        (xMin, yTop + w + s),
+                        (xMax, yTop + w + sTB),
+                        (xMin, yTop + w + sTB),
                         (xMin, yTop),
                         (xMin - w - s, yTop)
                     };
@@ -691,12 +694,11 @@ namespace SheetMetal.Core.Bending
                 return out_;
             }
 
-            bool hasL = (mode == BendMode.Left || mode == BendMode.LeftRight || mode == BendMode.ThreeSides || mode == BendMode.FourSides);
-            bool hasR = (mode == BendMode.Right || mode == BendMode.LeftRight || mode == BendMode.ThreeSides || mode == BendMode.FourSides);
-            bool hasT = (mode == BendMode.Top || mode == BendMode.TopBottom || mode == BendMode.ThreeSides || mode == BendMode.FourSides);
-            // Bottom is not marked for ThreeSides, and PromoFourSides sets none of these flags, so
-            // it gets no rectangle marks.
-            bool hasB = (mode == BendMode.Bottom || mode == BendMode.TopBottom || mode == BendMode.FourSides);
+            bool hasL = (mode == BendMode.Left || mode == BendMode.LeftRight || mode == BendMode.ThreeSides || mode == BendMode.FourSides || mode == BendMode.PromoFourSides);
+            bool hasR = (mode == BendMode.Right || mode == BendMode.LeftRight || mode == BendMode.ThreeSides || mode == BendMode.FourSides || mode == BendMode.PromoFourSides);
+            bool hasT = (mode == BendMode.Top || mode == BendMode.TopBottom || mode == BendMode.ThreeSides || mode == BendMode.FourSides || mode == BendMode.PromoFourSides);
+            // Bottom is not marked for ThreeSides, which has no bottom flange.
+            bool hasB = (mode == BendMode.Bottom || mode == BendMode.TopBottom || mode == BendMode.FourSides || mode == BendMode.PromoFourSides);
 
             if (hasL)
             {
