@@ -14,7 +14,7 @@ namespace Support
         /// </summary>
         public static CenterlineExtractor.ExtractionResult ExtractCenterlines(VGCorelHost host, IEnumerable<Shape> shapes)
         {
-            var promotion = new CenterlineExtractor.ExtractionResult();
+            var result = new CenterlineExtractor.ExtractionResult();
             foreach (var source in shapes)
             {
                 // A shape that fails to convert is still tried. Its Curve check below then skips
@@ -43,7 +43,7 @@ namespace Support
                     }
                     // Bounds include both open and closed subpaths, but only those with at least
                     // two points.
-                    promotion.IncludePoints(points);
+                    result.IncludePoints(points);
                     var closed = false;
                     try
                     {
@@ -61,7 +61,7 @@ namespace Support
                         {
                             points.Reverse();
                         }
-                        promotion.Centerlines.Add(new CenterlineExtractor.Centerline
+                        result.Centerlines.Add(new CenterlineExtractor.Centerline
                         {
                             Shape = source,
                             SubPathIndex = subPath,
@@ -73,11 +73,11 @@ namespace Support
                     }
                     else if (points.Count >= 4)
                     {
-                        promotion.Targets.Add(new CenterlineExtractor.Target { Points = points });
+                        result.Targets.Add(new CenterlineExtractor.Target { Points = points });
                     }
                 }
             }
-            return promotion;
+            return result;
         }
 
         private static double MeasureLength(IReadOnlyList<(double x, double y)> points)
