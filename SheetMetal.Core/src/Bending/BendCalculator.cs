@@ -408,17 +408,17 @@ namespace SheetMetal.Core.Bending
             {
                 // Left and right flanges take the left/right secondary, top and bottom flanges the
                 // top/bottom one, in the outline as in the bend marks.
-                double s1 = secondaryLeftRightMm;
+                double sLR = secondaryLeftRightMm;
                 double sTB = secondaryTopBottomMm;
                 if (mode == BendMode.FourSides || mode == BendMode.PromoFourSides)
                 {
-                    r.Outline = FourSidesFlangeOutline(basePoly, flangeWidthMm, s1, sTB, chamfer);
+                    r.Outline = FourSidesFlangeOutline(basePoly, flangeWidthMm, sLR, sTB, chamfer);
                 }
                 else
                 {
-                    r.Outline = RectangleFlangeOutline(basePoly, flangeWidthMm, s1, sTB, mode, chamfer);
+                    r.Outline = RectangleFlangeOutline(basePoly, flangeWidthMm, sLR, sTB, mode, chamfer);
                 }
-                r.BendMarks = ComputeBendMarks(basePoly, mode, flangeWidthMm, s1, sTB);
+                r.BendMarks = ComputeBendMarks(basePoly, mode, flangeWidthMm, sLR, sTB);
             }
             else
             {
@@ -671,10 +671,10 @@ namespace SheetMetal.Core.Bending
             double yTop = p2.Y;
 
             double w = flangeWidthMm;
-            double s = secondaryLeftRightMm;
+            double sLR = secondaryLeftRightMm;
             double sTB = secondaryTopBottomMm;
 
-            bool hasS = s > 0;
+            bool hasSLR = sLR > 0;
             bool hasSTB = sTB > 0;
 
             if (mode == BendMode.Pillar)
@@ -722,12 +722,12 @@ namespace SheetMetal.Core.Bending
             }
 
             // Secondary bend lines lie at the first flange's outer edge, offset w from the base.
-            if (hasS && hasL)
+            if (hasSLR && hasL)
             {
                 out_.Add(((xMin - w, yBot), (xMin - w, yBot + markLenMm)));
                 out_.Add(((xMin - w, yTop), (xMin - w, yTop - markLenMm)));
             }
-            if (hasS && hasR)
+            if (hasSLR && hasR)
             {
                 out_.Add(((xMax + w, yBot), (xMax + w, yBot + markLenMm)));
                 out_.Add(((xMax + w, yTop), (xMax + w, yTop - markLenMm)));
