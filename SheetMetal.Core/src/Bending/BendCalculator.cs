@@ -422,18 +422,18 @@ namespace SheetMetal.Core.Bending
             }
             else
             {
-                bool[] sidesI;
+                bool[] sides;
                 switch (mode)
                 {
-                    case BendMode.Left: sidesI = new[] { true, false, false, false }; break;
-                    case BendMode.Right: sidesI = new[] { false, true, false, false }; break;
-                    case BendMode.Top: sidesI = new[] { false, false, true, false }; break;
-                    case BendMode.Bottom: sidesI = new[] { false, false, false, true }; break;
-                    case BendMode.LeftRight: sidesI = new[] { true, true, false, false }; break;
-                    case BendMode.TopBottom: sidesI = new[] { false, false, true, true }; break;
-                    case BendMode.ThreeSides: sidesI = new[] { true, true, true, false }; break;
+                    case BendMode.Left: sides = new[] { true, false, false, false }; break;
+                    case BendMode.Right: sides = new[] { false, true, false, false }; break;
+                    case BendMode.Top: sides = new[] { false, false, true, false }; break;
+                    case BendMode.Bottom: sides = new[] { false, false, false, true }; break;
+                    case BendMode.LeftRight: sides = new[] { true, true, false, false }; break;
+                    case BendMode.TopBottom: sides = new[] { false, false, true, true }; break;
+                    case BendMode.ThreeSides: sides = new[] { true, true, true, false }; break;
                     case BendMode.FourSides:
-                    case BendMode.PromoFourSides: sidesI = new[] { true, true, true, true }; break;
+                    case BendMode.PromoFourSides: sides = new[] { true, true, true, true }; break;
                     case BendMode.Pillar:
                         // Pillar unfolds the base with a right flange, then places a copy to the
                         // right, shifted by the outline width plus one more flange width, so a gap
@@ -449,16 +449,16 @@ namespace SheetMetal.Core.Bending
                         var pMarksBase = IrregularBendMarks(basePoly, flangeWidthMm, new[] { false, true, false, false });
                         var pMarksClone = pMarksBase.Select(m => ((m.P1.X + shift, m.P1.Y), (m.P2.X + shift, m.P2.Y))).ToList();
                         r.BendMarks = pMarksBase.Concat(pMarksClone).ToList();
-                        // A null sidesI marks that Pillar has already filled Outline, Flanges and
+                        // A null sides marks that Pillar has already filled Outline, Flanges and
                         // BendMarks.
-                        sidesI = null;
+                        sides = null;
                         break;
-                    default: sidesI = new[] { true, true, true, true }; break;
+                    default: sides = new[] { true, true, true, true }; break;
                 }
-                if (sidesI != null)
+                if (sides != null)
                 {
-                    r.Outline = IrregularFlangeOutline(basePoly, flangeWidthMm, sidesI);
-                    r.BendMarks = IrregularBendMarks(basePoly, flangeWidthMm, sidesI);
+                    r.Outline = IrregularFlangeOutline(basePoly, flangeWidthMm, sides);
+                    r.BendMarks = IrregularBendMarks(basePoly, flangeWidthMm, sides);
                 }
             }
 
