@@ -6,7 +6,7 @@ namespace SheetMetal.Core.Corel;
 /// <summary>
 /// 从 CorelDRAW 取到线条/轮廓之后，我们自己留存的数据副本。
 ///
-/// 跟 <c>IShapeRange</c> 不一样：那个是 COM 对象，受主线程影响、跨进程还要重新取。这里只是
+/// 跟 <c>ShapeRange</c> 不一样：那个是 COM 对象，受主线程影响、跨进程还要重新取。这里只是
 /// 纯数据——后面生成展开图、移位排版都不需要再回头找 CorelDRAW。
 /// </summary>
 public class ShapeData
