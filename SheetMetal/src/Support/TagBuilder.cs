@@ -8,21 +8,21 @@ namespace Support
 {
     internal static class TagBuilder
     {
-        public static TagResult CreateThumbnailPack(VGCorelHost host, string packName, Shape mainShape, IReadOnlyList<(double X, double Y)> thumbnailPoints, (double X, double Y) startPoint, bool closed, double materialThickness, double panelWidth, double panelHeight)
+        public static TagResult CreateThumbnailPack(VGCorelHost host, string layerName, Shape mainShape, IReadOnlyList<(double X, double Y)> thumbnailPoints, (double X, double Y) startPoint, bool closed, double tagSizeMm, double fallbackXMm, double fallbackYMm)
         {
-            var layout = TagPlacementService.ComputeTagPlacement(host, mainShape, materialThickness)
-                             ?? TagLayout.CreateTagAttachment(panelWidth, panelHeight, 1d, 0d, materialThickness);
-            var thumbnail = SymbolBuilder.BuildSymbol(host, packName, layout, 3d);
-            var thumbnailPack = CreateShapeThumbnailPack(host, packName, thumbnailPoints, layout, startPoint, closed, materialThickness);
+            var layout = TagPlacementService.ComputeTagPlacement(host, mainShape, tagSizeMm)
+                             ?? TagLayout.CreateTagAttachment(fallbackXMm, fallbackYMm, 1d, 0d, tagSizeMm);
+            var tag = SymbolBuilder.BuildSymbol(host, layerName, layout, 3d);
+            var thumbnailPack = CreateShapeThumbnailPack(host, layerName, thumbnailPoints, layout, startPoint, closed, tagSizeMm);
             var mainBody = mainShape;
 
-            if (mainShape != null && thumbnail != null)
-                mainBody = host.WeldShapes(new[] { mainShape, thumbnail }) ?? host.GroupShapes(new[] { mainShape, thumbnail });
+            if (mainShape != null && tag != null)
+                mainBody = host.WeldShapes(new[] { mainShape, tag }) ?? host.GroupShapes(new[] { mainShape, tag });
 
             return new TagResult(mainBody, thumbnailPack);
         }
 
-        private static Shape CreateShapeThumbnailPack(VGCorelHost host, string packName, IReadOnlyList<(double X, double Y)> points, TagLayout.TagAttachment layout, (double X, double Y) startPoint, bool closed, double materialThickness)
+        private static Shape CreateShapeThumbnailPack(VGCorelHost host, string layerName, IReadOnlyList<(double X, double Y)> points, TagLayout.TagAttachment layout, (double X, double Y) startPoint, bool closed, double tagSizeMm)
         {
             if (points == null || points.Count < (closed ? 3 : 2))
                 return null;
@@ -34,7 +34,7 @@ namespace Support
             double sourceWidth = Math.Max(1e-6, sourceMaxX - sourceMinX);
             double sourceHeight = Math.Max(1e-6, sourceMaxY - sourceMinY);
             double layoutScale = Math.Max(1e-6, layout.Scale);
-            double pointDiameter = Math.Max(0.02, materialThickness * 0.05);
+            double pointDiameter = Math.Max(0.02, tagSizeMm * 0.05);
             double pointGap = 0.8;
             double pointInset = pointDiameter / 2D / layoutScale + pointGap;
             var startX = -17.4 + pointInset;
@@ -54,12 +54,12 @@ namespace Support
                 return layout.ToWorld(localX, localY);
             }
 
-            var shape = host.CreatePolyline(packName, points.Select(toThumbnailPoint).ToList(), closed, Localization.StringTable.TextResource145());
+            var shape = host.CreatePolyline(layerName, points.Select(toThumbnailPoint).ToList(), closed, Localization.StringTable.TextResource145());
             if (shape != null)
                 host.SetOutline(shape, Localization.StringTable.TextResource145(), 1d, (0, 0, 0));
 
             var thumbnailStart = toThumbnailPoint(startPoint);
-            var pointShape = host.CreateFilledEllipseNoOutline(packName, thumbnailStart.X, thumbnailStart.Y, pointDiameter, (255, 0, 0));
+            var pointShape = host.CreateFilledEllipseNoOutline(layerName, thumbnailStart.X, thumbnailStart.Y, pointDiameter, (255, 0, 0));
             if (shape == null)
                 return pointShape;
 
