@@ -17,8 +17,8 @@ namespace Support
             if (!layout.HasValue)
                 return null;
             var tag = layout.Value;
-            double neck = TagLayout.ConnectionHeightMm;
-            double neckHalfWidth = TagLayout.ThumbnailTagConnectionHeightMm / 2.0;
+            double neck = TagLayout.NeckLengthMm;
+            double neckHalfWidth = TagLayout.NeckWidthMm / 2.0;
             double far = -(neck + TagLayout.TagWidthMm);
             double halfHeight = TagLayout.TagHeightMm / 2.0;
             var local = new List<(double X, double Y)>

@@ -5,7 +5,7 @@ namespace Support
 {
     static class TagLayout
     {
-        internal const double TagWidthMm = 20.0, TagHeightMm = 20.0, ConnectionHeightMm = 1.0, ThumbnailTagConnectionHeightMm = 3.0;
+        internal const double TagWidthMm = 20.0, TagHeightMm = 20.0, NeckLengthMm = 1.0, NeckWidthMm = 3.0;
 
         /// <summary>
         /// Moves the attachment point past the contour by this distance so the tag overlaps the
@@ -83,20 +83,20 @@ namespace Support
             {
                 // No edge crosses the centre line, so the leftmost vertex is used, together with
                 // the edge that leaves it.
-                int lowest = 0;
+                int leftmost = 0;
                 for (int i = 1; i < points.Count; i++)
                 {
-                    if (points[i].X < points[lowest].X)
+                    if (points[i].X < points[leftmost].X)
                     {
-                        lowest = i;
+                        leftmost = i;
                     }
                 }
 
-                start = (points[lowest], lowest);
+                start = (points[leftmost], leftmost);
             }
 
-            var anchor = start.Value.Item1;
-            var tangent = GetEdgeDirection(points, start.Value.Item2);
+            var anchor = start.Value.Point;
+            var tangent = GetEdgeDirection(points, start.Value.Edge);
             var inwardDirection = ChooseInwardDirection(
                 points,
                 anchor,
@@ -144,7 +144,7 @@ namespace Support
 
                 double x = a.X + (b.X - a.X) * ratio;
                 var candidate = (x, y);
-                if (best == null || candidate.x < best.Value.Item1.X)
+                if (best == null || candidate.x < best.Value.Point.X)
                 {
                     best = (candidate, i);
                 }
