@@ -88,10 +88,10 @@ namespace Support
         /// </summary>
         public static System.Collections.Generic.IReadOnlyList<DashSegment> BuildDashSegments((double X, double Y) from, (double X, double Y) to, double dashLength, double gapLength, double margin)
         {
-            System.Collections.Generic.List<DashSegment> v = new System.Collections.Generic.List<DashSegment>();
+            System.Collections.Generic.List<DashSegment> dashes = new System.Collections.Generic.List<DashSegment>();
             if (dashLength <= 0.0 || gapLength < 0.0 || margin < 0.0)
             {
-                return v;
+                return dashes;
             }
 
             double dx = to.X - from.X;
@@ -100,7 +100,7 @@ namespace Support
             // Example: dash 5, margin 2 needs at least 9 units of length.
             if (len < dashLength + margin * 2.0)
             {
-                return v;
+                return dashes;
             }
 
             double ux = dx / len;
@@ -116,16 +116,16 @@ namespace Support
                 // length 30, margin 2, dash 5, gap 3: starts at 2, 10, 18; at 18 the remaining 10
                 // exceeds the step of 8, so it is a normal dash; at 26 the remaining 2 becomes the
                 // final dash.
-                double arcLength = remaining <= step ? remaining : dashLength;
-                v.Add(new DashSegment(
+                double dash = remaining <= step ? remaining : dashLength;
+                dashes.Add(new DashSegment(
                     (from.X + ux * start, from.Y + uy * start),
-                    (from.X + ux * (start + arcLength), from.Y + uy * (start + arcLength))));
+                    (from.X + ux * (start + dash), from.Y + uy * (start + dash))));
                 if (remaining <= step)
                 {
                     break;
                 }
             }
-            return v;
+            return dashes;
         }
 
         public readonly struct DashSegment
@@ -169,14 +169,14 @@ namespace Support
         /// </summary>
         public static MountHoleResult ProcessMountHoles(Application application, double edgeOffsetMm, int minHoles, int maxHoles, double holeDiameterMm)
         {
-            VGCorelHost v = new VGCorelHost(application);
+            VGCorelHost host = new VGCorelHost(application);
             System.Collections.Generic.List<Shape> original = CollectShapes(application);
             if (original.Count < 1)
             {
                 return new MountHoleResult { Error = StringTable.TextResource379() };
             }
 
-            using (v.BeginUndoScope(StringTable.TextResource380()))
+            using (host.BeginUndoScope(StringTable.TextResource380()))
             {
                 // Shapes are converted to curves first and then collected again, because the
                 // converted shapes replace the originals.
@@ -197,19 +197,19 @@ namespace Support
                         // bounding box converted to mm.
                         if (target.Type == cdrShapeType.cdrGroupShape)
                         {
-                            double cx = v.DocUnitToMm(target.CenterX), cy = v.DocUnitToMm(target.CenterY);
-                            double width = v.DocUnitToMm(target.SizeWidth), height = v.DocUnitToMm(target.SizeHeight);
-                            centers = v.GetMountHoleCentersFromBBoxMm(cx - width / 2, cx + width / 2, cy - height / 2, cy + height / 2, edgeOffsetMm, minHoles, maxHoles);
+                            double cx = host.DocUnitToMm(target.CenterX), cy = host.DocUnitToMm(target.CenterY);
+                            double width = host.DocUnitToMm(target.SizeWidth), height = host.DocUnitToMm(target.SizeHeight);
+                            centers = host.GetMountHoleCentersFromBBoxMm(cx - width / 2, cx + width / 2, cy - height / 2, cy + height / 2, edgeOffsetMm, minHoles, maxHoles);
                         }
                         else
                         {
-                            var outline = System.Linq.Enumerable.ToList(v.GetShapePolylineMm(target));
+                            var outline = System.Linq.Enumerable.ToList(host.GetShapePolylineMm(target));
                             if (outline.Count < 3)
                             {
                                 skipped++;
                                 continue;
                             }
-                            centers = v.GetMountHoleCentersMm(outline, edgeOffsetMm, minHoles, maxHoles);
+                            centers = host.GetMountHoleCentersMm(outline, edgeOffsetMm, minHoles, maxHoles);
                         }
 
                         if (centers.Count == 0)
@@ -223,14 +223,14 @@ namespace Support
                         {
                             layer = StringTable.TextResource382();
                         }
-                        Shape hole = v.CreateHolesCurve(layer, centers, holeDiameterMm);
-                        if (hole == null)
+                        Shape holes = host.CreateHolesCurve(layer, centers, holeDiameterMm);
+                        if (holes == null)
                         {
                             skipped++;
                             continue;
                         }
                         // Grouping keeps the holes with their part when it is moved.
-                        v.GroupShapesBySelection(new[] { target, hole });
+                        host.GroupShapesBySelection(new[] { target, holes });
                         created += centers.Count;
                         processed++;
                     }
@@ -239,7 +239,7 @@ namespace Support
                         skipped++;
                     }
                 }
-                v.Refresh();
+                host.Refresh();
                 return new MountHoleResult { SourceShapes = targets.Count, ProcessedShapes = processed, HoleCount = created, SkippedShapes = skipped };
             }
         }
@@ -327,14 +327,14 @@ namespace Support
 
     static class TagPlacementService
     {
-        internal static TagLayout.TagAttachment? ComputeTagPlacement(VGCorelHost h, Shape s, double tagSizeMm)
+        internal static TagLayout.TagAttachment? ComputeTagPlacement(VGCorelHost host, Shape shape, double tagSizeMm)
         {
-            if (h == null || s == null)
+            if (host == null || shape == null)
             {
                 return null;
             }
-            var points = System.Linq.Enumerable.ToList(h.GetShapePolylineMm(s));
-            return TagLayout.ComputeTagPlacement(points, h.DocUnitToMm(s.CenterX), h.DocUnitToMm(s.CenterY), tagSizeMm);
+            var points = System.Linq.Enumerable.ToList(host.GetShapePolylineMm(shape));
+            return TagLayout.ComputeTagPlacement(points, host.DocUnitToMm(shape.CenterX), host.DocUnitToMm(shape.CenterY), tagSizeMm);
         }
     }
 }
