@@ -142,8 +142,8 @@ internal static class ShapeNumbering
             return false;
         }
 
-        var mark = BuildTagRing(host, layerName, tagGeometry);
-        if (mark is null)
+        var tagRing = BuildTagRing(host, layerName, tagGeometry);
+        if (tagRing is null)
         {
             RestoreGroup(host, grouped, sourceShapes);
             return false;
@@ -154,17 +154,17 @@ internal static class ShapeNumbering
         var label = BuildNumberLabel(app, host, layerName, options.Prefix + number.ToString(), tagGeometry);
         if (label is null)
         {
-            mark.Delete();
+            tagRing.Delete();
             RestoreGroup(host, grouped, sourceShapes);
             return false;
         }
 
         // Бирка — часть трубы: объединяем её с контуром в одну форму. Если
         // объединение не удалось, бирка считается не созданной.
-        var joinedContour = host.WeldShapes(new[] { contour, mark });
+        var joinedContour = host.WeldShapes(new[] { contour, tagRing });
         if (joinedContour is null)
         {
-            mark.Delete();
+            tagRing.Delete();
             label.Delete();
             RestoreGroup(host, grouped, sourceShapes);
             return false;
