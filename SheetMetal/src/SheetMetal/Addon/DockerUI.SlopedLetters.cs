@@ -31,7 +31,7 @@ namespace SheetMetal.Addon
             // in centerline order.
             edges = MergeShortEdges(edges, dialog.IgnoreAngleDeg, out int mergedCorners);
             var stripShapes = new List<Shape>();
-            var tags = new List<Shape>();
+            var marks = new List<Shape>();
             double currentX = startX;
             foreach (var edge in edges)
             {
@@ -58,7 +58,7 @@ namespace SheetMetal.Addon
             if (dialog.StartMark)
             {
                 double midY = startY + dialog.StripWidthMm / 2.0;
-                tags.Add(host.AddMarkLine(layerName, (startX, midY), (startX + 20.0, midY), (255, 0, 0), 1.0));
+                marks.Add(host.AddMarkLine(layerName, (startX, midY), (startX + 20.0, midY), (255, 0, 0), 1.0));
             }
             
             double cumulativeLength = 0;
@@ -76,45 +76,45 @@ namespace SheetMetal.Addon
                 var endPt = (junctionX, startY + dialog.StripWidthMm);
                 if (dialog.UseMicroLink) 
                 {
-                    AddMicroLinkCurve(host, layerName, tags, startPt, endPt, dialog.MicroLinkSegmentMm, dialog.MicroLinkGapMm, 5.0);
+                    AddMicroLinkCurve(host, layerName, marks, startPt, endPt, dialog.MicroLinkSegmentMm, dialog.MicroLinkGapMm, 5.0);
                 }
                 else
                 {
                     // The cap keeps the top and bottom ticks from meeting. At a 12 mm width each
                     // tick is 6 mm long and they touch only at mid-height.
                     double markLen = Math.Min(10.0, dialog.StripWidthMm / 2.0);
-                    tags.Add(host.AddMarkLine(layerName, startPt, (startPt.Item1, startPt.Item2 + markLen), (255, 0, 0), 1.0));
-                    tags.Add(host.AddMarkLine(layerName, (endPt.Item1, endPt.Item2 - markLen), endPt, (255, 0, 0), 1.0));
+                    marks.Add(host.AddMarkLine(layerName, startPt, (startPt.Item1, startPt.Item2 + markLen), (255, 0, 0), 1.0));
+                    marks.Add(host.AddMarkLine(layerName, (endPt.Item1, endPt.Item2 - markLen), endPt, (255, 0, 0), 1.0));
                 }
             }
             
             // Outside break mode the rectangles are welded into one long strip. A single rectangle
             // is used as it is.
-            var combinedListForCut = dialog.IsBreakMode ? stripShapes : new List<Shape> { stripShapes.Count > 1 ? host.WeldShapes(stripShapes.ToArray()) : stripShapes[0] };
-            Shape finalizedStrip = null;
-            if (dialog.UseThumbnailTag && combinedListForCut.Count > 0 && combinedListForCut[0] != null)
+            var stripBodies = dialog.IsBreakMode ? stripShapes : new List<Shape> { stripShapes.Count > 1 ? host.WeldShapes(stripShapes.ToArray()) : stripShapes[0] };
+            Shape thumbnailPack = null;
+            if (dialog.UseThumbnailTag && stripBodies.Count > 0 && stripBodies[0] != null)
             {
                 var tagPack = TagBuilder.CreateThumbnailPack(
-                    host, layerName, combinedListForCut[0],
+                    host, layerName, stripBodies[0],
                     item.Points, item.Points[0], false,
                     dialog.TagSizeMm, startX, startY + dialog.StripWidthMm / 2.0);
                 // The tag builder hands back the body that should be grouped, and it replaces the
                 // welded strip.
-                combinedListForCut[0] = tagPack.MainBody;
-                finalizedStrip = tagPack.ThumbnailPack;
+                stripBodies[0] = tagPack.MainBody;
+                thumbnailPack = tagPack.ThumbnailPack;
             }
-            var allGroupItems = new List<Shape>();
+            var holeShapes = new List<Shape>();
             foreach (var hole in pipeHoles)
             {
                 // Each hole is clipped against the centerline. Item1 and Item2 are used as offsets
                 // along the line and Item3 as the hole width.
-                var endpoints = PolygonClipper.ClipLineToPolygon(item.Points, hole.Points);
-                foreach (var ep in endpoints)
+                var overlaps = PolygonClipper.ClipLineToPolygon(item.Points, hole.Points);
+                foreach (var overlap in overlaps)
                 {
                     // Overlaps narrower than 0.1 mm are skipped, so no sliver holes are made.
-                    if (ep.Item3 < 0.1) continue;
-                    double finalCenterX = startX + (ep.Item1 + ep.Item2) / 2.0;
-                    double holeW = ep.Item3;
+                    if (overlap.Item3 < 0.1) continue;
+                    double finalCenterX = startX + (overlap.Item1 + overlap.Item2) / 2.0;
+                    double holeW = overlap.Item3;
                     // A round pipe becomes an ellipse as wide as the overlap and as tall as the
                     // pipe diameter. The rectangle form uses the same box, centered on the strip's
                     // mid-height.
@@ -126,22 +126,22 @@ namespace SheetMetal.Addon
                             (finalCenterX + holeW / 2.0, startY + (dialog.StripWidthMm + dialog.PipeDiameterMm)/2.0),
                             (finalCenterX - holeW / 2.0, startY + (dialog.StripWidthMm + dialog.PipeDiameterMm)/2.0)
                         }, true, Localization.StringTable.TextResource145()); 
-                    if (holeShape != null) allGroupItems.Add(holeShape);
+                    if (holeShape != null) holeShapes.Add(holeShape);
                 }
             }
             
             var targetShapesForGroup = new List<Shape>();
-            targetShapesForGroup.AddRange(combinedListForCut.Where(s => s != null));
-            targetShapesForGroup.AddRange(allGroupItems.Where(s => s != null));
-            targetShapesForGroup.AddRange(tags.Where(s => s != null)); 
-            if (finalizedStrip != null) targetShapesForGroup.Add(finalizedStrip);
+            targetShapesForGroup.AddRange(stripBodies.Where(s => s != null));
+            targetShapesForGroup.AddRange(holeShapes.Where(s => s != null));
+            targetShapesForGroup.AddRange(marks.Where(s => s != null)); 
+            if (thumbnailPack != null) targetShapesForGroup.Add(thumbnailPack);
             
             // Grouping only happens when there is more than one shape. The strip goes to the back
             // and the thumbnail to the front, so marks and holes stay visible over the body.
             if (targetShapesForGroup.Count > 1) 
             {
-                if (combinedListForCut.Count > 0) { try { combinedListForCut[0].OrderToBack(); } catch { } }
-                if (finalizedStrip != null) { try { finalizedStrip.OrderToFront(); } catch { } }
+                if (stripBodies.Count > 0) { try { stripBodies[0].OrderToBack(); } catch { } }
+                if (thumbnailPack != null) { try { thumbnailPack.OrderToFront(); } catch { } }
                 host.GroupShapes(targetShapesForGroup.ToArray());
             }
             
@@ -152,25 +152,25 @@ namespace SheetMetal.Addon
                 // The naming block sits one strip width plus 30 mm left of startX.
                 double namingX = startX - dialog.StripWidthMm - 30; 
                 double namingY = startY;
-                Shape textShape, natureShape;
-                textShape = ThumbnailBuilder.CreateThumbnail(
+                Shape thumbnail, startMarker;
+                thumbnail = ThumbnailBuilder.CreateThumbnail(
                     host, layerName, item.Points, namingX, namingY,
-                    dialog.StripWidthMm, item.Points[0], out natureShape,
+                    dialog.StripWidthMm, item.Points[0], out startMarker,
                     false,
                     dialog.StripWidthMm / 10.0);
 
-                var combinedText = new List<Shape>();
-                if (textShape != null) combinedText.Add(textShape);
-                if (natureShape != null) combinedText.Add(natureShape);
+                var thumbnailParts = new List<Shape>();
+                if (thumbnail != null) thumbnailParts.Add(thumbnail);
+                if (startMarker != null) thumbnailParts.Add(startMarker);
 
-                if (combinedText.Count > 1)
+                if (thumbnailParts.Count > 1)
                 {
-                    var textGroup = host.GroupShapes(combinedText.ToArray());
-                    if (textGroup != null) { try { textGroup.OrderToFront(); } catch { } }
+                    var thumbnailGroup = host.GroupShapes(thumbnailParts.ToArray());
+                    if (thumbnailGroup != null) { try { thumbnailGroup.OrderToFront(); } catch { } }
                 }
             }
             // The return value counts hole shapes only, not strips or marks.
-            return allGroupItems.Count;
+            return holeShapes.Count;
         }
 
         private static bool PointsEqual((double X, double Y) a, (double X, double Y) b)
@@ -373,10 +373,10 @@ namespace SheetMetal.Addon
                             double namingX = labelEdgeX;
                             double namingY = currentY - 40;  
                             double namingH = 140;
-                            Shape naturalShape;
+                            Shape startMarker;
                             ThumbnailBuilder.CreateThumbnail(
                                 host, layerName, item.ThumbnailPoints, namingX, namingY,
-                                namingH, polyEdges[0].Start, out naturalShape,
+                                namingH, polyEdges[0].Start, out startMarker,
                                 item.IsClosed,
                                 20);
                             successCount++;
@@ -424,8 +424,7 @@ namespace SheetMetal.Addon
             layout.bottomDrop = stripWidthMm * Math.Tan(dialog.BottomCutAngleDeg * Math.PI / 180.0);
             // A cut combination that leaves a negative front height fails the item.
             if (SlopedLetterDialog.CalculateFrontHeight(layout.backHeight, stripWidthMm, dialog.TopCutAngleDeg, dialog.BottomCutAngleDeg) < 0) return false;
-            double backHeight = layout.backHeight;
-            groupHeight = backHeight;
+            groupHeight = layout.backHeight;
 
             var marks = new List<Shape>();
             double totalLength = edges.Sum(edge => Math.Max(0.0, edge.LengthMm));
@@ -538,32 +537,32 @@ namespace SheetMetal.Addon
             // At least two samples and a positive span are needed. Otherwise no piece is made.
             if (sampleSet.samples.Count < 2 || xEnd - xStart <= 0.001) return null;
 
-            var points = new List<(double X, double Y)>();
-            var yFronts = new List<(double X, double Y)>();
+            var topPoints = new List<(double X, double Y)>();
+            var bottomPoints = new List<(double X, double Y)>();
 
             var inStart = SampleProfile(xStart, ref sampleSet);
             var inEnd   = SampleProfile(xEnd, ref sampleSet);
 
-            points.Add((inStart.Item1, inStart.Item2));
-            yFronts.Add((inStart.Item1, inStart.Item3));
+            topPoints.Add((inStart.Item1, inStart.Item2));
+            bottomPoints.Add((inStart.Item1, inStart.Item3));
 
             foreach (var s in sampleSet.samples)
             {
                 // Samples within 0.001 mm of either end are skipped, because the interpolated end
                 // points already cover them.
                 if (s.Item1 <= xStart + 0.001 || s.Item1 >= xEnd - 0.001) continue;
-                points.Add((s.Item1, s.Item2));
-                yFronts.Add((s.Item1, s.Item3));
+                topPoints.Add((s.Item1, s.Item2));
+                bottomPoints.Add((s.Item1, s.Item3));
             }
 
-            points.Add((inEnd.Item1, inEnd.Item2));
-            yFronts.Add((inEnd.Item1, inEnd.Item3));
+            topPoints.Add((inEnd.Item1, inEnd.Item2));
+            bottomPoints.Add((inEnd.Item1, inEnd.Item3));
 
             var final = new List<(double X, double Y)>();
-            final.AddRange(points);
+            final.AddRange(topPoints);
             // The second edge is reversed so the polygon closes without crossing itself.
-            yFronts.Reverse();
-            final.AddRange(yFronts);
+            bottomPoints.Reverse();
+            final.AddRange(bottomPoints);
 
             return host.CreatePolyline(layerName, final, true, Localization.StringTable.TextResource145());
         }
