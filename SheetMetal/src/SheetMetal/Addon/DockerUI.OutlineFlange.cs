@@ -100,7 +100,7 @@ namespace SheetMetal.Addon
                     double currentY = selectionTop + 100.0;
                     int successCount = 0;
                     int skippedCount = 0;
-                    int totalAngles = 0;
+                    int mergedCornerCount = 0;
 
                     var progressWindow = new OutlineProgressDialog
                     {
@@ -134,7 +134,7 @@ namespace SheetMetal.Addon
                                          dlg,
                                          currentX,
                                          currentY,
-                                         ref totalAngles);
+                                         ref mergedCornerCount);
 
                                 if (!ok)
                                 {
@@ -159,10 +159,10 @@ namespace SheetMetal.Addon
                             var segments = EdgeContour.SimplifyEdges(
                                 EdgeContour.BuildEdges(edges),
                                 dlg.IgnoreAngleDeg,
-                                out int removedSegments);
+                                out int removedJoints);
                             // The number of joints removed by simplification is summed across
                             // items for the log and the result text.
-                            totalAngles += removedSegments;
+                            mergedCornerCount += removedJoints;
 
                             // A closed contour that simplifies to no segments has nothing to
                             // unroll, so it counts as skipped.
@@ -178,7 +178,7 @@ namespace SheetMetal.Addon
                             RefreshProgress(progressWindow);
 
                             var createdSticks = new List<Shape>();
-                            var createdBreakLocks = new List<Shape>();
+                            var createdMarks = new List<Shape>();
                             double currentXForItem = currentX;
 
                             for (int segmentIndex = 0; segmentIndex < segments.Count; segmentIndex++)
@@ -227,7 +227,7 @@ namespace SheetMetal.Addon
                                                 var microEnd = (breakLocationStart.Item1, breakLocationStart.Item2 + microSegmentEndOffset);
 
                                                 var microLink = helper.CreateMarkLine(layerName, microStart, microEnd, StringTable.TextResource145(), (0, 90, 170), 1);
-                                                if (microLink != null) createdBreakLocks.Add(microLink);
+                                                if (microLink != null) createdMarks.Add(microLink);
 
                                                 microSegmentStartOffset = microSegmentEndOffset + dlg.MicroLinkGapMm;
                                             }
@@ -255,8 +255,8 @@ namespace SheetMetal.Addon
                                                  (255, 0, 0),
                                                  1);
 
-                                            if (topNotch != null) createdBreakLocks.Add(topNotch);
-                                            if (bottomNotch != null) createdBreakLocks.Add(bottomNotch);
+                                            if (topNotch != null) createdMarks.Add(topNotch);
+                                            if (bottomNotch != null) createdMarks.Add(bottomNotch);
                                         }
                                     }
                                 }
@@ -320,7 +320,7 @@ namespace SheetMetal.Addon
                                 if (thumbnailPack != null)
                                     finalParts.Add(thumbnailPack);
 
-                                finalParts.AddRange(createdBreakLocks.Where(x => x != null));
+                                finalParts.AddRange(createdMarks.Where(x => x != null));
 
                                 if (finalParts.Count > 1)
                                 {
@@ -370,7 +370,7 @@ namespace SheetMetal.Addon
                                          currentY,
                                          dlg.EdgeWidthMm,
                                          segments[0].Start,
-                                         out var thumbnailInteractiveMarker,
+                                         out var thumbnailMarker,
                                          true,
                                          dlg.EdgeWidthMm / 10.0);
 
@@ -379,8 +379,8 @@ namespace SheetMetal.Addon
                                 if (thumbVisual != null)
                                     thumbParts.Add(thumbVisual);
 
-                                if (thumbnailInteractiveMarker != null)
-                                    thumbParts.Add(thumbnailInteractiveMarker);
+                                if (thumbnailMarker != null)
+                                    thumbParts.Add(thumbnailMarker);
 
                                 if (thumbParts.Count > 1)
                                 {
@@ -412,11 +412,11 @@ namespace SheetMetal.Addon
                     helper.Refresh();
 
                     LogStatistics(StringTable.TextResource225(), successCount, skippedCount, stopped);
-                    DiagnosticLog.WriteLog(StringTable.TextResource226(), string.Format(StringTable.TextResource227(), totalAngles));
+                    DiagnosticLog.WriteLog(StringTable.TextResource226(), string.Format(StringTable.TextResource227(), mergedCornerCount));
 
                     ShowResult(successCount, skippedCount, 0, stopped
                          ? string.Format(StringTable.TextResource229(), successCount)
-                         : string.Format(StringTable.TextResource228(), successCount, totalAngles));
+                         : string.Format(StringTable.TextResource228(), successCount, mergedCornerCount));
                 }
             }
             catch (Exception ex) { LogAndShowError(StringTable.TextResource225(), StringTable.TextResource230(), ex); }
@@ -430,7 +430,7 @@ namespace SheetMetal.Addon
             OutlineFlangeDialog dlg,
             double currentX,
             double currentY,
-            ref int totalAngles)
+            ref int mergedCornerCount)
         {
             if (edges.Count == 0) return false;
             // An open path's edges are reversed when needed so the strip starts at the same point
@@ -439,11 +439,11 @@ namespace SheetMetal.Addon
                 edges = ReverseEdges(edges);
 
             edges = MergeShortEdges(edges, dlg.IgnoreAngleDeg, out int ignoredJoints);
-            totalAngles += ignoredJoints;
+            mergedCornerCount += ignoredJoints;
             if (edges.Count == 0) return false;
 
             var createdSticks = new List<Shape>();
-            var createdLocks = new List<Shape>();
+            var createdMarks = new List<Shape>();
             double currentXForItem = currentX;
 
             foreach (var edge in edges)
@@ -479,13 +479,13 @@ namespace SheetMetal.Addon
 
                     if (dlg.UseMicroLink)
                     {
-                        AddMicroLinkCurve(helper, layerName, createdLocks, start, end, dlg.MicroLinkSegmentMm, dlg.MicroLinkGapMm, 5.0);
+                        AddMicroLinkCurve(helper, layerName, createdMarks, start, end, dlg.MicroLinkSegmentMm, dlg.MicroLinkGapMm, 5.0);
                     }
                     else
                     {
                         double notch = Math.Min(10.0, dlg.EdgeWidthMm / 2.0);
-                        createdLocks.Add(helper.AddMarkLine(layerName, start, (start.Item1, start.Item2 + notch), (255, 0, 0), 1));
-                        createdLocks.Add(helper.AddMarkLine(layerName, (end.Item1, end.Item2 - notch), end, (255, 0, 0), 1));
+                        createdMarks.Add(helper.AddMarkLine(layerName, start, (start.Item1, start.Item2 + notch), (255, 0, 0), 1));
+                        createdMarks.Add(helper.AddMarkLine(layerName, (end.Item1, end.Item2 - notch), end, (255, 0, 0), 1));
                     }
                 }
 
@@ -501,7 +501,7 @@ namespace SheetMetal.Addon
 
                 var parts = new List<Shape> { selectableBody };
                 if (thumbnailPack != null) parts.Add(thumbnailPack);
-                parts.AddRange(createdLocks.Where(x => x != null));
+                parts.AddRange(createdMarks.Where(x => x != null));
 
                 if (parts.Count > 1)
                 {
