@@ -598,8 +598,8 @@ namespace SheetMetal.Addon
                     // reports pipes only.
                     bool noTargetsFound = (targetItems.Count == 0);
 
-                    double currentXForPipeVisual = selectionLeft + dlg.StripWidthMm + 30.0;
-                    double currentYForPreview = selectionTop + 100.0;
+                    double stripX = selectionLeft + dlg.StripWidthMm + 30.0;
+                    double currentY = selectionTop + 100.0;
 
                     var progressWindow = new BatchProgress(Window.GetWindow(this), items.Count, StringTable.TextResource235());
 
@@ -615,7 +615,7 @@ namespace SheetMetal.Addon
                             // Every centerline item counts as a pipe whether or not holes were
                             // cut. Because nothing is skipped, successfulPipes + 1 is also the
                             // current item number in the progress label.
-                            int holesCreated = BuildStripsAndPipes(helper, layerName, item, targetItems, dlg, currentXForPipeVisual, currentYForPreview);
+                            int holesCreated = BuildStripsAndPipes(helper, layerName, item, targetItems, dlg, stripX, currentY);
 
                             successfulHoles += holesCreated;
                             successfulPipes++;
@@ -624,7 +624,7 @@ namespace SheetMetal.Addon
 
                             // Pipe strips stack downward like flange strips: each row is the strip
                             // width plus 50 mm.
-                            currentYForPreview += dlg.StripWidthMm + 50.0;
+                            currentY += dlg.StripWidthMm + 50.0;
                         }
 
                         helper.Refresh();

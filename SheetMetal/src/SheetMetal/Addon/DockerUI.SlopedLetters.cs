@@ -151,10 +151,9 @@ namespace SheetMetal.Addon
             {
                 // The naming block sits one strip width plus 30 mm left of startX.
                 double namingX = startX - dialog.StripWidthMm - 30; 
-                double namingY = startY;
                 Shape thumbnail, startMarker;
                 thumbnail = ThumbnailBuilder.CreateThumbnail(
-                    host, layerName, item.Points, namingX, namingY,
+                    host, layerName, item.Points, namingX, startY,
                     dialog.StripWidthMm, item.Points[0], out startMarker,
                     false,
                     dialog.StripWidthMm / 10.0);
@@ -320,7 +319,7 @@ namespace SheetMetal.Addon
                             progress.ReportProgress(20, Localization.StringTable.TextResource144());
 
                             // Row pitch is the item's height, at least 20 mm, plus 50 mm.
-                            double shapeLenY = Math.Max(20, item.ThumbnailPoints.Max(p => p.Item2) - item.ThumbnailPoints.Min(p => p.Item2)) + 50;
+                            double rowPitch = Math.Max(20, item.ThumbnailPoints.Max(p => p.Item2) - item.ThumbnailPoints.Min(p => p.Item2)) + 50;
                             
                             List<((double X, double Y) StartPoint, (double X, double Y) EndPoint, double LengthMm, double StartTurnAngleDeg, double EndTurnAngleDeg)> edges = host.GetShapeEdgeDataMm(item.Shape, item.SubPathIndex);
                             // A failed item still advances currentY, so later rows keep their
@@ -329,7 +328,7 @@ namespace SheetMetal.Addon
                             {
                                 failCount++;
                                 progress.FinishItem();
-                                currentY += shapeLenY;
+                                currentY += rowPitch;
                                 continue;
                             }
                             List<PolyEdge> polyEdges;
@@ -356,7 +355,7 @@ namespace SheetMetal.Addon
                             {
                                 failCount++;
                                 progress.FinishItem();
-                                currentY += shapeLenY;
+                                currentY += rowPitch;
                                 continue;
                             }
 
@@ -367,15 +366,14 @@ namespace SheetMetal.Addon
                             {
                                 failCount++;
                                 progress.FinishItem();
-                                currentY += shapeLenY;
+                                currentY += rowPitch;
                                 continue;
                             }
-                            double namingX = labelEdgeX;
                             double namingY = currentY - 40;  
                             double namingH = 140;
                             Shape startMarker;
                             ThumbnailBuilder.CreateThumbnail(
-                                host, layerName, item.ThumbnailPoints, namingX, namingY,
+                                host, layerName, item.ThumbnailPoints, labelEdgeX, namingY,
                                 namingH, polyEdges[0].Start, out startMarker,
                                 item.IsClosed,
                                 20);
@@ -383,7 +381,7 @@ namespace SheetMetal.Addon
                             progress.FinishItem();
                             // Rows advance by at least 185 mm, or by the group height plus 50 mm
                             // when that is larger.
-                            currentY += Math.Max(Math.Max(shapeLenY, groupHeight + 50), 185);
+                            currentY += Math.Max(Math.Max(rowPitch, groupHeight + 50), 185);
                         }
                         if (successCount > 0) 
                         {
