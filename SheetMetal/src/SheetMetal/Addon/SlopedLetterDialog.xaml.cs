@@ -143,20 +143,20 @@ namespace SheetMetal.Addon
         {
             // This guard is needed because TextChanged can fire while InitializeComponent is still
             // running, before the preview TextBlock exists.
-            if (H2PreviewText == null)
+            if (FrontHeightPreviewText == null)
             {
                 return;
             }
             if (!TryPositive(BackHeightBox.Text, out var backHeight) ||
                 !TryAngle(TopCutBox.Text, out var topAngle) || !TryAngle(BottomCutBox.Text, out var bottomAngle))
             {
-                H2PreviewText.Text = Localization.StringTable.TextResource452();
+                FrontHeightPreviewText.Text = Localization.StringTable.TextResource452();
                 return;
             }
             var frontHeight = CalculateFrontHeight(backHeight, _sourceHeightMm, topAngle, bottomAngle);
             // A negative front height shows a separate message and never a number. The OK handler
             // rejects the same case.
-            H2PreviewText.Text = frontHeight < 0 ? Localization.StringTable.TextResource454() : string.Format(Localization.StringTable.TextResource453(), _sourceHeightMm, frontHeight);
+            FrontHeightPreviewText.Text = frontHeight < 0 ? Localization.StringTable.TextResource454() : string.Format(Localization.StringTable.TextResource453(), _sourceHeightMm, frontHeight);
         }
 
         public static double CalculateFrontHeight(double backHeight, double sourceHeightMm, double topAngle, double bottomAngle)
