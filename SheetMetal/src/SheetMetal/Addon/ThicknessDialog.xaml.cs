@@ -25,7 +25,7 @@ namespace SheetMetal.Addon
             ModeText.Text = modeName;
             SecondaryLRPanel.Visibility = showSecondaryLR ? Visibility.Visible : Visibility.Collapsed;
             SecondaryTBPanel.Visibility = showSecondaryTB ? Visibility.Visible : Visibility.Collapsed;
-            ThicknessInput.Text = PreferenceStore.ReadString("LastFlangeWidthMm", ThicknessInput.Text);
+            FlangeWidthInput.Text = PreferenceStore.ReadString("LastFlangeWidthMm", FlangeWidthInput.Text);
             SecondaryLRInput.Text = PreferenceStore.ReadString("LastSecondaryLRMm", SecondaryLRInput.Text);
             SecondaryTBInput.Text = PreferenceStore.ReadString("LastSecondaryTBMm", SecondaryTBInput.Text);
             ChamferBox.IsChecked = PreferenceStore.ReadBool("LastFlangeChamferEnabled", ChamferBox.IsChecked ?? false);
@@ -34,10 +34,10 @@ namespace SheetMetal.Addon
 
         private void OnOK(object sender, RoutedEventArgs e)
         {
-            if (!double.TryParse(ThicknessInput.Text, out var thickness) || thickness <= 0)
+            if (!double.TryParse(FlangeWidthInput.Text, out var flangeWidth) || flangeWidth <= 0)
             {
-                ThicknessInput.Focus();
-                ThicknessInput.SelectAll();
+                FlangeWidthInput.Focus();
+                FlangeWidthInput.SelectAll();
                 return;
             }
 
@@ -56,12 +56,12 @@ namespace SheetMetal.Addon
                 return;
             }
 
-            ThicknessMm = thickness;
+            ThicknessMm = flangeWidth;
             SecondaryLRMm = secondaryLR;
             SecondaryTBMm = secondaryTB;
             ChamferEnabled = ChamferBox.IsChecked == true;
             CornerHoleEnabled = CornerHoleBox.IsChecked == true;
-            PreferenceStore.WriteValue("LastFlangeWidthMm", ThicknessInput.Text.Trim());
+            PreferenceStore.WriteValue("LastFlangeWidthMm", FlangeWidthInput.Text.Trim());
             if (_showSecondaryLR) PreferenceStore.WriteValue("LastSecondaryLRMm", SecondaryLRInput.Text.Trim());
             if (_showSecondaryTB) PreferenceStore.WriteValue("LastSecondaryTBMm", SecondaryTBInput.Text.Trim());
             PreferenceStore.WriteValue("LastFlangeChamferEnabled", ChamferEnabled);
