@@ -42,8 +42,7 @@ namespace SheetMetal.Addon
             string prefix = PrefixBox.Text.Trim();
             // Counts text elements, not chars, so a single emoji or a base letter with combining
             // marks counts as one prefix character. An empty prefix is allowed.
-            StringInfo prefixInfo = new StringInfo(prefix);
-            if (prefixInfo.LengthInTextElements > 1)
+            if (new StringInfo(prefix).LengthInTextElements > 1)
             {
                 MessageBox.Show(
                     Localization.StringTable.TextResource409(),
