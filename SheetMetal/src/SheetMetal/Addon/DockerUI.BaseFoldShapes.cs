@@ -9,14 +9,14 @@ namespace SheetMetal.Addon
 {
     public partial class DockerUI : UserControl
     {
-        private static (Shape Meshwire, Shape Poly, Shape OuterPoly, double OuterLeft, double OuterRight, double OuterY, double OuterBottom, double OuterTop) DrawFlangeOutline(
+        private static (Shape Outline, Shape Poly, Shape OuterPoly, double InnerLeft, double InnerRight, double TopY, double BottomY, double OuterX) DrawFlangeOutline(
         VGCorelHost host,
-        string root,
+        string layer,
         ((double X, double Y) A, (double X, double Y) B) edge,
         double V,
         double W,
         double D,
-        bool UdpIsPositive,
+        bool leftward,
         bool Chamfer)
         {
         // Edges shorter than one unit draw nothing and return nulls with zero coordinates, so
@@ -26,49 +26,49 @@ namespace SheetMetal.Addon
         return (null, null, null, 0, 0, 0, 0, 0);
         (double X, double Y) lineStart = edge.A;
         (double X, double Y) lineEnd = edge.B;
-        double yPos = (lineStart.Y + lineEnd.Y) / (double)2;
-        // The strip is placed on the side chosen by UdpIsPositive, starting from the edge's outer
+        double yPos = (lineStart.Y + lineEnd.Y) / 2.0;
+        // The strip is placed on the side chosen by leftward, starting from the edge's outer
         // X.
-        double xPos = UdpIsPositive ? Math.Max(lineStart.X, lineEnd.X) : Math.Min(lineStart.X, lineEnd.X);
+        double xPos = leftward ? Math.Max(lineStart.X, lineEnd.X) : Math.Min(lineStart.X, lineEnd.X);
         // The inner span is always `size` wide and sits V away from xPos. For example, xPos=100,
-        // V=5 and size=40 give 55..95 when positive and 105..145 otherwise.
-        double innerLeft = UdpIsPositive ? xPos - V - size : xPos + V;
-        double innerRight = UdpIsPositive ? xPos - V : xPos + V + size;
+        // V=5 and size=40 give 55..95 when leftward and 105..145 otherwise.
+        double innerLeft = leftward ? xPos - V - size : xPos + V;
+        double innerRight = leftward ? xPos - V : xPos + V + size;
         // The strip is W tall and centred on the edge's mean Y.
-        double stGesture = yPos + W / (double)2;
-        double lineName = yPos - W / (double)2;
+        double topY = yPos + W / 2.0;
+        double bottomY = yPos - W / 2.0;
         Shape polyline;
         Shape shape = null;
         // This is the outer X, D beyond the inner span on the far side from the edge.
-        double offsetX = (UdpIsPositive ? innerLeft - D : innerRight + D);
+        double outerX = (leftward ? innerLeft - D : innerRight + D);
         List<(double X, double Y)> polylinePoints = new List<(double, double)>();
         
         // The chamfer is capped at W/2 so the top and bottom cuts never cross. For example, D=3
         // and W=4 give 2.
-        double detent2 = Chamfer ? Math.Min(D, W / 2) : 0.0;
+        double chamferSize = Chamfer ? Math.Min(D, W / 2) : 0.0;
         if (D > 0.0)
         {
-        if (UdpIsPositive)
+        if (leftward)
         {
-            // Eight points run along the top to the outer X, cut both outer corners by detent2,
-            // and return along the bottom. When detent2 is 0 the cut points coincide with the
+            // Eight points run along the top to the outer X, cut both outer corners by chamferSize,
+            // and return along the bottom. When chamferSize is 0 the cut points coincide with the
             // corners.
-            polylinePoints.AddRange(new (double, double)[] { (innerRight, stGesture), (innerLeft, stGesture), (offsetX + detent2, stGesture), (offsetX, stGesture - detent2), (offsetX, lineName + detent2), (offsetX + detent2, lineName), (innerLeft, lineName), (innerRight, lineName) });
+            polylinePoints.AddRange(new (double, double)[] { (innerRight, topY), (innerLeft, topY), (outerX + chamferSize, topY), (outerX, topY - chamferSize), (outerX, bottomY + chamferSize), (outerX + chamferSize, bottomY), (innerLeft, bottomY), (innerRight, bottomY) });
         }
         else
         {
-            polylinePoints.AddRange(new (double, double)[] { (innerLeft, stGesture), (innerRight, stGesture), (offsetX - detent2, stGesture), (offsetX, stGesture - detent2), (offsetX, lineName + detent2), (offsetX - detent2, lineName), (innerRight, lineName), (innerLeft, lineName) });
+            polylinePoints.AddRange(new (double, double)[] { (innerLeft, topY), (innerRight, topY), (outerX - chamferSize, topY), (outerX, topY - chamferSize), (outerX, bottomY + chamferSize), (outerX - chamferSize, bottomY), (innerRight, bottomY), (innerLeft, bottomY) });
         }
         }
         else
         {
         // With no depth, only the inner rectangle is drawn.
-        polylinePoints.AddRange(new (double, double)[] { (innerLeft, stGesture), (innerRight, stGesture), (innerRight, lineName), (innerLeft, lineName) });
+        polylinePoints.AddRange(new (double, double)[] { (innerLeft, topY), (innerRight, topY), (innerRight, bottomY), (innerLeft, bottomY) });
         }
-        polyline = host.CreatePolyline(root, polylinePoints, true, Localization.StringTable.TextResource145());
+        polyline = host.CreatePolyline(layer, polylinePoints, true, Localization.StringTable.TextResource145());
         host.SetOutline(polyline, Localization.StringTable.TextResource145(), 1.0, (0, 0, 0));
         // The second and third shapes are always null here, and the last value is the outer X.
-        return (polyline, shape, null, innerLeft, innerRight, stGesture, lineName, offsetX);
+        return (polyline, shape, null, innerLeft, innerRight, topY, bottomY, outerX);
         }
 
         private static void GroupShapesToBack(VGCorelHost host, Shape poly, List<Shape> partials)
@@ -78,14 +78,13 @@ namespace SheetMetal.Addon
         {
         shapesToGroup.Add(poly);
         }
-        List<Shape> list = shapesToGroup;
         // Null entries and a null list are ignored, so only real shapes are grouped.
         IEnumerable<Shape> enumerable = partials?.Where(shape => shape != null);
         if (enumerable == null)
         {
             enumerable = Enumerable.Empty<Shape>();
         }
-        list.AddRange(enumerable);
+        shapesToGroup.AddRange(enumerable);
         if (shapesToGroup.Count == 0)
         {
         return;
@@ -117,14 +116,14 @@ namespace SheetMetal.Addon
 
         private static double GetDistance((double X, double Y) a, (double X, double Y) b)
         {
-        double num = b.X - a.X;
-        double num2 = b.Y - a.Y;
-        return Math.Sqrt(num * num + num2 * num2);
+        double dx = b.X - a.X;
+        double dy = b.Y - a.Y;
+        return Math.Sqrt(dx * dx + dy * dy);
         }
 
         private static void AddEndMarkLines(
         VGCorelHost host,
-        string circle,
+        string layer,
         List<Shape> markerList,
         (double X, double Y) a,
         (double X, double Y) b)
@@ -139,8 +138,8 @@ namespace SheetMetal.Addon
         double length = Math.Min(10.0, distance / 2.0);
         double dirX = (b.X - a.X) / distance;
         double dirY = (b.Y - a.Y) / distance;
-        markerList.Add(host.AddMarkLine(circle, a, (a.X + dirX * length, a.Y + dirY * length), (255, 0, 0), 1.0));
-        markerList.Add(host.AddMarkLine(circle, (b.X - dirX * length, b.Y - dirY * length), b, (255, 0, 0), 1.0));
+        markerList.Add(host.AddMarkLine(layer, a, (a.X + dirX * length, a.Y + dirY * length), (255, 0, 0), 1.0));
+        markerList.Add(host.AddMarkLine(layer, (b.X - dirX * length, b.Y - dirY * length), b, (255, 0, 0), 1.0));
         }
 
         private static List<(double X, double Y)> BuildFlangePolygon(
@@ -148,14 +147,14 @@ namespace SheetMetal.Addon
         double right,
         double centerY,
         double height,
-        bool isLeft,
+        bool upward,
         double radius)
         {
         // The base sits 0.05 past centerY on the side opposite the flange.
-        double num = (isLeft ? (centerY - 0.05) : (centerY + 0.05));
+        double num = (upward ? (centerY - 0.05) : (centerY + 0.05));
         if (radius <= 0.0)
         {
-        return !isLeft ? new List<(double, double)>
+        return !upward ? new List<(double, double)>
         {
             (left, centerY - height),
             (right, centerY - height),
@@ -171,7 +170,7 @@ namespace SheetMetal.Addon
         }
         // A positive radius replaces the two outer corners with diagonal cuts, leaving the base
         // corners square.
-        return !isLeft ? new List<(double, double)>
+        return !upward ? new List<(double, double)>
         {
         (left, centerY - height + radius),
         (left + radius, centerY - height),
