@@ -256,59 +256,59 @@ namespace SheetMetal.Addon
                                 // The canopy blank height is two grooves, two part heights and one
                                 // thickness; with groove 5, h 40 and t 2 it is 92 mm, centred on
                                 // the source's vertical middle.
-                                double agand = 2 * groove + 2 * h + t;
-                                double bunkat = (y + y2) / 2.0;
-                                double takyobot = bunkat - agand / 2.0;
-                                double takytop = bunkat + agand / 2.0;
+                                double blankHeight = 2 * groove + 2 * h + t;
+                                double centerY = (y + y2) / 2.0;
+                                double blankBottom = centerY - blankHeight / 2.0;
+                                double blankTop = centerY + blankHeight / 2.0;
 
-                                var pathTak = new List<(double X, double Y)>
+                                var blankPath = new List<(double X, double Y)>
                                 {
-                                    (x,  takyobot),
-                                    (x2, takyobot),
-                                    (x2, takytop),
-                                    (x,  takytop)
+                                    (x,  blankBottom),
+                                    (x2, blankBottom),
+                                    (x2, blankTop),
+                                    (x,  blankTop)
                                 };
 
-                                Shape tak = host.CreatePolyline(layer, pathTak, true, Localization.StringTable.TextResource145());
+                                Shape blank = host.CreatePolyline(layer, blankPath, true, Localization.StringTable.TextResource145());
 
                                 double ml = Math.Min(10, w / 4);
                                 // Bend lines go at the groove, after the first height, after the
                                 // thickness, and after the second height, measured from the
                                 // blank's lower edge.
-                                double[] yMas = { takyobot + groove, takyobot + groove + h, takyobot + groove + h + t, takyobot + groove + 2 * h + t };
-                                var marksTak = new List<Shape>();
-                                foreach (double my in yMas)
+                                double[] bendYs = { blankBottom + groove, blankBottom + groove + h, blankBottom + groove + h + t, blankBottom + groove + 2 * h + t };
+                                var bendMarks = new List<Shape>();
+                                foreach (double bendY in bendYs)
                                 {
-                                    marksTak.Add(host.AddMarkLine(layer, (x, my), (x + ml, my), (255, 0, 0), 1.0));
-                                    marksTak.Add(host.AddMarkLine(layer, (x2 - ml, my), (x2, my), (255, 0, 0), 1.0));
+                                    bendMarks.Add(host.AddMarkLine(layer, (x, bendY), (x + ml, bendY), (255, 0, 0), 1.0));
+                                    bendMarks.Add(host.AddMarkLine(layer, (x2 - ml, bendY), (x2, bendY), (255, 0, 0), 1.0));
                                 }
 
-                                var mgTop = new List<Shape>();
-                                if (tak != null) mgTop.Add(tak);
-                                mgTop.AddRange(marksTak.Where(s => s != null));
-                                if (mgTop.Count > 1)
+                                var groupShapes = new List<Shape>();
+                                if (blank != null) groupShapes.Add(blank);
+                                groupShapes.AddRange(bendMarks.Where(s => s != null));
+                                if (groupShapes.Count > 1)
                                 {
-                                    if (tak != null) { try { tak.OrderToBack(); } catch { } }
-                                    host.GroupShapesBySelection(mgTop.ToArray());
+                                    if (blank != null) { try { blank.OrderToBack(); } catch { } }
+                                    host.GroupShapesBySelection(groupShapes.ToArray());
                                 }
 
                                 // The extra strip is t minus groove thick and never negative; when
                                 // the groove is at least t, both its edges share one Y and it has
                                 // zero height.
-                                double restgroove = Math.Max(0, t - groove);
+                                double stripHeight = Math.Max(0, t - groove);
                                 // The strip sits below the blank at a distance of at least 30 mm,
                                 // or half the part height if that is larger.
-                                double expand = Math.Max(30, h / 2.0);
-                                double vax = takyobot - expand;
-                                double vin = vax - restgroove;
+                                double stripGap = Math.Max(30, h / 2.0);
+                                double stripTop = blankBottom - stripGap;
+                                double stripBottom = stripTop - stripHeight;
                                 // This strip is not grouped with the blank, and its result is not
                                 // kept.
                                 host.CreatePolyline(layer, new List<(double X, double Y)>
                                 {
-                                    (x,  vin),
-                                    (x2, vin),
-                                    (x2, vax),
-                                    (x,  vax)
+                                    (x,  stripBottom),
+                                    (x2, stripBottom),
+                                    (x2, stripTop),
+                                    (x,  stripTop)
                                 }, true, Localization.StringTable.TextResource145());
 
                                 src.Delete();
@@ -427,14 +427,14 @@ namespace SheetMetal.Addon
                         Shape outA = host.CreatePolyline(layer, outline, true, Localization.StringTable.TextResource145());
                         Shape outMirror = host.CreatePolyline(layer, mirrored, true, Localization.StringTable.TextResource145());
 
-                        double sxA = Math.Min(bendEdge.Item1.Item1, bendEdge.Item2.Item1);
-                        double axA = Math.Max(bendEdge.Item1.Item1, bendEdge.Item2.Item1);
+                        double stripLeft = Math.Min(bendEdge.Item1.Item1, bendEdge.Item2.Item1);
+                        double stripRight = Math.Max(bendEdge.Item1.Item1, bendEdge.Item2.Item1);
                         Shape bendStrip = host.CreatePolyline(layer, new List<(double X, double Y)>
                         {
-                            (sxA, bendEdge.Item1.Item2),
-                            (axA, bendEdge.Item1.Item2),
-                            (axA, flangeY),
-                            (sxA, flangeY)
+                            (stripLeft, bendEdge.Item1.Item2),
+                            (stripRight, bendEdge.Item1.Item2),
+                            (stripRight, flangeY),
+                            (stripLeft, flangeY)
                         }, true, Localization.StringTable.TextResource145());
 
                         // Hook on the mirrored opposite edge
@@ -469,65 +469,65 @@ namespace SheetMetal.Addon
                         // Side strips are placed from the source's bounding box in document units,
                         // not from the outline, so they follow the widest X extent even when the
                         // bend edge is shorter than the part.
-                        double aixbot = host.DocUnitToMm(src.CenterX - src.SizeWidth / 2.0);
-                        double aixrig = host.DocUnitToMm(src.CenterX + src.SizeWidth / 2.0);
-                        double gxMull = outline.Min(p => p.Y);
-                        double gxMax = outline.Max(p => p.Y);
+                        double partLeft = host.DocUnitToMm(src.CenterX - src.SizeWidth / 2.0);
+                        double partRight = host.DocUnitToMm(src.CenterX + src.SizeWidth / 2.0);
+                        double outlineMinY = outline.Min(p => p.Y);
+                        double outlineMaxY = outline.Max(p => p.Y);
                         // The vertical span covers both the outline and its mirror; its midpoint
                         // centres the side strips on the whole unfolded blank while their height
                         // stays one original part height.
-                        double gungMax = Math.Min(gxMull, mirrored.Min(p => p.Y));
-                        double bungMax = Math.Max(gxMax, mirrored.Max(p => p.Y));
-                        double bunghoj = (gungMax + bungMax) / 2;
-                        // hh is the height of the original part only, so each side strip is as
+                        double blankMinY = Math.Min(outlineMinY, mirrored.Min(p => p.Y));
+                        double blankMaxY = Math.Max(outlineMaxY, mirrored.Max(p => p.Y));
+                        double blankMidY = (blankMinY + blankMaxY) / 2;
+                        // partHeight is the height of the original part only, so each side strip is as
                         // tall as one half, centred on the combined blank.
-                        double hh = gxMax - gxMull;
-                        double bilBelow = bunghoj - hh / 2;
-                        double bilAbove = bunghoj + hh / 2;
+                        double partHeight = outlineMaxY - outlineMinY;
+                        double sideBottom = blankMidY - partHeight / 2;
+                        double sideTop = blankMidY + partHeight / 2;
 
                         Shape sideLeft = host.CreatePolyline(layer, new List<(double X, double Y)>
                         {
-                            (aixbot - t, bilBelow),
-                            (aixbot, bilBelow),
-                            (aixbot, bilAbove),
-                            (aixbot - t, bilAbove)
+                            (partLeft - t, sideBottom),
+                            (partLeft, sideBottom),
+                            (partLeft, sideTop),
+                            (partLeft - t, sideTop)
                         }, true, Localization.StringTable.TextResource145());
 
                         Shape sideRight = host.CreatePolyline(layer, new List<(double X, double Y)>
                         {
-                            (aixrig, bilBelow),
-                            (aixrig + t, bilBelow),
-                            (aixrig + t, bilAbove),
-                            (aixrig, bilAbove)
+                            (partRight, sideBottom),
+                            (partRight + t, sideBottom),
+                            (partRight + t, sideTop),
+                            (partRight, sideTop)
                         }, true, Localization.StringTable.TextResource145());
 
-                        List<Shape> mgTop = new List<Shape>();
-                        AddEndMarkLines(host, layer, mgTop, bendEdge.Item1, bendEdge.Item2);
-                        AddEndMarkLines(host, layer, mgTop, (bendEdge.Item1.Item1, flangeY), (bendEdge.Item2.Item1, flangeY));
+                        List<Shape> edgeMarks = new List<Shape>();
+                        AddEndMarkLines(host, layer, edgeMarks, bendEdge.Item1, bendEdge.Item2);
+                        AddEndMarkLines(host, layer, edgeMarks, (bendEdge.Item1.Item1, flangeY), (bendEdge.Item2.Item1, flangeY));
                         if (hook > 0)
                         {
-                            AddEndMarkLines(host, layer, mgTop, oppositeEdge.Item1, oppositeEdge.Item2);
-                            AddEndMarkLines(host, layer, mgTop,
+                            AddEndMarkLines(host, layer, edgeMarks, oppositeEdge.Item1, oppositeEdge.Item2);
+                            AddEndMarkLines(host, layer, edgeMarks,
                                 (Math.Min(mirroredEdge.Item1.Item1, mirroredEdge.Item2.Item1), Math.Max(mirroredEdge.Item1.Item2, mirroredEdge.Item2.Item2)),
                                 (Math.Max(mirroredEdge.Item1.Item1, mirroredEdge.Item2.Item1), Math.Max(mirroredEdge.Item1.Item2, mirroredEdge.Item2.Item2)));
                         }
 
-                        List<Shape> mg = new List<Shape>();
-                        AddMicroLinkCurve(host, layer, mg, (aixbot, bilBelow), (aixbot, bilAbove), 15.0, 5.0, 5.0);
-                        AddMicroLinkCurve(host, layer, mg, (aixrig, bilBelow), (aixrig, bilAbove), 15.0, 5.0, 5.0);
+                        List<Shape> sideMarks = new List<Shape>();
+                        AddMicroLinkCurve(host, layer, sideMarks, (partLeft, sideBottom), (partLeft, sideTop), 15.0, 5.0, 5.0);
+                        AddMicroLinkCurve(host, layer, sideMarks, (partRight, sideBottom), (partRight, sideTop), 15.0, 5.0, 5.0);
 
                         // ---- Weld all parts into one ----
-                        var mboxA = new Shape[] { outA, bendStrip, outMirror, hookOpposite, hookMirror, sideLeft, sideRight };
+                        var weldParts = new Shape[] { outA, bendStrip, outMirror, hookOpposite, hookMirror, sideLeft, sideRight };
                         // Null hooks (hook width 0) are passed in the same array, so WeldShapes
                         // receives up to seven shapes with some entries null.
-                        Shape weldedA = host.WeldShapes(mboxA);
+                        Shape weldedA = host.WeldShapes(weldParts);
 
                         var allMarks = new List<Shape>();
                         if (weldedA != null) allMarks.Add(weldedA);
                         // Mark lines stay out of the weld so they remain separate strokes inside
                         // the group rather than merging into the cutting outline.
-                        allMarks.AddRange(mgTop.Where(s => s != null));   // edge marks OUTSIDE weld
-                        allMarks.AddRange(mg.Where(s => s != null));      // side marks OUTSIDE weld
+                        allMarks.AddRange(edgeMarks.Where(s => s != null));   // edge marks OUTSIDE weld
+                        allMarks.AddRange(sideMarks.Where(s => s != null));      // side marks OUTSIDE weld
                         // The welded outline goes to the back before grouping so the red marks and
                         // micro-link curves stay visible above it.
                         if (weldedA != null) { try { weldedA.OrderToBack(); } catch { } }
@@ -559,7 +559,7 @@ namespace SheetMetal.Addon
                 GroupConnectedShapes();
         }
 
-        private void ShowProcessingResult(double widthMm, int processed, int skipped, double thicknessMm)
+        private void ShowProcessingResult(double edgeOffsetMm, int topBottomHoles, int leftRightHoles, double holeDiameterMm)
         {
             if (!RefreshActivationState())
                 return;
@@ -585,7 +585,7 @@ namespace SheetMetal.Addon
                     return;
                 }
 
-                var result = MountHoleProcessor.ProcessMountHoles(_app, widthMm, processed, skipped, thicknessMm);
+                var result = MountHoleProcessor.ProcessMountHoles(_app, edgeOffsetMm, topBottomHoles, leftRightHoles, holeDiameterMm);
                 // A non-empty error from the processor is shown to the user and the success logs
                 // are skipped.
                 if (!string.IsNullOrWhiteSpace(result.Error))
