@@ -151,19 +151,19 @@ namespace SheetMetal.Addon
         double radius)
         {
         // The base sits 0.05 past centerY on the side opposite the flange.
-        double num = (upward ? (centerY - 0.05) : (centerY + 0.05));
+        double baseY = (upward ? (centerY - 0.05) : (centerY + 0.05));
         if (radius <= 0.0)
         {
         return !upward ? new List<(double, double)>
         {
             (left, centerY - height),
             (right, centerY - height),
-            (right, num),
-            (left, num)
+            (right, baseY),
+            (left, baseY)
         } : new List<(double, double)>
         {
-            (left, num),
-            (right, num),
+            (left, baseY),
+            (right, baseY),
             (right, centerY + height),
             (left, centerY + height)
         };
@@ -176,12 +176,12 @@ namespace SheetMetal.Addon
         (left + radius, centerY - height),
         (right - radius, centerY - height),
         (right, centerY - height + radius),
-        (right, num),
-        (left, num)
+        (right, baseY),
+        (left, baseY)
         } : new List<(double, double)>
         {
-        (left, num),
-        (right, num),
+        (left, baseY),
+        (right, baseY),
         (right, centerY + height - radius),
         (right - radius, centerY + height),
         (left + radius, centerY + height),
