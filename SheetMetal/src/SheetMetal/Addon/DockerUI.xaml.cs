@@ -277,7 +277,7 @@ namespace SheetMetal.Addon
                 // The chamfer is capped at half the edge length so that both chamfered ends stay
                 // inside the edge.
                 double hookChamfer = chamferOn ? Math.Min(hookLength, length / 2.0) : 0;
-                Shape hook = host.CreatePolyline(layer, BuildBendPoints(pc, pd, nx, ny, hookLength, ux, uy, hookChamfer), true, Localization.StringTable.TextResource145());
+                Shape hook = host.CreatePolyline(layer, BuildHookPoints(pc, pd, nx, ny, hookLength, ux, uy, hookChamfer), true, Localization.StringTable.TextResource145());
                 if (hook != null) shapes.Add(hook);
 
                 AddEndMarkLines(host, layer, shapes, pa, pb);
@@ -287,7 +287,7 @@ namespace SheetMetal.Addon
             return shapes;
         }
 
-        private static System.Collections.Generic.List<(double x, double y)> BuildBendPoints((double X, double Y) start, (double X, double Y) end,
+        private static System.Collections.Generic.List<(double x, double y)> BuildHookPoints((double X, double Y) start, (double X, double Y) end,
             double nx, double ny, double length, double ux, double uy, double chamfer)
         {
             (double, double) E = (start.X - nx * 0.05, start.Y - ny * 0.05);
