@@ -50,9 +50,9 @@ namespace SheetMetal.Tests
             // the dot on its first point.
             var edges = host.GetShapeEdgeDataMm(items[1].Shape, items[1].SubPathIndex);
             Assert.Equal(new[] { 30.0, 90 }, edges.Select(e => Math.Round(e.LenMm, 6)));
-            Assert.Equal(items[1].ThumbnailPoints[0], edges[0].St);
+            Assert.Equal(items[1].ThumbnailPoints[0], edges[0].Start);
             var openBody = Strip(host, layer, edges.Select(e => e.LenMm), 70, 240, 40);
-            var openTag = TagBuilder.CreateThumbnailPack(host, layer, openBody, items[1].ThumbnailPoints, edges[0].St, false, 20, 70, 260);
+            var openTag = TagBuilder.CreateThumbnailPack(host, layer, openBody, items[1].ThumbnailPoints, edges[0].Start, false, 20, 70, 260);
             Assert.Equal((49.1, 190.0, 240.0, 280.0), Box(openTag.MainBody));
             Assert.False(openTag.ThumbnailPack.Curve.SubPaths[1].Closed);
             var openOutline = Nodes(openTag.ThumbnailPack, 1);

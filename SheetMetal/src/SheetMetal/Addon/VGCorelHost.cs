@@ -211,16 +211,16 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
     ///  - corner2Deg  : turning angle at the END of this edge
     /// Source: CDR segment data (line/curve segments taken as whole segments).
     /// </summary>
-       public List<((double X, double Y) St, (double X, double Y) En, double LenMm, double C1, double C2)>
+       public List<((double X, double Y) Start, (double X, double Y) End, double LenMm, double C1, double C2)>
         GetShapeEdgeDataMm(Corel.Interop.VGCore.Shape s) => GetShapeEdgeDataMm(s, 1);
 
     /// <summary>
     /// Subpath-aware version: parses only the specified 1-based subpath index.
     /// </summary>
-    public List<((double X, double Y) St, (double X, double Y) En, double LenMm, double C1, double C2)>
+    public List<((double X, double Y) Start, (double X, double Y) End, double LenMm, double C1, double C2)>
         GetShapeEdgeDataMm(Corel.Interop.VGCore.Shape s, int subPathIndex)
     {
-        var result = new List<((double X, double Y) St, (double X, double Y) En, double LenMm, double C1, double C2)>();
+        var result = new List<((double X, double Y) Start, (double X, double Y) End, double LenMm, double C1, double C2)>();
         if (s is null || s.Curve is null) return result;
         var subs = s.Curve.SubPaths;
         if (subs.Count < 1) return result;
@@ -228,23 +228,23 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         var segs = subs[subPathIndex].Segments;
 
         // Per segment: start, end, flattened length, leaving direction and arriving direction
-        var segEntries = new List<((double X, double Y) St, (double X, double Y) En,
+        var segEntries = new List<((double X, double Y) Start, (double X, double Y) End,
                                     double SegLenMm, (double X, double Y) StartDir, (double X, double Y) EndDir)>();
         for (int i = 1; i <= segs.Count; i++)
         {
             var seg = segs[i];
-            var stP = nodeXY(seg.StartNode);
-            var enP = nodeXY(seg.EndNode);
-            var curvePts = new List<(double X, double Y)> { stP };
+            var start = nodeXY(seg.StartNode);
+            var end = nodeXY(seg.EndNode);
+            var curvePts = new List<(double X, double Y)> { start };
             if (seg.Type == Corel.Interop.VGCore.cdrSegmentType.cdrCurveSegment)
             {
                 var cp1 = cpNode(seg.StartingControlPointX, seg.StartingControlPointY);
                 var cp2 = cpNode(seg.EndingControlPointX, seg.EndingControlPointY);
-                flattenBezier(stP, cp1, cp2, enP, curvePts, 0.05);
+                flattenBezier(start, cp1, cp2, end, curvePts, 0.05);
             }
             else
             {
-                curvePts.Add(enP);
+                curvePts.Add(end);
             }
             // Segment length as the chord-length sum over the flattened points
             double segLen = 0;
@@ -256,7 +256,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
                 double dyc = curvePts[j].Y - curvePts[j - 1].Y;
                 segLen += Math.Sqrt(dxc * dxc + dyc * dyc);
             }
-            (double X, double Y) chord = (enP.X - stP.X, enP.Y - stP.Y);
+            (double X, double Y) chord = (end.X - start.X, end.Y - start.Y);
             var startDir = chord;
             var endDir = chord;
             if (seg.Type == Corel.Interop.VGCore.cdrSegmentType.cdrCurveSegment)
@@ -265,8 +265,8 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
                 var cp2 = cpNode(seg.EndingControlPointX, seg.EndingControlPointY);
                 // A Bezier leaves its start toward the first control point and arrives at its end
                 // from the second, so these are the true end tangents, not the chord.
-                startDir = (cp1.X - stP.X, cp1.Y - stP.Y);
-                endDir = (enP.X - cp2.X, enP.Y - cp2.Y);
+                startDir = (cp1.X - start.X, cp1.Y - start.Y);
+                endDir = (end.X - cp2.X, end.Y - cp2.Y);
                 // A control point sitting on its node gives a zero tangent. The chord direction is
                 // used instead so that the angle stays defined.
                 if (VectorLength(startDir) < 1e-6)
@@ -274,7 +274,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
                 if (VectorLength(endDir) < 1e-6)
                     endDir = chord;
             }
-            segEntries.Add((stP, enP, segLen, startDir, endDir));
+            segEntries.Add((start, end, segLen, startDir, endDir));
         }
 
         // C1 = turning angle from the previous segment's arriving direction to this leaving direction
@@ -286,7 +286,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
             int pi = (i - 1 + segEntries.Count) % segEntries.Count;
             double c1 = HostAngleBetween(segEntries[pi].EndDir, segEntries[i].StartDir);
             double c2 = HostAngleBetween(segEntries[i].EndDir, segEntries[(i + 1) % segEntries.Count].StartDir);
-            result.Add((segEntries[i].St, segEntries[i].En, segEntries[i].SegLenMm, c1, c2));
+            result.Add((segEntries[i].Start, segEntries[i].End, segEntries[i].SegLenMm, c1, c2));
         }
         return result;
     }
