@@ -115,16 +115,16 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
     //============================================================================
     public IReadOnlyList<(double X, double Y)> GetFirstPolylineMm()
     {
-        Corel.Interop.VGCore.Shape shape;
+        Corel.Interop.VGCore.Shape selection;
         Corel.Interop.VGCore.Shapes shapes;
         Corel.Interop.VGCore.Shape s;
         Corel.Interop.VGCore.SubPath? firstSub = null;
-        shape = this._app.ActiveSelection;
-        if (shape is null)
+        selection = this._app.ActiveSelection;
+        if (selection is null)
         {
             return Array.Empty<(double X, double Y)>();
         }
-        shapes = shape.Shapes;
+        shapes = selection.Shapes;
         if (shapes.Count < 1)
         {
             return Array.Empty<(double X, double Y)>();
@@ -238,8 +238,8 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
             var curvePts = new List<(double X, double Y)> { start };
             if (seg.Type == Corel.Interop.VGCore.cdrSegmentType.cdrCurveSegment)
             {
-                var cp1 = cpNode(seg.StartingControlPointX, seg.StartingControlPointY);
-                var cp2 = cpNode(seg.EndingControlPointX, seg.EndingControlPointY);
+                var cp1 = controlPointXY(seg.StartingControlPointX, seg.StartingControlPointY);
+                var cp2 = controlPointXY(seg.EndingControlPointX, seg.EndingControlPointY);
                 flattenBezier(start, cp1, cp2, end, curvePts, 0.05);
             }
             else
@@ -261,8 +261,8 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
             var endDir = chord;
             if (seg.Type == Corel.Interop.VGCore.cdrSegmentType.cdrCurveSegment)
             {
-                var cp1 = cpNode(seg.StartingControlPointX, seg.StartingControlPointY);
-                var cp2 = cpNode(seg.EndingControlPointX, seg.EndingControlPointY);
+                var cp1 = controlPointXY(seg.StartingControlPointX, seg.StartingControlPointY);
+                var cp2 = controlPointXY(seg.EndingControlPointX, seg.EndingControlPointY);
                 // A Bezier leaves its start toward the first control point and arrives at its end
                 // from the second, so these are the true end tangents, not the chord.
                 startDir = (cp1.X - start.X, cp1.Y - start.Y);
@@ -334,8 +334,8 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
             }
             if (seg.Type is Corel.Interop.VGCore.cdrSegmentType.cdrCurveSegment)
             {
-                var cp1 = cpNode(seg.StartingControlPointX, seg.StartingControlPointY);
-                var cp2 = cpNode(seg.EndingControlPointX, seg.EndingControlPointY);
+                var cp1 = controlPointXY(seg.StartingControlPointX, seg.StartingControlPointY);
+                var cp2 = controlPointXY(seg.EndingControlPointX, seg.EndingControlPointY);
                 var p3 = nodeXY(seg.EndNode);
                 flattenBezier(start, cp1, cp2, p3, outPts, tol);
             }
@@ -360,7 +360,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
     private (double X, double Y) nodeXY(Corel.Interop.VGCore.Node n)
         => (DocUnitToMm(n.PositionX), DocUnitToMm(n.PositionY));
 
-    private (double X, double Y) cpNode(double x, double y)
+    private (double X, double Y) controlPointXY(double x, double y)
         => (DocUnitToMm(x), DocUnitToMm(y));
 
     // Recursive Bezier flattening by midpoint subdivision
@@ -445,10 +445,10 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         if (pointsMm.Count < 2)
             return null;
         var curve = this._app.CreateCurve(Doc);
-        var start = curve.CreateSubPath(MmToDocUnit(pointsMm[0].X), MmToDocUnit(pointsMm[0].Y));
+        var subPath = curve.CreateSubPath(MmToDocUnit(pointsMm[0].X), MmToDocUnit(pointsMm[0].Y));
         for (int i = 1; i < pointsMm.Count; i++)
         {
-            start.AppendLineSegment(MmToDocUnit(pointsMm[i].X), MmToDocUnit(pointsMm[i].Y), false);
+            subPath.AppendLineSegment(MmToDocUnit(pointsMm[i].X), MmToDocUnit(pointsMm[i].Y), false);
         }
         if (closed)
         {
@@ -564,16 +564,16 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
 
         // A polyline whose ends meet is treated as closed
         var pts = polyline;
-        // Dist2 returns the distance itself, not its square, so ends closer than 0.1 mm count as
+        // Distance returns the distance itself, not its square, so ends closer than 0.1 mm count as
         // closed.
-        bool isClosed = Dist2(pts[0], pts[pts.Count - 1]) < 0.1;
+        bool isClosed = Distance(pts[0], pts[pts.Count - 1]) < 0.1;
         int n = pts.Count;
         if (n < 2) return null;
 
         // Cumulative arc length
         double[] cumLen = new double[n];
         for (int i = 1; i < n; i++)
-            cumLen[i] = cumLen[i - 1] + Dist2(pts[i - 1], pts[i]);
+            cumLen[i] = cumLen[i - 1] + Distance(pts[i - 1], pts[i]);
         double total = cumLen[n - 1];
         // A closed path needs room for one dash plus one gap, and an open path for one dash plus
         // both end clearances. With 15, 5 and 5 mm that is 20 mm in both cases.
@@ -660,7 +660,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         if (n < 2) return false;
         double[] cumLen = new double[n];
         for (int i = 1; i < n; i++)
-            cumLen[i] = cumLen[i - 1] + Dist2(pts[i - 1], pts[i]);
+            cumLen[i] = cumLen[i - 1] + Distance(pts[i - 1], pts[i]);
         double total = cumLen[n - 1];
         double step = segmentLengthMm + gapMm;
         double startDist = endGapMm;
@@ -805,8 +805,8 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
             sr.Add(sh);
         // Because the selection was cleared first, the active selection is exactly this range.
         sr.AddToSelection(); // makes the range the active selection
-        var last = valid[0];
-        _app.ActiveSelection.Weld(last, false, false);
+        var first = valid[0];
+        _app.ActiveSelection.Weld(first, false, false);
         // After weld the selection contains the welded result.
         try
         {
@@ -817,7 +817,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         }
         catch { }
         // This is reached only when the selection cannot be read or is empty afterwards.
-        return last;
+        return first;
     }
 
     /// <summary>
@@ -855,15 +855,15 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
             MmToDocUnit(maxX - minX), MmToDocUnit(maxY - minY), 0, 0, 0, 0);
 
         // 2) a fresh copy of the source shape
-        var rectSource = source.Duplicate(0, 0);
+        var sourceCopy = source.Duplicate(0, 0);
 
         // 3) Clear selection, add BOTH shapes to the selection.
         TryClearSelection();
-        rectSource.AddToSelection();
+        sourceCopy.AddToSelection();
         rectBounding.AddToSelection();
 
         // 4) Shape.Intersect(other, leaveSource, leaveTarget) of the rectangle with the copy.
-        Corel.Interop.VGCore.Shape? result = rectBounding.Intersect(rectSource, false, true);
+        Corel.Interop.VGCore.Shape? result = rectBounding.Intersect(sourceCopy, false, true);
 
         // 5) without a returned shape, the result is read from the ACTIVE SELECTION
         try
@@ -880,7 +880,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
 
         // When no shape can be read from the selection, the duplicate is returned instead.
         if (result == null)
-            result = rectSource;
+            result = sourceCopy;
 
         // 6) make sure the result lives on the target layer
         try
@@ -1141,8 +1141,8 @@ double widthDocUnit, (int R, int G, int B) color)
             // ignored.
             var p1 = GetShapePolylineMm(a).ToList();
             var p2 = GetShapePolylineMm(b).ToList();
-            bool closed1 = p1.Count >= 3 && Dist2(p1[0], p1[p1.Count - 1]) < 0.1;
-            bool closed2 = p2.Count >= 3 && Dist2(p2[0], p2[p2.Count - 1]) < 0.1;
+            bool closed1 = p1.Count >= 3 && Distance(p1[0], p1[p1.Count - 1]) < 0.1;
+            bool closed2 = p2.Count >= 3 && Distance(p2[0], p2[p2.Count - 1]) < 0.1;
             // Deduplicate closed polylines
             var d1 = new List<(double X, double Y)>(p1);
             var d2 = new List<(double X, double Y)>(p2);
@@ -1212,7 +1212,7 @@ double widthDocUnit, (int R, int G, int B) color)
             if (pts.Count < 2) return null;
             // The closed flag is decided before the duplicate end points are removed, using the
             // same 0.1 mm rule as ShapesTouchGeom.
-            bool closed = pts.Count >= 3 && Dist2(pts[0], pts[pts.Count - 1]) < 0.1;
+            bool closed = pts.Count >= 3 && Distance(pts[0], pts[pts.Count - 1]) < 0.1;
             // dedup
             while (pts.Count > 1 && Math.Abs(pts[0].X - pts[pts.Count-1].X) < 1e-6 &&
                    Math.Abs(pts[0].Y - pts[pts.Count-1].Y) < 1e-6)
@@ -1278,9 +1278,9 @@ double widthDocUnit, (int R, int G, int B) color)
     }
 
     /// <summary>
-    /// The result is the Euclidean distance, not its square, despite the name.
+    /// The result is the Euclidean distance, not its square.
     /// </summary>
-    private static double Dist2((double X, double Y) a, (double X, double Y) b)
+    private static double Distance((double X, double Y) a, (double X, double Y) b)
         => Math.Sqrt(Math.Pow(a.X - b.X, 2) + Math.Pow(a.Y - b.Y, 2));
 
     /// <summary>
@@ -1294,7 +1294,7 @@ double widthDocUnit, (int R, int G, int B) color)
         // Drop the repeated closing point(s) from a copy, so the caller's list keeps them. The
         // loop stops once one point remains.
         var pts = new List<(double X, double Y)>(poly);
-        while (pts.Count > 1 && Dist2(pts[0], pts[pts.Count - 1]) < 1e-6)
+        while (pts.Count > 1 && Distance(pts[0], pts[pts.Count - 1]) < 1e-6)
             pts.RemoveAt(pts.Count - 1);
         int n = pts.Count;
         // Fewer than three distinct points cannot be inset and return null.
@@ -1573,12 +1573,12 @@ double widthDocUnit, (int R, int G, int B) color)
         IEnumerable<(double X, double Y)> centers, double diameterMm)
     {
         var curve = _app.CreateCurve(Doc);
-        // d holds the radius in document units, not the diameter.
-        double d = MmToDocUnit(diameterMm / 2.0);
+        // The radius is in document units.
+        double radius = MmToDocUnit(diameterMm / 2.0);
         int count = 0;
         foreach (var c in centers ?? Enumerable.Empty<(double X, double Y)>())
         {
-            curve.AppendSubpathCircle(MmToDocUnit(c.X), MmToDocUnit(c.Y), d);
+            curve.AppendSubpathCircle(MmToDocUnit(c.X), MmToDocUnit(c.Y), radius);
             count++;
         }
         // No centres means no shape, although an empty curve has already been created.
