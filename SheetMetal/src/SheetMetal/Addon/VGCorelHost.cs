@@ -1157,10 +1157,10 @@ double widthDocUnit, (int R, int G, int B) color)
             // Fast bounding-box rejection
             double aMinX = d1.Min(static p => p.X), aMaxX = d1.Max(static p => p.X);
             double aMinY = d1.Min(static p => p.Y), aMaxY = d1.Max(static p => p.Y);
-            double b2MinX = d2.Min(static p => p.X), b2MaxX = d2.Max(static p => p.X);
-            double b2MinY = d2.Min(static p => p.Y), b2MaxY = d2.Max(static p => p.Y);
-            if (aMaxX < b2MinX || b2MaxX < aMinX ||
-                aMaxY < b2MinY || b2MaxY < aMinY) return false;
+            double bMinX = d2.Min(static p => p.X), bMaxX = d2.Max(static p => p.X);
+            double bMinY = d2.Min(static p => p.Y), bMaxY = d2.Max(static p => p.Y);
+            if (aMaxX < bMinX || bMaxX < aMinX ||
+                aMaxY < bMinY || bMaxY < aMinY) return false;
 
             // Convert to edge lists and test every a-edge x b-edge segment pair
             int n1 = d1.Count, n2 = d2.Count;
@@ -1460,13 +1460,13 @@ double widthDocUnit, (int R, int G, int B) color)
     /// axis (X when horizontal, Y otherwise), each on the point chain.
     /// </summary>
     private static void PlaceHolesAlongSegments(List<(double X, double Y)> result,
-        List<(double X, double Y)> segs, int count, bool horizontal)
+        List<(double X, double Y)> points, int count, bool horizontal)
     {
         // At least two points are needed to form a pair.
-        if (count <= 0 || segs.Count < 2) return;
-        double min = horizontal ? segs[0].X : segs[0].Y;
+        if (count <= 0 || points.Count < 2) return;
+        double min = horizontal ? points[0].X : points[0].Y;
         double max = min;
-        foreach (var s in segs)
+        foreach (var s in points)
         {
             double v0 = horizontal ? s.X : s.Y;
             if (v0 < min) min = v0;
@@ -1483,7 +1483,7 @@ double widthDocUnit, (int R, int G, int B) color)
             // Holes are centred in equal slots across the span. For a span of 100 and count 4 the
             // targets are 12.5, 37.5, 62.5 and 87.5.
             double target = min + (i + 0.5) * step;
-            var q = PointAtAlongAxis(segs, horizontal, target);
+            var q = PointAtAlongAxis(points, horizontal, target);
             // A target that no pair spans is dropped, so fewer than count holes can come back.
             if (q.HasValue)
                 result.Add(horizontal ? (target, q.Value) : (q.Value, target));
@@ -1495,12 +1495,12 @@ double widthDocUnit, (int R, int G, int B) color)
     /// pair that spans the given axis position.
     /// </summary>
     private static double? PointAtAlongAxis(
-        List<(double X, double Y)> segs,
+        List<(double X, double Y)> points,
         bool horizontal, double axis)
     {
-        for (int i = 0; i < segs.Count - 1; i++)
+        for (int i = 0; i < points.Count - 1; i++)
         {
-            var p0 = segs[i]; var p1 = segs[i + 1];
+            var p0 = points[i]; var p1 = points[i + 1];
             double v0 = horizontal ? p0.X : p0.Y;
             double v1 = horizontal ? p1.X : p1.Y;
             double q0 = horizontal ? p0.Y : p0.X;
