@@ -22,11 +22,9 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
     {
         get
         {
-            Corel.Interop.VGCore.Document document;
             // This is read fresh on each access, so it always refers to whichever document is
             // active at that moment.
-            document = _app.ActiveDocument;
-            return (document);
+            return _app.ActiveDocument;
         }
     }
 
@@ -34,11 +32,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
     {
         get
         {
-            Corel.Interop.VGCore.Page page;
-            Corel.Interop.VGCore.Layers layers;
-            page = this.Doc.ActivePage;
-            layers = page.Layers;
-            return (layers);
+            return this.Doc.ActivePage.Layers;
         }
     }
 
@@ -118,7 +112,6 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         Corel.Interop.VGCore.Shape selection;
         Corel.Interop.VGCore.Shapes shapes;
         Corel.Interop.VGCore.Shape s;
-        Corel.Interop.VGCore.SubPath? firstSub = null;
         selection = this._app.ActiveSelection;
         if (selection is null)
         {
@@ -139,9 +132,8 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         {
             return Array.Empty<(double X, double Y)>();
         }
-        firstSub = subPaths[1];
         // Only the first subpath is flattened, with a 0.05 mm tolerance.
-        return flatten(firstSub, 0.05);
+        return flatten(subPaths[1], 0.05);
     }
 
     //============================================================================
@@ -962,7 +954,7 @@ double wMm, double hMm, string lineStyle = "Solid")
 double fontSizePt)
     {
         var lyr = LayerByName(layer);
-        var shape = lyr.CreateArtisticText(MmToDocUnit(xMm), MmToDocUnit(yMm), text,
+        return lyr.CreateArtisticText(MmToDocUnit(xMm), MmToDocUnit(yMm), text,
             Corel.Interop.VGCore.cdrTextLanguage.cdrLanguageNone,
             Corel.Interop.VGCore.cdrTextCharSet.cdrCharSetDefault,
             Localization.StringTable.TextResource109(), (float)fontSizePt,
@@ -970,7 +962,6 @@ double fontSizePt)
             Corel.Interop.VGCore.cdrTriState.cdrFalse,
             Corel.Interop.VGCore.cdrFontLine.cdrNoFontLine,
             Corel.Interop.VGCore.cdrAlignment.cdrLeftAlignment);
-        return shape;
     }
 
     public Corel.Interop.VGCore.Shape SetOutline(Corel.Interop.VGCore.Shape sh, string lineStyle,
@@ -1447,8 +1438,7 @@ double widthDocUnit, (int R, int G, int B) color)
             {
                 // The snap measures against the original outline, not the inset, so the final
                 // centres sit marginMm from the real edge.
-                var snapped = SnapToInteriorPoint(c, outline, marginMm);
-                centers.Add(snapped);
+                centers.Add(SnapToInteriorPoint(c, outline, marginMm));
             }
         }
         catch { }
