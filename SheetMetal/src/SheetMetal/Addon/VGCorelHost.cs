@@ -275,8 +275,8 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         {
             // The indices wrap around, so the first edge's C1 uses the last edge and the last
             // edge's C2 uses the first. Open subpaths are treated as if closed.
-            int pi = (i - 1 + segEntries.Count) % segEntries.Count;
-            double c1 = HostAngleBetween(segEntries[pi].EndDir, segEntries[i].StartDir);
+            int prev = (i - 1 + segEntries.Count) % segEntries.Count;
+            double c1 = HostAngleBetween(segEntries[prev].EndDir, segEntries[i].StartDir);
             double c2 = HostAngleBetween(segEntries[i].EndDir, segEntries[(i + 1) % segEntries.Count].StartDir);
             result.Add((segEntries[i].Start, segEntries[i].End, segEntries[i].SegLenMm, c1, c2));
         }
