@@ -22,11 +22,9 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
     {
         get
         {
-            Corel.Interop.VGCore.Document document;
             // This is read fresh on each access, so it always refers to whichever document is
             // active at that moment.
-            document = _app.ActiveDocument;
-            return (document);
+            return _app.ActiveDocument;
         }
     }
 
@@ -34,11 +32,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
     {
         get
         {
-            Corel.Interop.VGCore.Page page;
-            Corel.Interop.VGCore.Layers layers;
-            page = this.Doc.ActivePage;
-            layers = page.Layers;
-            return (layers);
+            return this.Doc.ActivePage.Layers;
         }
     }
 
@@ -115,16 +109,15 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
     //============================================================================
     public IReadOnlyList<(double X, double Y)> GetFirstPolylineMm()
     {
-        Corel.Interop.VGCore.Shape shape;
+        Corel.Interop.VGCore.Shape selection;
         Corel.Interop.VGCore.Shapes shapes;
         Corel.Interop.VGCore.Shape s;
-        Corel.Interop.VGCore.SubPath? firstSub = null;
-        shape = this._app.ActiveSelection;
-        if (shape is null)
+        selection = this._app.ActiveSelection;
+        if (selection is null)
         {
             return Array.Empty<(double X, double Y)>();
         }
-        shapes = shape.Shapes;
+        shapes = selection.Shapes;
         if (shapes.Count < 1)
         {
             return Array.Empty<(double X, double Y)>();
@@ -139,9 +132,8 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         {
             return Array.Empty<(double X, double Y)>();
         }
-        firstSub = subPaths[1];
         // Only the first subpath is flattened, with a 0.05 mm tolerance.
-        return flatten(firstSub, 0.05);
+        return flatten(subPaths[1], 0.05);
     }
 
     //============================================================================
@@ -211,16 +203,16 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
     ///  - corner2Deg  : turning angle at the END of this edge
     /// Source: CDR segment data (line/curve segments taken as whole segments).
     /// </summary>
-       public List<((double X, double Y) St, (double X, double Y) En, double LenMm, double C1, double C2)>
+       public List<((double X, double Y) Start, (double X, double Y) End, double LenMm, double C1, double C2)>
         GetShapeEdgeDataMm(Corel.Interop.VGCore.Shape s) => GetShapeEdgeDataMm(s, 1);
 
     /// <summary>
     /// Subpath-aware version: parses only the specified 1-based subpath index.
     /// </summary>
-    public List<((double X, double Y) St, (double X, double Y) En, double LenMm, double C1, double C2)>
+    public List<((double X, double Y) Start, (double X, double Y) End, double LenMm, double C1, double C2)>
         GetShapeEdgeDataMm(Corel.Interop.VGCore.Shape s, int subPathIndex)
     {
-        var result = new List<((double X, double Y) St, (double X, double Y) En, double LenMm, double C1, double C2)>();
+        var result = new List<((double X, double Y) Start, (double X, double Y) End, double LenMm, double C1, double C2)>();
         if (s is null || s.Curve is null) return result;
         var subs = s.Curve.SubPaths;
         if (subs.Count < 1) return result;
@@ -228,23 +220,23 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         var segs = subs[subPathIndex].Segments;
 
         // Per segment: start, end, flattened length, leaving direction and arriving direction
-        var segEntries = new List<((double X, double Y) St, (double X, double Y) En,
+        var segEntries = new List<((double X, double Y) Start, (double X, double Y) End,
                                     double SegLenMm, (double X, double Y) StartDir, (double X, double Y) EndDir)>();
         for (int i = 1; i <= segs.Count; i++)
         {
             var seg = segs[i];
-            var stP = nodeXY(seg.StartNode);
-            var enP = nodeXY(seg.EndNode);
-            var curvePts = new List<(double X, double Y)> { stP };
+            var start = nodeXY(seg.StartNode);
+            var end = nodeXY(seg.EndNode);
+            var curvePts = new List<(double X, double Y)> { start };
             if (seg.Type == Corel.Interop.VGCore.cdrSegmentType.cdrCurveSegment)
             {
-                var cp1 = cpNode(seg.StartingControlPointX, seg.StartingControlPointY);
-                var cp2 = cpNode(seg.EndingControlPointX, seg.EndingControlPointY);
-                flattenBezier(stP, cp1, cp2, enP, curvePts, 0.05);
+                var cp1 = controlPointXY(seg.StartingControlPointX, seg.StartingControlPointY);
+                var cp2 = controlPointXY(seg.EndingControlPointX, seg.EndingControlPointY);
+                flattenBezier(start, cp1, cp2, end, curvePts, 0.05);
             }
             else
             {
-                curvePts.Add(enP);
+                curvePts.Add(end);
             }
             // Segment length as the chord-length sum over the flattened points
             double segLen = 0;
@@ -256,17 +248,17 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
                 double dyc = curvePts[j].Y - curvePts[j - 1].Y;
                 segLen += Math.Sqrt(dxc * dxc + dyc * dyc);
             }
-            (double X, double Y) chord = (enP.X - stP.X, enP.Y - stP.Y);
+            (double X, double Y) chord = (end.X - start.X, end.Y - start.Y);
             var startDir = chord;
             var endDir = chord;
             if (seg.Type == Corel.Interop.VGCore.cdrSegmentType.cdrCurveSegment)
             {
-                var cp1 = cpNode(seg.StartingControlPointX, seg.StartingControlPointY);
-                var cp2 = cpNode(seg.EndingControlPointX, seg.EndingControlPointY);
+                var cp1 = controlPointXY(seg.StartingControlPointX, seg.StartingControlPointY);
+                var cp2 = controlPointXY(seg.EndingControlPointX, seg.EndingControlPointY);
                 // A Bezier leaves its start toward the first control point and arrives at its end
                 // from the second, so these are the true end tangents, not the chord.
-                startDir = (cp1.X - stP.X, cp1.Y - stP.Y);
-                endDir = (enP.X - cp2.X, enP.Y - cp2.Y);
+                startDir = (cp1.X - start.X, cp1.Y - start.Y);
+                endDir = (end.X - cp2.X, end.Y - cp2.Y);
                 // A control point sitting on its node gives a zero tangent. The chord direction is
                 // used instead so that the angle stays defined.
                 if (VectorLength(startDir) < 1e-6)
@@ -274,7 +266,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
                 if (VectorLength(endDir) < 1e-6)
                     endDir = chord;
             }
-            segEntries.Add((stP, enP, segLen, startDir, endDir));
+            segEntries.Add((start, end, segLen, startDir, endDir));
         }
 
         // C1 = turning angle from the previous segment's arriving direction to this leaving direction
@@ -283,10 +275,10 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         {
             // The indices wrap around, so the first edge's C1 uses the last edge and the last
             // edge's C2 uses the first. Open subpaths are treated as if closed.
-            int pi = (i - 1 + segEntries.Count) % segEntries.Count;
-            double c1 = HostAngleBetween(segEntries[pi].EndDir, segEntries[i].StartDir);
+            int prev = (i - 1 + segEntries.Count) % segEntries.Count;
+            double c1 = HostAngleBetween(segEntries[prev].EndDir, segEntries[i].StartDir);
             double c2 = HostAngleBetween(segEntries[i].EndDir, segEntries[(i + 1) % segEntries.Count].StartDir);
-            result.Add((segEntries[i].St, segEntries[i].En, segEntries[i].SegLenMm, c1, c2));
+            result.Add((segEntries[i].Start, segEntries[i].End, segEntries[i].SegLenMm, c1, c2));
         }
         return result;
     }
@@ -334,8 +326,8 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
             }
             if (seg.Type is Corel.Interop.VGCore.cdrSegmentType.cdrCurveSegment)
             {
-                var cp1 = cpNode(seg.StartingControlPointX, seg.StartingControlPointY);
-                var cp2 = cpNode(seg.EndingControlPointX, seg.EndingControlPointY);
+                var cp1 = controlPointXY(seg.StartingControlPointX, seg.StartingControlPointY);
+                var cp2 = controlPointXY(seg.EndingControlPointX, seg.EndingControlPointY);
                 var p3 = nodeXY(seg.EndNode);
                 flattenBezier(start, cp1, cp2, p3, outPts, tol);
             }
@@ -360,7 +352,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
     private (double X, double Y) nodeXY(Corel.Interop.VGCore.Node n)
         => (DocUnitToMm(n.PositionX), DocUnitToMm(n.PositionY));
 
-    private (double X, double Y) cpNode(double x, double y)
+    private (double X, double Y) controlPointXY(double x, double y)
         => (DocUnitToMm(x), DocUnitToMm(y));
 
     // Recursive Bezier flattening by midpoint subdivision
@@ -445,10 +437,10 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         if (pointsMm.Count < 2)
             return null;
         var curve = this._app.CreateCurve(Doc);
-        var start = curve.CreateSubPath(MmToDocUnit(pointsMm[0].X), MmToDocUnit(pointsMm[0].Y));
+        var subPath = curve.CreateSubPath(MmToDocUnit(pointsMm[0].X), MmToDocUnit(pointsMm[0].Y));
         for (int i = 1; i < pointsMm.Count; i++)
         {
-            start.AppendLineSegment(MmToDocUnit(pointsMm[i].X), MmToDocUnit(pointsMm[i].Y), false);
+            subPath.AppendLineSegment(MmToDocUnit(pointsMm[i].X), MmToDocUnit(pointsMm[i].Y), false);
         }
         if (closed)
         {
@@ -564,16 +556,16 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
 
         // A polyline whose ends meet is treated as closed
         var pts = polyline;
-        // Dist2 returns the distance itself, not its square, so ends closer than 0.1 mm count as
+        // Distance returns the distance itself, not its square, so ends closer than 0.1 mm count as
         // closed.
-        bool isClosed = Dist2(pts[0], pts[pts.Count - 1]) < 0.1;
+        bool isClosed = Distance(pts[0], pts[pts.Count - 1]) < 0.1;
         int n = pts.Count;
         if (n < 2) return null;
 
         // Cumulative arc length
         double[] cumLen = new double[n];
         for (int i = 1; i < n; i++)
-            cumLen[i] = cumLen[i - 1] + Dist2(pts[i - 1], pts[i]);
+            cumLen[i] = cumLen[i - 1] + Distance(pts[i - 1], pts[i]);
         double total = cumLen[n - 1];
         // A closed path needs room for one dash plus one gap, and an open path for one dash plus
         // both end clearances. With 15, 5 and 5 mm that is 20 mm in both cases.
@@ -660,7 +652,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         if (n < 2) return false;
         double[] cumLen = new double[n];
         for (int i = 1; i < n; i++)
-            cumLen[i] = cumLen[i - 1] + Dist2(pts[i - 1], pts[i]);
+            cumLen[i] = cumLen[i - 1] + Distance(pts[i - 1], pts[i]);
         double total = cumLen[n - 1];
         double step = segmentLengthMm + gapMm;
         double startDist = endGapMm;
@@ -805,8 +797,8 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
             sr.Add(sh);
         // Because the selection was cleared first, the active selection is exactly this range.
         sr.AddToSelection(); // makes the range the active selection
-        var last = valid[0];
-        _app.ActiveSelection.Weld(last, false, false);
+        var first = valid[0];
+        _app.ActiveSelection.Weld(first, false, false);
         // After weld the selection contains the welded result.
         try
         {
@@ -817,7 +809,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
         }
         catch { }
         // This is reached only when the selection cannot be read or is empty afterwards.
-        return last;
+        return first;
     }
 
     /// <summary>
@@ -855,15 +847,15 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
             MmToDocUnit(maxX - minX), MmToDocUnit(maxY - minY), 0, 0, 0, 0);
 
         // 2) a fresh copy of the source shape
-        var rectSource = source.Duplicate(0, 0);
+        var sourceCopy = source.Duplicate(0, 0);
 
         // 3) Clear selection, add BOTH shapes to the selection.
         TryClearSelection();
-        rectSource.AddToSelection();
+        sourceCopy.AddToSelection();
         rectBounding.AddToSelection();
 
         // 4) Shape.Intersect(other, leaveSource, leaveTarget) of the rectangle with the copy.
-        Corel.Interop.VGCore.Shape? result = rectBounding.Intersect(rectSource, false, true);
+        Corel.Interop.VGCore.Shape? result = rectBounding.Intersect(sourceCopy, false, true);
 
         // 5) without a returned shape, the result is read from the ACTIVE SELECTION
         try
@@ -880,7 +872,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
 
         // When no shape can be read from the selection, the duplicate is returned instead.
         if (result == null)
-            result = rectSource;
+            result = sourceCopy;
 
         // 6) make sure the result lives on the target layer
         try
@@ -962,7 +954,7 @@ double wMm, double hMm, string lineStyle = "Solid")
 double fontSizePt)
     {
         var lyr = LayerByName(layer);
-        var shape = lyr.CreateArtisticText(MmToDocUnit(xMm), MmToDocUnit(yMm), text,
+        return lyr.CreateArtisticText(MmToDocUnit(xMm), MmToDocUnit(yMm), text,
             Corel.Interop.VGCore.cdrTextLanguage.cdrLanguageNone,
             Corel.Interop.VGCore.cdrTextCharSet.cdrCharSetDefault,
             Localization.StringTable.TextResource109(), (float)fontSizePt,
@@ -970,7 +962,6 @@ double fontSizePt)
             Corel.Interop.VGCore.cdrTriState.cdrFalse,
             Corel.Interop.VGCore.cdrFontLine.cdrNoFontLine,
             Corel.Interop.VGCore.cdrAlignment.cdrLeftAlignment);
-        return shape;
     }
 
     public Corel.Interop.VGCore.Shape SetOutline(Corel.Interop.VGCore.Shape sh, string lineStyle,
@@ -1141,8 +1132,8 @@ double widthDocUnit, (int R, int G, int B) color)
             // ignored.
             var p1 = GetShapePolylineMm(a).ToList();
             var p2 = GetShapePolylineMm(b).ToList();
-            bool closed1 = p1.Count >= 3 && Dist2(p1[0], p1[p1.Count - 1]) < 0.1;
-            bool closed2 = p2.Count >= 3 && Dist2(p2[0], p2[p2.Count - 1]) < 0.1;
+            bool closed1 = p1.Count >= 3 && Distance(p1[0], p1[p1.Count - 1]) < 0.1;
+            bool closed2 = p2.Count >= 3 && Distance(p2[0], p2[p2.Count - 1]) < 0.1;
             // Deduplicate closed polylines
             var d1 = new List<(double X, double Y)>(p1);
             var d2 = new List<(double X, double Y)>(p2);
@@ -1157,10 +1148,10 @@ double widthDocUnit, (int R, int G, int B) color)
             // Fast bounding-box rejection
             double aMinX = d1.Min(static p => p.X), aMaxX = d1.Max(static p => p.X);
             double aMinY = d1.Min(static p => p.Y), aMaxY = d1.Max(static p => p.Y);
-            double b2MinX = d2.Min(static p => p.X), b2MaxX = d2.Max(static p => p.X);
-            double b2MinY = d2.Min(static p => p.Y), b2MaxY = d2.Max(static p => p.Y);
-            if (aMaxX < b2MinX || b2MaxX < aMinX ||
-                aMaxY < b2MinY || b2MaxY < aMinY) return false;
+            double bMinX = d2.Min(static p => p.X), bMaxX = d2.Max(static p => p.X);
+            double bMinY = d2.Min(static p => p.Y), bMaxY = d2.Max(static p => p.Y);
+            if (aMaxX < bMinX || bMaxX < aMinX ||
+                aMaxY < bMinY || bMaxY < aMinY) return false;
 
             // Convert to edge lists and test every a-edge x b-edge segment pair
             int n1 = d1.Count, n2 = d2.Count;
@@ -1212,7 +1203,7 @@ double widthDocUnit, (int R, int G, int B) color)
             if (pts.Count < 2) return null;
             // The closed flag is decided before the duplicate end points are removed, using the
             // same 0.1 mm rule as ShapesTouchGeom.
-            bool closed = pts.Count >= 3 && Dist2(pts[0], pts[pts.Count - 1]) < 0.1;
+            bool closed = pts.Count >= 3 && Distance(pts[0], pts[pts.Count - 1]) < 0.1;
             // dedup
             while (pts.Count > 1 && Math.Abs(pts[0].X - pts[pts.Count-1].X) < 1e-6 &&
                    Math.Abs(pts[0].Y - pts[pts.Count-1].Y) < 1e-6)
@@ -1278,9 +1269,9 @@ double widthDocUnit, (int R, int G, int B) color)
     }
 
     /// <summary>
-    /// The result is the Euclidean distance, not its square, despite the name.
+    /// The result is the Euclidean distance, not its square.
     /// </summary>
-    private static double Dist2((double X, double Y) a, (double X, double Y) b)
+    private static double Distance((double X, double Y) a, (double X, double Y) b)
         => Math.Sqrt(Math.Pow(a.X - b.X, 2) + Math.Pow(a.Y - b.Y, 2));
 
     /// <summary>
@@ -1294,7 +1285,7 @@ double widthDocUnit, (int R, int G, int B) color)
         // Drop the repeated closing point(s) from a copy, so the caller's list keeps them. The
         // loop stops once one point remains.
         var pts = new List<(double X, double Y)>(poly);
-        while (pts.Count > 1 && Dist2(pts[0], pts[pts.Count - 1]) < 1e-6)
+        while (pts.Count > 1 && Distance(pts[0], pts[pts.Count - 1]) < 1e-6)
             pts.RemoveAt(pts.Count - 1);
         int n = pts.Count;
         // Fewer than three distinct points cannot be inset and return null.
@@ -1447,8 +1438,7 @@ double widthDocUnit, (int R, int G, int B) color)
             {
                 // The snap measures against the original outline, not the inset, so the final
                 // centres sit marginMm from the real edge.
-                var snapped = SnapToInteriorPoint(c, outline, marginMm);
-                centers.Add(snapped);
+                centers.Add(SnapToInteriorPoint(c, outline, marginMm));
             }
         }
         catch { }
@@ -1460,13 +1450,13 @@ double widthDocUnit, (int R, int G, int B) color)
     /// axis (X when horizontal, Y otherwise), each on the point chain.
     /// </summary>
     private static void PlaceHolesAlongSegments(List<(double X, double Y)> result,
-        List<(double X, double Y)> segs, int count, bool horizontal)
+        List<(double X, double Y)> points, int count, bool horizontal)
     {
         // At least two points are needed to form a pair.
-        if (count <= 0 || segs.Count < 2) return;
-        double min = horizontal ? segs[0].X : segs[0].Y;
+        if (count <= 0 || points.Count < 2) return;
+        double min = horizontal ? points[0].X : points[0].Y;
         double max = min;
-        foreach (var s in segs)
+        foreach (var s in points)
         {
             double v0 = horizontal ? s.X : s.Y;
             if (v0 < min) min = v0;
@@ -1483,7 +1473,7 @@ double widthDocUnit, (int R, int G, int B) color)
             // Holes are centred in equal slots across the span. For a span of 100 and count 4 the
             // targets are 12.5, 37.5, 62.5 and 87.5.
             double target = min + (i + 0.5) * step;
-            var q = PointAtAlongAxis(segs, horizontal, target);
+            var q = PointAtAlongAxis(points, horizontal, target);
             // A target that no pair spans is dropped, so fewer than count holes can come back.
             if (q.HasValue)
                 result.Add(horizontal ? (target, q.Value) : (q.Value, target));
@@ -1495,12 +1485,12 @@ double widthDocUnit, (int R, int G, int B) color)
     /// pair that spans the given axis position.
     /// </summary>
     private static double? PointAtAlongAxis(
-        List<(double X, double Y)> segs,
+        List<(double X, double Y)> points,
         bool horizontal, double axis)
     {
-        for (int i = 0; i < segs.Count - 1; i++)
+        for (int i = 0; i < points.Count - 1; i++)
         {
-            var p0 = segs[i]; var p1 = segs[i + 1];
+            var p0 = points[i]; var p1 = points[i + 1];
             double v0 = horizontal ? p0.X : p0.Y;
             double v1 = horizontal ? p1.X : p1.Y;
             double q0 = horizontal ? p0.Y : p0.X;
@@ -1573,12 +1563,12 @@ double widthDocUnit, (int R, int G, int B) color)
         IEnumerable<(double X, double Y)> centers, double diameterMm)
     {
         var curve = _app.CreateCurve(Doc);
-        // d holds the radius in document units, not the diameter.
-        double d = MmToDocUnit(diameterMm / 2.0);
+        // The radius is in document units.
+        double radius = MmToDocUnit(diameterMm / 2.0);
         int count = 0;
         foreach (var c in centers ?? Enumerable.Empty<(double X, double Y)>())
         {
-            curve.AppendSubpathCircle(MmToDocUnit(c.X), MmToDocUnit(c.Y), d);
+            curve.AppendSubpathCircle(MmToDocUnit(c.X), MmToDocUnit(c.Y), radius);
             count++;
         }
         // No centres means no shape, although an empty curve has already been created.
