@@ -338,11 +338,11 @@ namespace SheetMetal.Addon
                 (left + (point.X - sourceMinX) * scaleX, bottom + (point.Y - sourceMinY) * scaleY);
         }
 
-        private sealed class HostContext
+        private sealed class ShapeQueries
         {
             public VGCorelHost host;
 
-            public bool IsWithinSheet(Shape shape) => HasClosedSubPath(host, shape);
+            public bool HasClosedArea(Shape shape) => HasClosedSubPath(host, shape);
 
             /// <summary>(minX, minY, maxX, maxY) in mm.</summary>
             public (double, double, double, double) ShapeBoundsMm(Shape shape)
@@ -355,9 +355,9 @@ namespace SheetMetal.Addon
             public IEnumerable<((double, double), (double, double))> ShapeEdges(Shape shape) => GetSegmentPairs(shape, host);
         }
 
-        private sealed class DelegateCache
+        private sealed class ShapeTypeFilter
         {
-            public static readonly DelegateCache Instance = new DelegateCache();
+            public static readonly ShapeTypeFilter Instance = new ShapeTypeFilter();
 
             /// <summary>A shape whose type cannot be read is kept, as FlattenShapes keeps it.</summary>
             public bool IsNonGroupShape(Shape shape)

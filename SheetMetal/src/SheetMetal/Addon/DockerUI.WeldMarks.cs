@@ -193,7 +193,7 @@ namespace SheetMetal.Addon
 
             try
             {
-                var context = new HostContext();
+                var context = new ShapeQueries();
                 context.host = new VGCorelHost(_app);
                 using (context.host.BeginUndoScope(Strings.TextResource262()))
                 {
@@ -218,9 +218,9 @@ namespace SheetMetal.Addon
                         }
                     }
 
-                    // Only shapes within the sheet take part in joint finding and welding. The
+                    // Only shapes with a closed area take part in joint finding and welding. The
                     // rest are carried along untouched and regrouped with the result at the end.
-                    var parts = shapes.Where(context.IsWithinSheet).ToList();
+                    var parts = shapes.Where(context.HasClosedArea).ToList();
                     var others = shapes.Except(parts).ToList();
                     // Welding needs at least two parts. With fewer, the method stops before any
                     // progress window opens.
@@ -491,7 +491,7 @@ namespace SheetMetal.Addon
                 }
             }
             // Distinct removes a shape reached through more than one selected parent.
-            return result.Where(DelegateCache.Instance.IsNonGroupShape).Distinct().ToList();
+            return result.Where(ShapeTypeFilter.Instance.IsNonGroupShape).Distinct().ToList();
         }
 
         private static void CollectLeafShapes(Shape shape, ICollection<Shape> target)
