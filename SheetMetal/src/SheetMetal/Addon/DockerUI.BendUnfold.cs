@@ -252,9 +252,9 @@ namespace SheetMetal.Addon
                                 bounds.markShapes = new List<Shape>();
                                 // This is the mark length in millimetres, the same 10 used for the
                                 // L hints in the polyline path.
-                                bounds.mLen = 10;
-                                bounds.hasSecL = options.secondaryLR > 0;
-                                bounds.hasSecT = options.secondaryTB > 0;
+                                bounds.markLength = 10;
+                                bounds.hasSecondaryLR = options.secondaryLR > 0;
+                                bounds.hasSecondaryTB = options.secondaryTB > 0;
                                 // Marks go on the shape's own layer when it has one, falling back
                                 // to the add-in layer.
                                 bounds.markLayer = origin.origShape.Layer?.Name ?? context.layer;

@@ -302,8 +302,8 @@ namespace SheetMetal.Addon
         {
             public double leftMm, rightMm, topMm, botMm;
             public List<Shape> weldParts, markShapes;
-            public double mLen;
-            public bool hasSecL, hasSecT;
+            public double markLength;
+            public bool hasSecondaryLR, hasSecondaryTB;
             public string markLayer;
         }
 

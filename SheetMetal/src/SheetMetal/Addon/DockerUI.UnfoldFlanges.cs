@@ -35,13 +35,13 @@ namespace SheetMetal.Addon
                 // secondary flange. Top and bottom are not affected by promoBar.
                 if (!profile.promoBar)
                 {
-                    // The marks run mLen inward from each corner along the fold line, one from the
+                    // The marks run markLength inward from each corner along the fold line, one from the
                     // top and one from the bottom.
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.topMm), (metrics.leftMm, metrics.topMm - metrics.mLen), (255, 0, 0), 1.0));
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.botMm), (metrics.leftMm, metrics.botMm + metrics.mLen), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.topMm), (metrics.leftMm, metrics.topMm - metrics.markLength), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.botMm), (metrics.leftMm, metrics.botMm + metrics.markLength), (255, 0, 0), 1.0));
                 }
 
-                if (metrics.hasSecL && !profile.promoBar)
+                if (metrics.hasSecondaryLR && !profile.promoBar)
                 {
                     double a = profile.flangeW, b = profile.secondaryLR;
                     if (profile.chamfer)
@@ -77,8 +77,8 @@ namespace SheetMetal.Addon
                     }
                     // These marks sit on the fold between the primary and secondary flange at
                     // leftMm - flangeW.
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm - profile.flangeW, metrics.topMm), (metrics.leftMm - profile.flangeW, metrics.topMm - metrics.mLen), (255, 0, 0), 1.0));
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm - profile.flangeW, metrics.botMm), (metrics.leftMm - profile.flangeW, metrics.botMm + metrics.mLen), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm - profile.flangeW, metrics.topMm), (metrics.leftMm - profile.flangeW, metrics.topMm - metrics.markLength), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm - profile.flangeW, metrics.botMm), (metrics.leftMm - profile.flangeW, metrics.botMm + metrics.markLength), (255, 0, 0), 1.0));
                 }
             }
             if (right)
@@ -95,11 +95,11 @@ namespace SheetMetal.Addon
 
                 if (!profile.promoBar)
                 {
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm, metrics.topMm), (metrics.rightMm, metrics.topMm - metrics.mLen), (255, 0, 0), 1.0));
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm, metrics.botMm), (metrics.rightMm, metrics.botMm + metrics.mLen), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm, metrics.topMm), (metrics.rightMm, metrics.topMm - metrics.markLength), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm, metrics.botMm), (metrics.rightMm, metrics.botMm + metrics.markLength), (255, 0, 0), 1.0));
                 }
 
-                if (metrics.hasSecL && !profile.promoBar)
+                if (metrics.hasSecondaryLR && !profile.promoBar)
                 {
                     double a = profile.flangeW, b = profile.secondaryLR;
                     if (profile.chamfer)
@@ -127,8 +127,8 @@ namespace SheetMetal.Addon
                         var sec = corel.host.CreatePolyline(corel.layer, pts, true, Localization.StringTable.TextResource145());
                         if (sec != null) { corel.host.CopyOutline(sec, orig.origShape); metrics.weldParts.Add(sec); }
                     }
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm + profile.flangeW, metrics.topMm), (metrics.rightMm + profile.flangeW, metrics.topMm - metrics.mLen), (255, 0, 0), 1.0));
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm + profile.flangeW, metrics.botMm), (metrics.rightMm + profile.flangeW, metrics.botMm + metrics.mLen), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm + profile.flangeW, metrics.topMm), (metrics.rightMm + profile.flangeW, metrics.topMm - metrics.markLength), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm + profile.flangeW, metrics.botMm), (metrics.rightMm + profile.flangeW, metrics.botMm + metrics.markLength), (255, 0, 0), 1.0));
                 }
             }
             if (top)
@@ -143,13 +143,13 @@ namespace SheetMetal.Addon
                 }, true, Localization.StringTable.TextResource145());
                 if (shp != null) { corel.host.CopyOutline(shp, orig.origShape); metrics.weldParts.Add(shp); }
 
-                // Top and bottom marks run horizontally, mLen inward from each corner.
-                metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.topMm), (metrics.leftMm + metrics.mLen, metrics.topMm), (255, 0, 0), 1.0));
-                metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.mLen, metrics.topMm), (metrics.rightMm, metrics.topMm), (255, 0, 0), 1.0));
+                // Top and bottom marks run horizontally, markLength inward from each corner.
+                metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.topMm), (metrics.leftMm + metrics.markLength, metrics.topMm), (255, 0, 0), 1.0));
+                metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.markLength, metrics.topMm), (metrics.rightMm, metrics.topMm), (255, 0, 0), 1.0));
 
-                // Top and bottom secondaries depend on hasSecT and secondaryTB, separate from the
+                // Top and bottom secondaries depend on hasSecondaryTB and secondaryTB, separate from the
                 // left and right settings.
-                if (metrics.hasSecT)
+                if (metrics.hasSecondaryTB)
                 {
                     double a = profile.flangeW, b = profile.secondaryTB;
                     if (profile.chamfer)
@@ -178,8 +178,8 @@ namespace SheetMetal.Addon
                         var sec = corel.host.CreatePolyline(corel.layer, pts, true, Localization.StringTable.TextResource145());
                         if (sec != null) { corel.host.CopyOutline(sec, orig.origShape); metrics.weldParts.Add(sec); }
                     }
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.topMm + profile.flangeW), (metrics.leftMm + metrics.mLen, metrics.topMm + profile.flangeW), (255, 0, 0), 1.0));
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.mLen, metrics.topMm + profile.flangeW), (metrics.rightMm, metrics.topMm + profile.flangeW), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.topMm + profile.flangeW), (metrics.leftMm + metrics.markLength, metrics.topMm + profile.flangeW), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.markLength, metrics.topMm + profile.flangeW), (metrics.rightMm, metrics.topMm + profile.flangeW), (255, 0, 0), 1.0));
                 }
             }
             if (bot)
@@ -194,10 +194,10 @@ namespace SheetMetal.Addon
                 }, true, Localization.StringTable.TextResource145());
                 if (shp != null) { corel.host.CopyOutline(shp, orig.origShape); metrics.weldParts.Add(shp); }
 
-                metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.botMm), (metrics.leftMm + metrics.mLen, metrics.botMm), (255, 0, 0), 1.0));
-                metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.mLen, metrics.botMm), (metrics.rightMm, metrics.botMm), (255, 0, 0), 1.0));
+                metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.botMm), (metrics.leftMm + metrics.markLength, metrics.botMm), (255, 0, 0), 1.0));
+                metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.markLength, metrics.botMm), (metrics.rightMm, metrics.botMm), (255, 0, 0), 1.0));
 
-                if (metrics.hasSecT)
+                if (metrics.hasSecondaryTB)
                 {
                     double a = profile.flangeW, b = profile.secondaryTB;
                     if (profile.chamfer)
@@ -227,8 +227,8 @@ namespace SheetMetal.Addon
                         var sec = corel.host.CreatePolyline(corel.layer, pts, true, Localization.StringTable.TextResource145());
                         if (sec != null) { corel.host.CopyOutline(sec, orig.origShape); metrics.weldParts.Add(sec); }
                     }
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.botMm - profile.flangeW), (metrics.leftMm + metrics.mLen, metrics.botMm - profile.flangeW), (255, 0, 0), 1.0));
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.mLen, metrics.botMm - profile.flangeW), (metrics.rightMm, metrics.botMm - profile.flangeW), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.botMm - profile.flangeW), (metrics.leftMm + metrics.markLength, metrics.botMm - profile.flangeW), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.markLength, metrics.botMm - profile.flangeW), (metrics.rightMm, metrics.botMm - profile.flangeW), (255, 0, 0), 1.0));
                 }
             }
         }
