@@ -233,27 +233,27 @@ namespace SheetMetal.Addon
             }
         }
 
-        private static double ComputeSlopeFactor(double x, ref RowLayout profile)
+        private static double ComputeSlopeFactor(double y, ref RowLayout profile)
         {
             // The factor falls linearly from 1 at profile.minY to 0 at minY + sourceHeight and is
-            // clamped to that range outside it. For example, minY 0, sourceHeight 200 and x 50
+            // clamped to that range outside it. For example, minY 0, sourceHeight 200 and y 50
             // give 1 - 0.25 = 0.75. sourceHeight must be nonzero.
-            return 1.0 - Math.Max(0, Math.Min(1, (x - profile.minY) / profile.sourceHeight));
+            return 1.0 - Math.Max(0, Math.Min(1, (y - profile.minY) / profile.sourceHeight));
         }
 
-        private static double ComputeTopEdge(double x, ref RowLayout profile)
+        private static double ComputeTopEdge(double y, ref RowLayout profile)
         {
             // The top edge sits topDrop below rowBaseY + backHeight where the factor is 1 and
             // reaches the full height where it is 0. For example, rowBaseY 0, backHeight 100,
             // topDrop 20 and factor 0.75 give 100 - 15 = 85.
-            return profile.rowBaseY + profile.backHeight - profile.topDrop * ComputeSlopeFactor(x, ref profile);
+            return profile.rowBaseY + profile.backHeight - profile.topDrop * ComputeSlopeFactor(y, ref profile);
         }
 
-        private static double ComputeBottomEdge(double x, ref RowLayout profile)
+        private static double ComputeBottomEdge(double y, ref RowLayout profile)
         {
             // The bottom edge rises bottomDrop above rowBaseY where the factor is 1 and meets
             // rowBaseY where it is 0. For example, bottomDrop 10 and factor 0.75 give 7.5.
-            return profile.rowBaseY + profile.bottomDrop * ComputeSlopeFactor(x, ref profile);
+            return profile.rowBaseY + profile.bottomDrop * ComputeSlopeFactor(y, ref profile);
         }
 
         /// <summary>
@@ -261,7 +261,7 @@ namespace SheetMetal.Addon
         /// hold at least one entry. X is returned unchanged, and only the two other values are
         /// interpolated.
         /// </summary>
-        private static (double X, double SideY, double DelY) SampleProfile(double x,
+        private static (double X, double Top, double Bottom) SampleProfile(double x,
             ref SampleSet profile)
         {
 
@@ -339,15 +339,15 @@ namespace SheetMetal.Addon
             return first.Item1*curve.chord.Item1+first.Item2*curve.chord.Item2;
         }
 
-        private static byte BlendChannel(byte value, ref ColorAdjustment color)
+        private static byte BlendChannel(byte value, ref ColorAdjustment adjustment)
         {
             // amount is a fraction of full scale, and negative values darken. For example, value
             // 100 with amount 0.2 gives 151. The result is clamped to 0 to 255 before the byte
             // cast.
-            return (byte)Math.Max(0, Math.Min(255, value + 255.0 * color.amount));
+            return (byte)Math.Max(0, Math.Min(255, value + 255.0 * adjustment.amount));
         }
 
-        private void ApplyBendMode(BendMode model) => ProcessSelection(model, false);
+        private void ApplyBendMode(BendMode mode) => ProcessSelection(mode, false);
 
         /// <summary>
         /// Clearing the field once the dialog closes lets a later request open a fresh one.
@@ -359,8 +359,8 @@ namespace SheetMetal.Addon
         /// </summary>
         private void RunToolbarAction(int action)
         {
-            if (action == 0) { CreatePartNumbers(); return; }
-            if (action == 1) { ReportPieceCounts(); return; }
+            if (action == FabricationDialog.NumberingTool) { CreatePartNumbers(); return; }
+            if (action == FabricationDialog.StrokeSplitTool) { ReportPieceCounts(); return; }
         }
 
         /// <summary>
