@@ -186,18 +186,18 @@ namespace SheetMetal.Addon
                             // Plain rectangles without arcs lose their source outline.
                             bool shouldWeld = hasArcs || (!isPlainRect && (options.secondaryLR > 0 || options.secondaryTB > 0));
 
-                            bool anyIsOval = false;
+                            bool hasSeveralSubPaths = false;
                             // More than one subpath sends the shape down this branch whatever the
                             // unfold computed. Here `computed` is ignored and flanges are drawn
                             // from the subpath bounds.
                             if (origin.origShape.Curve != null && origin.origShape.Curve.SubPaths != null && origin.origShape.Curve.SubPaths.Count > 1)
                             {
-                                anyIsOval = true;
+                                hasSeveralSubPaths = true;
                             }
-                            if (anyIsOval)
+                            if (hasSeveralSubPaths)
                             {
                                 FlangeBounds bounds;
-                                List<(double x, double y)> ovalPts = null;
+                                List<(double x, double y)> outerPts = null;
                                 double maxArea = -1;
                                 for (int j = 1; j <= origin.origShape.Curve.SubPaths.Count; j++)
                                 {
@@ -217,25 +217,21 @@ namespace SheetMetal.Addon
                                         if (a > maxArea)
                                         {
                                             maxArea = a;
-                                            ovalPts = subPts;
+                                            outerPts = subPts;
                                         }
                                     }
                                 }
                                 // The result is null when every subpath has fewer than 3 nodes.
                                 // That counts as an error without touching the shape.
-                                if (ovalPts == null || ovalPts.Count < 3)
+                                if (outerPts == null || outerPts.Count < 3)
                                 {
                                     errorCount++;
                                     continue;
                                 }
-                                double ovalMinX = ovalPts.Min(p => p.x);
-                                double ovalMaxX = ovalPts.Max(p => p.x);
-                                double ovalMinY = ovalPts.Min(p => p.y);
-                                double ovalMaxY = ovalPts.Max(p => p.y);
-                                bounds.leftMm = ovalMinX;
-                                bounds.rightMm = ovalMaxX;
-                                bounds.topMm = ovalMaxY;
-                                bounds.botMm = ovalMinY;
+                                bounds.leftMm = outerPts.Min(p => p.x);
+                                bounds.rightMm = outerPts.Max(p => p.x);
+                                bounds.topMm = outerPts.Max(p => p.y);
+                                bounds.botMm = outerPts.Min(p => p.y);
                                 // These side sets differ per mode. Pillar supports only the
                                 // right side, ThreeSides has no bottom, and PromoFourSides supports all four.
                                 bool supportsLeft = mode == BendMode.Left || mode == BendMode.LeftRight ||
@@ -272,7 +268,7 @@ namespace SheetMetal.Addon
 
                                 // The original shape is in weldParts, so the weld consumes it. If
                                 // the weld returns null, the original is used in its place below.
-                                Shape weldedOval = context.host.WeldShapes(bounds.weldParts.ToArray());
+                                Shape weldedShape = context.host.WeldShapes(bounds.weldParts.ToArray());
 
                                 // 激勵條：法蘭高度足夠（>= 60mm）時於左右兩側各放上下兩孔
                                 if (options.promoBar && promoHoleMm > 0 && (bounds.topMm - bounds.botMm) >= 60)
@@ -305,20 +301,20 @@ namespace SheetMetal.Addon
                                     }
                                 }
                                 var groupShapes = new List<Shape>();
-                                if (weldedOval != null) groupShapes.Add(weldedOval);
+                                if (weldedShape != null) groupShapes.Add(weldedShape);
                                 else groupShapes.Add(origin.origShape);
                                 // Marks are filtered for null because the creation calls may
                                 // return null.
                                 groupShapes.AddRange(bounds.markShapes.Where(x => x != null));
 
-                                Shape finalOval = weldedOval ?? origin.origShape;
+                                Shape resultShape = weldedShape ?? origin.origShape;
                                 // Grouping only happens when there is something besides the
                                 // outline.
                                 if (groupShapes.Count > 1)
                                 {
                                     // 將展開後的原始外形送到最底層（Z 順序）
                                     {
-                                        Shape unfoldedShape = weldedOval ?? origin.origShape;
+                                        Shape unfoldedShape = weldedShape ?? origin.origShape;
                                         // Sending the outline to the back keeps the red marks and
                                         // holes visible above it.
                                         try { unfoldedShape.OrderToBack(); }
@@ -328,8 +324,8 @@ namespace SheetMetal.Addon
                                     // earlier item would be pulled into this group.
                                     try { context.host.TryClearSelection(); }
                                     catch { /* best effort */ }
-                                    Shape groupS = context.host.GroupShapesBySelection(groupShapes.ToArray());
-                                    if (groupS != null) finalOval = groupS;
+                                    Shape group = context.host.GroupShapesBySelection(groupShapes.ToArray());
+                                    if (group != null) resultShape = group;
                                 }
                                 // Corner holes are cut only for ThreeSides and FourSides, and only
                                 // after grouping, so they are cut into the final group or shape.
@@ -339,7 +335,7 @@ namespace SheetMetal.Addon
                                     {
                                         // Bend points come from the outer subpath bounds, not the
                                         // shape's original bounds.
-                                        context.host.CutCornerHoles(finalOval, EnumerateBendPoints(bounds.leftMm, bounds.rightMm, bounds.topMm, bounds.botMm, mode),
+                                        context.host.CutCornerHoles(resultShape, EnumerateBendPoints(bounds.leftMm, bounds.rightMm, bounds.topMm, bounds.botMm, mode),
                                             cornerHoleMm, context.layer);
                                     }
                                 }
@@ -447,7 +443,7 @@ namespace SheetMetal.Addon
                             {
                                 // 沒有壓痕 → 在折彎邊的角落用紅色線畫 L 形暗示線
                                 double ml = 10;
-                                // These sets match the oval branch except that PromoFourSides gets no
+                                // These sets match the multi-subpath branch except that PromoFourSides gets no
                                 // hints here.
                                 bool showLeftL = mode == BendMode.Left ||
                                                  mode == BendMode.LeftRight ||
@@ -516,10 +512,10 @@ namespace SheetMetal.Addon
                                     }
                                     try { context.host.TryClearSelection(); }
                                     catch { /* best effort */ }
-                                    Shape groupS = context.host.GroupShapesBySelection(groupList.ToArray());
-                                    if (groupS != null)
+                                    Shape group = context.host.GroupShapesBySelection(groupList.ToArray());
+                                    if (group != null)
                                     {
-                                        finalShape = groupS;
+                                        finalShape = group;
                                     }
                                 }
                             }
