@@ -279,25 +279,25 @@ namespace SheetMetal.Addon
                                     double maxX = bounds.rightMm + options.flangeW / 2.0;
                                     double lowerY = bounds.botMm + 30.0;
                                     double upperY = bounds.topMm - 30.0;
-                                    Shape ptl = context.host.CreateEllipse(bounds.markLayer, minX, lowerY, promoHoleMm, Localization.StringTable.TextResource145());
-                                    if (ptl != null)
-                                    {
-                                        bounds.markShapes.Add(ptl);
-                                    }
-                                    Shape pbl = context.host.CreateEllipse(bounds.markLayer, minX, upperY, promoHoleMm, Localization.StringTable.TextResource145());
+                                    Shape pbl = context.host.CreateEllipse(bounds.markLayer, minX, lowerY, promoHoleMm, Localization.StringTable.TextResource145());
                                     if (pbl != null)
                                     {
                                         bounds.markShapes.Add(pbl);
                                     }
-                                    Shape ptr = context.host.CreateEllipse(bounds.markLayer, maxX, lowerY, promoHoleMm, Localization.StringTable.TextResource145());
-                                    if (ptr != null)
+                                    Shape ptl = context.host.CreateEllipse(bounds.markLayer, minX, upperY, promoHoleMm, Localization.StringTable.TextResource145());
+                                    if (ptl != null)
                                     {
-                                        bounds.markShapes.Add(ptr);
+                                        bounds.markShapes.Add(ptl);
                                     }
-                                    Shape pbr = context.host.CreateEllipse(bounds.markLayer, maxX, upperY, promoHoleMm, Localization.StringTable.TextResource145());
+                                    Shape pbr = context.host.CreateEllipse(bounds.markLayer, maxX, lowerY, promoHoleMm, Localization.StringTable.TextResource145());
                                     if (pbr != null)
                                     {
                                         bounds.markShapes.Add(pbr);
+                                    }
+                                    Shape ptr = context.host.CreateEllipse(bounds.markLayer, maxX, upperY, promoHoleMm, Localization.StringTable.TextResource145());
+                                    if (ptr != null)
+                                    {
+                                        bounds.markShapes.Add(ptr);
                                     }
                                 }
                                 var groupShapes = new List<Shape>();
@@ -403,14 +403,14 @@ namespace SheetMetal.Addon
                                 double outerMaxX = origRight + options.flangeW / 2.0;
                                 double minY = origBottom + 30.0;
                                 double maxY = origTop - 30.0;
-                                Shape ptl = context.host.CreateEllipse(context.layer, outerMinX, minY, promoHoleMm, Localization.StringTable.TextResource145());
-                                if (ptl != null) outShapes.Add(ptl);
-                                Shape pbl = context.host.CreateEllipse(context.layer, outerMinX, maxY, promoHoleMm, Localization.StringTable.TextResource145());
+                                Shape pbl = context.host.CreateEllipse(context.layer, outerMinX, minY, promoHoleMm, Localization.StringTable.TextResource145());
                                 if (pbl != null) outShapes.Add(pbl);
-                                Shape ptr = context.host.CreateEllipse(context.layer, outerMaxX, minY, promoHoleMm, Localization.StringTable.TextResource145());
-                                if (ptr != null) outShapes.Add(ptr);
-                                Shape pbr = context.host.CreateEllipse(context.layer, outerMaxX, maxY, promoHoleMm, Localization.StringTable.TextResource145());
+                                Shape ptl = context.host.CreateEllipse(context.layer, outerMinX, maxY, promoHoleMm, Localization.StringTable.TextResource145());
+                                if (ptl != null) outShapes.Add(ptl);
+                                Shape pbr = context.host.CreateEllipse(context.layer, outerMaxX, minY, promoHoleMm, Localization.StringTable.TextResource145());
                                 if (pbr != null) outShapes.Add(pbr);
+                                Shape ptr = context.host.CreateEllipse(context.layer, outerMaxX, maxY, promoHoleMm, Localization.StringTable.TextResource145());
+                                if (ptr != null) outShapes.Add(ptr);
                             }
                             // 有壓痕再加折彎線；否則依模式畫暗示線
                             var markShapes = new List<Shape>();
