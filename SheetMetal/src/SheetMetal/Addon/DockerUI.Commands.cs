@@ -317,7 +317,7 @@ namespace SheetMetal.Addon
             public IReadOnlyList<(double X, double Top, double Bottom)> samples;
         }
 
-        private struct ChordSample
+        private struct PathWalk
         {
             public OutlineExtractor.SubPathInfo item;
             public List<(double X, double Y)> raw;

@@ -292,7 +292,7 @@ namespace SheetMetal.Addon
         /// The path starts at index start. A closed curve wraps round and repeats start at the end.
         /// An open one runs from start to the last point only.
         /// </summary>
-        private static List<(double X, double Y)> BuildForwardPath(ref ChordSample curve)
+        private static List<(double X, double Y)> BuildForwardPath(ref PathWalk curve)
         {
             var pts = new List<(double X, double Y)>{curve.raw[curve.start]};
             if (curve.item.IsClosed)
@@ -310,7 +310,7 @@ namespace SheetMetal.Addon
         /// This mirrors BuildForwardPath, walking toward lower indices. An open curve ends at index
         /// 0.
         /// </summary>
-        private static List<(double X, double Y)> BuildReversePath(ref ChordSample curve)
+        private static List<(double X, double Y)> BuildReversePath(ref PathWalk curve)
         {
             var pts = new List<(double X, double Y)>{curve.raw[curve.start]};
             if (curve.item.IsClosed)
@@ -330,7 +330,7 @@ namespace SheetMetal.Addon
         /// the same way. Neither vector is normalised, so the size of the result grows with segment
         /// and chord length.
         /// </summary>
-        private static double MeasureAlignment(IReadOnlyList<(double X, double Y)> path, ref ChordSample curve)
+        private static double MeasureAlignment(IReadOnlyList<(double X, double Y)> path, ref PathWalk curve)
         {
             // A path too short to have a direction returns MinValue, so any real path scores
             // higher.

@@ -52,7 +52,7 @@ namespace SheetMetal.Addon
 
         private static List<(double, double)> ClipPathToSegment(VGCorelHost host, OutlineExtractor.SubPathInfo subPath, List<PolyEdge> edges)
         {
-            ChordSample sample = default;
+            PathWalk sample = default;
             sample.item = subPath;
             sample.raw = host.GetShapePolylineMm(sample.item.Shape, sample.item.SubPathIndex).ToList();
             if (sample.raw.Count < 2 || edges.Count == 0)
@@ -609,10 +609,9 @@ namespace SheetMetal.Addon
             ResultCounts.Text = string.Join(Strings.TextResource285(), parts);
 
             // The counts are appended only when at least one count is non-zero.
-            string combined = string.IsNullOrWhiteSpace(ResultCounts.Text)
+            TitleText.Text = string.IsNullOrWhiteSpace(ResultCounts.Text)
                 ? msg
                 : msg + Strings.TextResource286() + ResultCounts.Text + Strings.TextResource287();
-            TitleText.Text = combined;
 
             bool hasFail = failed > 0;
             bool isWarn = warned > 0;
