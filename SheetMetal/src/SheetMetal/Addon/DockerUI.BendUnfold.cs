@@ -186,18 +186,18 @@ namespace SheetMetal.Addon
                             // Plain rectangles without arcs lose their source outline.
                             bool shouldWeld = hasArcs || (!isPlainRect && (options.secondaryLR > 0 || options.secondaryTB > 0));
 
-                            bool anyIsOval = false;
+                            bool hasSeveralSubPaths = false;
                             // More than one subpath sends the shape down this branch whatever the
                             // unfold computed. Here `computed` is ignored and flanges are drawn
                             // from the subpath bounds.
                             if (origin.origShape.Curve != null && origin.origShape.Curve.SubPaths != null && origin.origShape.Curve.SubPaths.Count > 1)
                             {
-                                anyIsOval = true;
+                                hasSeveralSubPaths = true;
                             }
-                            if (anyIsOval)
+                            if (hasSeveralSubPaths)
                             {
                                 FlangeBounds bounds;
-                                List<(double x, double y)> ovalPts = null;
+                                List<(double x, double y)> outerPts = null;
                                 double maxArea = -1;
                                 for (int j = 1; j <= origin.origShape.Curve.SubPaths.Count; j++)
                                 {
@@ -217,25 +217,21 @@ namespace SheetMetal.Addon
                                         if (a > maxArea)
                                         {
                                             maxArea = a;
-                                            ovalPts = subPts;
+                                            outerPts = subPts;
                                         }
                                     }
                                 }
                                 // The result is null when every subpath has fewer than 3 nodes.
                                 // That counts as an error without touching the shape.
-                                if (ovalPts == null || ovalPts.Count < 3)
+                                if (outerPts == null || outerPts.Count < 3)
                                 {
                                     errorCount++;
                                     continue;
                                 }
-                                double ovalMinX = ovalPts.Min(p => p.x);
-                                double ovalMaxX = ovalPts.Max(p => p.x);
-                                double ovalMinY = ovalPts.Min(p => p.y);
-                                double ovalMaxY = ovalPts.Max(p => p.y);
-                                bounds.leftMm = ovalMinX;
-                                bounds.rightMm = ovalMaxX;
-                                bounds.topMm = ovalMaxY;
-                                bounds.botMm = ovalMinY;
+                                bounds.leftMm = outerPts.Min(p => p.x);
+                                bounds.rightMm = outerPts.Max(p => p.x);
+                                bounds.topMm = outerPts.Max(p => p.y);
+                                bounds.botMm = outerPts.Min(p => p.y);
                                 // These side sets differ per mode. Pillar supports only the
                                 // right side, ThreeSides has no bottom, and PromoFourSides supports all four.
                                 bool supportsLeft = mode == BendMode.Left || mode == BendMode.LeftRight ||
@@ -252,9 +248,9 @@ namespace SheetMetal.Addon
                                 bounds.markShapes = new List<Shape>();
                                 // This is the mark length in millimetres, the same 10 used for the
                                 // L hints in the polyline path.
-                                bounds.mLen = 10;
-                                bounds.hasSecL = options.secondaryLR > 0;
-                                bounds.hasSecT = options.secondaryTB > 0;
+                                bounds.markLength = 10;
+                                bounds.hasSecondaryLR = options.secondaryLR > 0;
+                                bounds.hasSecondaryTB = options.secondaryTB > 0;
                                 // Marks go on the shape's own layer when it has one, falling back
                                 // to the add-in layer.
                                 bounds.markLayer = origin.origShape.Layer?.Name ?? context.layer;
@@ -272,7 +268,7 @@ namespace SheetMetal.Addon
 
                                 // The original shape is in weldParts, so the weld consumes it. If
                                 // the weld returns null, the original is used in its place below.
-                                Shape weldedOval = context.host.WeldShapes(bounds.weldParts.ToArray());
+                                Shape weldedShape = context.host.WeldShapes(bounds.weldParts.ToArray());
 
                                 // 激勵條：法蘭高度足夠（>= 60mm）時於左右兩側各放上下兩孔
                                 if (options.promoBar && promoHoleMm > 0 && (bounds.topMm - bounds.botMm) >= 60)
@@ -283,42 +279,42 @@ namespace SheetMetal.Addon
                                     double maxX = bounds.rightMm + options.flangeW / 2.0;
                                     double lowerY = bounds.botMm + 30.0;
                                     double upperY = bounds.topMm - 30.0;
-                                    Shape ptl = context.host.CreateEllipse(bounds.markLayer, minX, lowerY, promoHoleMm, Localization.StringTable.TextResource145());
-                                    if (ptl != null)
-                                    {
-                                        bounds.markShapes.Add(ptl);
-                                    }
-                                    Shape pbl = context.host.CreateEllipse(bounds.markLayer, minX, upperY, promoHoleMm, Localization.StringTable.TextResource145());
+                                    Shape pbl = context.host.CreateEllipse(bounds.markLayer, minX, lowerY, promoHoleMm, Localization.StringTable.TextResource145());
                                     if (pbl != null)
                                     {
                                         bounds.markShapes.Add(pbl);
                                     }
-                                    Shape ptr = context.host.CreateEllipse(bounds.markLayer, maxX, lowerY, promoHoleMm, Localization.StringTable.TextResource145());
-                                    if (ptr != null)
+                                    Shape ptl = context.host.CreateEllipse(bounds.markLayer, minX, upperY, promoHoleMm, Localization.StringTable.TextResource145());
+                                    if (ptl != null)
                                     {
-                                        bounds.markShapes.Add(ptr);
+                                        bounds.markShapes.Add(ptl);
                                     }
-                                    Shape pbr = context.host.CreateEllipse(bounds.markLayer, maxX, upperY, promoHoleMm, Localization.StringTable.TextResource145());
+                                    Shape pbr = context.host.CreateEllipse(bounds.markLayer, maxX, lowerY, promoHoleMm, Localization.StringTable.TextResource145());
                                     if (pbr != null)
                                     {
                                         bounds.markShapes.Add(pbr);
                                     }
+                                    Shape ptr = context.host.CreateEllipse(bounds.markLayer, maxX, upperY, promoHoleMm, Localization.StringTable.TextResource145());
+                                    if (ptr != null)
+                                    {
+                                        bounds.markShapes.Add(ptr);
+                                    }
                                 }
                                 var groupShapes = new List<Shape>();
-                                if (weldedOval != null) groupShapes.Add(weldedOval);
+                                if (weldedShape != null) groupShapes.Add(weldedShape);
                                 else groupShapes.Add(origin.origShape);
                                 // Marks are filtered for null because the creation calls may
                                 // return null.
                                 groupShapes.AddRange(bounds.markShapes.Where(x => x != null));
 
-                                Shape finalOval = weldedOval ?? origin.origShape;
+                                Shape resultShape = weldedShape ?? origin.origShape;
                                 // Grouping only happens when there is something besides the
                                 // outline.
                                 if (groupShapes.Count > 1)
                                 {
                                     // 將展開後的原始外形送到最底層（Z 順序）
                                     {
-                                        Shape unfoldedShape = weldedOval ?? origin.origShape;
+                                        Shape unfoldedShape = weldedShape ?? origin.origShape;
                                         // Sending the outline to the back keeps the red marks and
                                         // holes visible above it.
                                         try { unfoldedShape.OrderToBack(); }
@@ -328,8 +324,8 @@ namespace SheetMetal.Addon
                                     // earlier item would be pulled into this group.
                                     try { context.host.TryClearSelection(); }
                                     catch { /* best effort */ }
-                                    Shape groupS = context.host.GroupShapesBySelection(groupShapes.ToArray());
-                                    if (groupS != null) finalOval = groupS;
+                                    Shape group = context.host.GroupShapesBySelection(groupShapes.ToArray());
+                                    if (group != null) resultShape = group;
                                 }
                                 // Corner holes are cut only for ThreeSides and FourSides, and only
                                 // after grouping, so they are cut into the final group or shape.
@@ -339,7 +335,7 @@ namespace SheetMetal.Addon
                                     {
                                         // Bend points come from the outer subpath bounds, not the
                                         // shape's original bounds.
-                                        context.host.CutCornerHoles(finalOval, EnumerateBendPoints(bounds.leftMm, bounds.rightMm, bounds.topMm, bounds.botMm, mode),
+                                        context.host.CutCornerHoles(resultShape, EnumerateBendPoints(bounds.leftMm, bounds.rightMm, bounds.topMm, bounds.botMm, mode),
                                             cornerHoleMm, context.layer);
                                     }
                                 }
@@ -407,14 +403,14 @@ namespace SheetMetal.Addon
                                 double outerMaxX = origRight + options.flangeW / 2.0;
                                 double minY = origBottom + 30.0;
                                 double maxY = origTop - 30.0;
-                                Shape ptl = context.host.CreateEllipse(context.layer, outerMinX, minY, promoHoleMm, Localization.StringTable.TextResource145());
-                                if (ptl != null) outShapes.Add(ptl);
-                                Shape pbl = context.host.CreateEllipse(context.layer, outerMinX, maxY, promoHoleMm, Localization.StringTable.TextResource145());
+                                Shape pbl = context.host.CreateEllipse(context.layer, outerMinX, minY, promoHoleMm, Localization.StringTable.TextResource145());
                                 if (pbl != null) outShapes.Add(pbl);
-                                Shape ptr = context.host.CreateEllipse(context.layer, outerMaxX, minY, promoHoleMm, Localization.StringTable.TextResource145());
-                                if (ptr != null) outShapes.Add(ptr);
-                                Shape pbr = context.host.CreateEllipse(context.layer, outerMaxX, maxY, promoHoleMm, Localization.StringTable.TextResource145());
+                                Shape ptl = context.host.CreateEllipse(context.layer, outerMinX, maxY, promoHoleMm, Localization.StringTable.TextResource145());
+                                if (ptl != null) outShapes.Add(ptl);
+                                Shape pbr = context.host.CreateEllipse(context.layer, outerMaxX, minY, promoHoleMm, Localization.StringTable.TextResource145());
                                 if (pbr != null) outShapes.Add(pbr);
+                                Shape ptr = context.host.CreateEllipse(context.layer, outerMaxX, maxY, promoHoleMm, Localization.StringTable.TextResource145());
+                                if (ptr != null) outShapes.Add(ptr);
                             }
                             // 有壓痕再加折彎線；否則依模式畫暗示線
                             var markShapes = new List<Shape>();
@@ -447,7 +443,7 @@ namespace SheetMetal.Addon
                             {
                                 // 沒有壓痕 → 在折彎邊的角落用紅色線畫 L 形暗示線
                                 double ml = 10;
-                                // These sets match the oval branch except that PromoFourSides gets no
+                                // These sets match the multi-subpath branch except that PromoFourSides gets no
                                 // hints here.
                                 bool showLeftL = mode == BendMode.Left ||
                                                  mode == BendMode.LeftRight ||
@@ -516,10 +512,10 @@ namespace SheetMetal.Addon
                                     }
                                     try { context.host.TryClearSelection(); }
                                     catch { /* best effort */ }
-                                    Shape groupS = context.host.GroupShapesBySelection(groupList.ToArray());
-                                    if (groupS != null)
+                                    Shape group = context.host.GroupShapesBySelection(groupList.ToArray());
+                                    if (group != null)
                                     {
-                                        finalShape = groupS;
+                                        finalShape = group;
                                     }
                                 }
                             }

@@ -35,13 +35,13 @@ namespace SheetMetal.Addon
                 // secondary flange. Top and bottom are not affected by promoBar.
                 if (!profile.promoBar)
                 {
-                    // The marks run mLen inward from each corner along the fold line, one from the
+                    // The marks run markLength inward from each corner along the fold line, one from the
                     // top and one from the bottom.
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.topMm), (metrics.leftMm, metrics.topMm - metrics.mLen), (255, 0, 0), 1.0));
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.botMm), (metrics.leftMm, metrics.botMm + metrics.mLen), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.topMm), (metrics.leftMm, metrics.topMm - metrics.markLength), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.botMm), (metrics.leftMm, metrics.botMm + metrics.markLength), (255, 0, 0), 1.0));
                 }
 
-                if (metrics.hasSecL && !profile.promoBar)
+                if (metrics.hasSecondaryLR && !profile.promoBar)
                 {
                     double a = profile.flangeW, b = profile.secondaryLR;
                     if (profile.chamfer)
@@ -77,8 +77,8 @@ namespace SheetMetal.Addon
                     }
                     // These marks sit on the fold between the primary and secondary flange at
                     // leftMm - flangeW.
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm - profile.flangeW, metrics.topMm), (metrics.leftMm - profile.flangeW, metrics.topMm - metrics.mLen), (255, 0, 0), 1.0));
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm - profile.flangeW, metrics.botMm), (metrics.leftMm - profile.flangeW, metrics.botMm + metrics.mLen), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm - profile.flangeW, metrics.topMm), (metrics.leftMm - profile.flangeW, metrics.topMm - metrics.markLength), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm - profile.flangeW, metrics.botMm), (metrics.leftMm - profile.flangeW, metrics.botMm + metrics.markLength), (255, 0, 0), 1.0));
                 }
             }
             if (right)
@@ -95,11 +95,11 @@ namespace SheetMetal.Addon
 
                 if (!profile.promoBar)
                 {
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm, metrics.topMm), (metrics.rightMm, metrics.topMm - metrics.mLen), (255, 0, 0), 1.0));
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm, metrics.botMm), (metrics.rightMm, metrics.botMm + metrics.mLen), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm, metrics.topMm), (metrics.rightMm, metrics.topMm - metrics.markLength), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm, metrics.botMm), (metrics.rightMm, metrics.botMm + metrics.markLength), (255, 0, 0), 1.0));
                 }
 
-                if (metrics.hasSecL && !profile.promoBar)
+                if (metrics.hasSecondaryLR && !profile.promoBar)
                 {
                     double a = profile.flangeW, b = profile.secondaryLR;
                     if (profile.chamfer)
@@ -127,8 +127,8 @@ namespace SheetMetal.Addon
                         var sec = corel.host.CreatePolyline(corel.layer, pts, true, Localization.StringTable.TextResource145());
                         if (sec != null) { corel.host.CopyOutline(sec, orig.origShape); metrics.weldParts.Add(sec); }
                     }
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm + profile.flangeW, metrics.topMm), (metrics.rightMm + profile.flangeW, metrics.topMm - metrics.mLen), (255, 0, 0), 1.0));
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm + profile.flangeW, metrics.botMm), (metrics.rightMm + profile.flangeW, metrics.botMm + metrics.mLen), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm + profile.flangeW, metrics.topMm), (metrics.rightMm + profile.flangeW, metrics.topMm - metrics.markLength), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm + profile.flangeW, metrics.botMm), (metrics.rightMm + profile.flangeW, metrics.botMm + metrics.markLength), (255, 0, 0), 1.0));
                 }
             }
             if (top)
@@ -143,13 +143,13 @@ namespace SheetMetal.Addon
                 }, true, Localization.StringTable.TextResource145());
                 if (shp != null) { corel.host.CopyOutline(shp, orig.origShape); metrics.weldParts.Add(shp); }
 
-                // Top and bottom marks run horizontally, mLen inward from each corner.
-                metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.topMm), (metrics.leftMm + metrics.mLen, metrics.topMm), (255, 0, 0), 1.0));
-                metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.mLen, metrics.topMm), (metrics.rightMm, metrics.topMm), (255, 0, 0), 1.0));
+                // Top and bottom marks run horizontally, markLength inward from each corner.
+                metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.topMm), (metrics.leftMm + metrics.markLength, metrics.topMm), (255, 0, 0), 1.0));
+                metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.markLength, metrics.topMm), (metrics.rightMm, metrics.topMm), (255, 0, 0), 1.0));
 
-                // Top and bottom secondaries depend on hasSecT and secondaryTB, separate from the
+                // Top and bottom secondaries depend on hasSecondaryTB and secondaryTB, separate from the
                 // left and right settings.
-                if (metrics.hasSecT)
+                if (metrics.hasSecondaryTB)
                 {
                     double a = profile.flangeW, b = profile.secondaryTB;
                     if (profile.chamfer)
@@ -178,8 +178,8 @@ namespace SheetMetal.Addon
                         var sec = corel.host.CreatePolyline(corel.layer, pts, true, Localization.StringTable.TextResource145());
                         if (sec != null) { corel.host.CopyOutline(sec, orig.origShape); metrics.weldParts.Add(sec); }
                     }
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.topMm + profile.flangeW), (metrics.leftMm + metrics.mLen, metrics.topMm + profile.flangeW), (255, 0, 0), 1.0));
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.mLen, metrics.topMm + profile.flangeW), (metrics.rightMm, metrics.topMm + profile.flangeW), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.topMm + profile.flangeW), (metrics.leftMm + metrics.markLength, metrics.topMm + profile.flangeW), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.markLength, metrics.topMm + profile.flangeW), (metrics.rightMm, metrics.topMm + profile.flangeW), (255, 0, 0), 1.0));
                 }
             }
             if (bot)
@@ -194,10 +194,10 @@ namespace SheetMetal.Addon
                 }, true, Localization.StringTable.TextResource145());
                 if (shp != null) { corel.host.CopyOutline(shp, orig.origShape); metrics.weldParts.Add(shp); }
 
-                metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.botMm), (metrics.leftMm + metrics.mLen, metrics.botMm), (255, 0, 0), 1.0));
-                metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.mLen, metrics.botMm), (metrics.rightMm, metrics.botMm), (255, 0, 0), 1.0));
+                metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.botMm), (metrics.leftMm + metrics.markLength, metrics.botMm), (255, 0, 0), 1.0));
+                metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.markLength, metrics.botMm), (metrics.rightMm, metrics.botMm), (255, 0, 0), 1.0));
 
-                if (metrics.hasSecT)
+                if (metrics.hasSecondaryTB)
                 {
                     double a = profile.flangeW, b = profile.secondaryTB;
                     if (profile.chamfer)
@@ -227,33 +227,33 @@ namespace SheetMetal.Addon
                         var sec = corel.host.CreatePolyline(corel.layer, pts, true, Localization.StringTable.TextResource145());
                         if (sec != null) { corel.host.CopyOutline(sec, orig.origShape); metrics.weldParts.Add(sec); }
                     }
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.botMm - profile.flangeW), (metrics.leftMm + metrics.mLen, metrics.botMm - profile.flangeW), (255, 0, 0), 1.0));
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.mLen, metrics.botMm - profile.flangeW), (metrics.rightMm, metrics.botMm - profile.flangeW), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.botMm - profile.flangeW), (metrics.leftMm + metrics.markLength, metrics.botMm - profile.flangeW), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.markLength, metrics.botMm - profile.flangeW), (metrics.rightMm, metrics.botMm - profile.flangeW), (255, 0, 0), 1.0));
                 }
             }
         }
 
-        private static double ComputeSlopeFactor(double x, ref RowLayout profile)
+        private static double ComputeSlopeFactor(double y, ref RowLayout profile)
         {
             // The factor falls linearly from 1 at profile.minY to 0 at minY + sourceHeight and is
-            // clamped to that range outside it. For example, minY 0, sourceHeight 200 and x 50
+            // clamped to that range outside it. For example, minY 0, sourceHeight 200 and y 50
             // give 1 - 0.25 = 0.75. sourceHeight must be nonzero.
-            return 1.0 - Math.Max(0, Math.Min(1, (x - profile.minY) / profile.sourceHeight));
+            return 1.0 - Math.Max(0, Math.Min(1, (y - profile.minY) / profile.sourceHeight));
         }
 
-        private static double ComputeTopEdge(double x, ref RowLayout profile)
+        private static double ComputeTopEdge(double y, ref RowLayout profile)
         {
             // The top edge sits topDrop below rowBaseY + backHeight where the factor is 1 and
             // reaches the full height where it is 0. For example, rowBaseY 0, backHeight 100,
             // topDrop 20 and factor 0.75 give 100 - 15 = 85.
-            return profile.rowBaseY + profile.backHeight - profile.topDrop * ComputeSlopeFactor(x, ref profile);
+            return profile.rowBaseY + profile.backHeight - profile.topDrop * ComputeSlopeFactor(y, ref profile);
         }
 
-        private static double ComputeBottomEdge(double x, ref RowLayout profile)
+        private static double ComputeBottomEdge(double y, ref RowLayout profile)
         {
             // The bottom edge rises bottomDrop above rowBaseY where the factor is 1 and meets
             // rowBaseY where it is 0. For example, bottomDrop 10 and factor 0.75 give 7.5.
-            return profile.rowBaseY + profile.bottomDrop * ComputeSlopeFactor(x, ref profile);
+            return profile.rowBaseY + profile.bottomDrop * ComputeSlopeFactor(y, ref profile);
         }
 
         /// <summary>
@@ -261,7 +261,7 @@ namespace SheetMetal.Addon
         /// hold at least one entry. X is returned unchanged, and only the two other values are
         /// interpolated.
         /// </summary>
-        private static (double X, double SideY, double DelY) SampleProfile(double x,
+        private static (double X, double Top, double Bottom) SampleProfile(double x,
             ref SampleSet profile)
         {
 
@@ -292,7 +292,7 @@ namespace SheetMetal.Addon
         /// The path starts at index start. A closed curve wraps round and repeats start at the end.
         /// An open one runs from start to the last point only.
         /// </summary>
-        private static List<(double X, double Y)> BuildForwardPath(ref ChordSample curve)
+        private static List<(double X, double Y)> BuildForwardPath(ref PathWalk curve)
         {
             var pts = new List<(double X, double Y)>{curve.raw[curve.start]};
             if (curve.item.IsClosed)
@@ -310,7 +310,7 @@ namespace SheetMetal.Addon
         /// This mirrors BuildForwardPath, walking toward lower indices. An open curve ends at index
         /// 0.
         /// </summary>
-        private static List<(double X, double Y)> BuildReversePath(ref ChordSample curve)
+        private static List<(double X, double Y)> BuildReversePath(ref PathWalk curve)
         {
             var pts = new List<(double X, double Y)>{curve.raw[curve.start]};
             if (curve.item.IsClosed)
@@ -330,7 +330,7 @@ namespace SheetMetal.Addon
         /// the same way. Neither vector is normalised, so the size of the result grows with segment
         /// and chord length.
         /// </summary>
-        private static double MeasureAlignment(IReadOnlyList<(double X, double Y)> path, ref ChordSample curve)
+        private static double MeasureAlignment(IReadOnlyList<(double X, double Y)> path, ref PathWalk curve)
         {
             // A path too short to have a direction returns MinValue, so any real path scores
             // higher.
@@ -339,15 +339,15 @@ namespace SheetMetal.Addon
             return first.Item1*curve.chord.Item1+first.Item2*curve.chord.Item2;
         }
 
-        private static byte BlendChannel(byte value, ref ColorAdjustment color)
+        private static byte BlendChannel(byte value, ref ColorAdjustment adjustment)
         {
             // amount is a fraction of full scale, and negative values darken. For example, value
             // 100 with amount 0.2 gives 151. The result is clamped to 0 to 255 before the byte
             // cast.
-            return (byte)Math.Max(0, Math.Min(255, value + 255.0 * color.amount));
+            return (byte)Math.Max(0, Math.Min(255, value + 255.0 * adjustment.amount));
         }
 
-        private void ApplyBendMode(BendMode model) => ProcessSelection(model, false);
+        private void ApplyBendMode(BendMode mode) => ProcessSelection(mode, false);
 
         /// <summary>
         /// Clearing the field once the dialog closes lets a later request open a fresh one.
@@ -359,8 +359,8 @@ namespace SheetMetal.Addon
         /// </summary>
         private void RunToolbarAction(int action)
         {
-            if (action == 0) { CreatePartNumbers(); return; }
-            if (action == 1) { ReportPieceCounts(); return; }
+            if (action == FabricationDialog.NumberingTool) { CreatePartNumbers(); return; }
+            if (action == FabricationDialog.StrokeSplitTool) { ReportPieceCounts(); return; }
         }
 
         /// <summary>
