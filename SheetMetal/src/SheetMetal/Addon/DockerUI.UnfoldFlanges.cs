@@ -15,25 +15,25 @@ namespace SheetMetal.Addon
         /// weldParts and every red mark line into markShapes.
         /// </summary>
         private static void DrawFlangeOutlines(bool left, bool right, bool top, bool bot,
-            ref BendOptions profile, ref DocumentContext corel, ref ShapeOrigin orig,
+            ref BendOptions options, ref DocumentContext corel, ref ShapeOrigin orig,
             ref FlangeBounds metrics)
         {
             if (left)
             {
                 var shp = corel.host.CreatePolyline(corel.layer, new List<(double X, double Y)>
                 {
-                    (metrics.leftMm - profile.flangeW, metrics.topMm),
-                    (metrics.leftMm - profile.flangeW, metrics.botMm),
+                    (metrics.leftMm - options.flangeW, metrics.topMm),
+                    (metrics.leftMm - options.flangeW, metrics.botMm),
                     (metrics.leftMm, metrics.botMm),
                     (metrics.leftMm, metrics.topMm),
-                    (metrics.leftMm - profile.flangeW, metrics.topMm)
+                    (metrics.leftMm - options.flangeW, metrics.topMm)
                 }, true, Localization.StringTable.TextResource145());
                 // A null shape is skipped, so weldParts holds only shapes that were created.
                 if (shp != null) { corel.host.CopyOutline(shp, orig.origShape); metrics.weldParts.Add(shp); }
 
                 // With promoBar set, the left and right sides get their strip but no marks and no
                 // secondary flange. Top and bottom are not affected by promoBar.
-                if (!profile.promoBar)
+                if (!options.promoBar)
                 {
                     // The marks run markLength inward from each corner along the fold line, one from the
                     // top and one from the bottom.
@@ -41,10 +41,10 @@ namespace SheetMetal.Addon
                     metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.botMm), (metrics.leftMm, metrics.botMm + metrics.markLength), (255, 0, 0), 1.0));
                 }
 
-                if (metrics.hasSecondaryLR && !profile.promoBar)
+                if (metrics.hasSecondaryLR && !options.promoBar)
                 {
-                    double a = profile.flangeW, b = profile.secondaryLR;
-                    if (profile.chamfer)
+                    double a = options.flangeW, b = options.secondaryLR;
+                    if (options.chamfer)
                     {
                         // Chamfer form: the outer edge is pulled in by b at both ends, giving
                         // 45-degree corners. For example, topMm 100, botMm 0 and b 10 leave an
@@ -77,8 +77,8 @@ namespace SheetMetal.Addon
                     }
                     // These marks sit on the fold between the primary and secondary flange at
                     // leftMm - flangeW.
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm - profile.flangeW, metrics.topMm), (metrics.leftMm - profile.flangeW, metrics.topMm - metrics.markLength), (255, 0, 0), 1.0));
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm - profile.flangeW, metrics.botMm), (metrics.leftMm - profile.flangeW, metrics.botMm + metrics.markLength), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm - options.flangeW, metrics.topMm), (metrics.leftMm - options.flangeW, metrics.topMm - metrics.markLength), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm - options.flangeW, metrics.botMm), (metrics.leftMm - options.flangeW, metrics.botMm + metrics.markLength), (255, 0, 0), 1.0));
                 }
             }
             if (right)
@@ -87,22 +87,22 @@ namespace SheetMetal.Addon
                 {
                     (metrics.rightMm, metrics.topMm),
                     (metrics.rightMm, metrics.botMm),
-                    (metrics.rightMm + profile.flangeW, metrics.botMm),
-                    (metrics.rightMm + profile.flangeW, metrics.topMm),
+                    (metrics.rightMm + options.flangeW, metrics.botMm),
+                    (metrics.rightMm + options.flangeW, metrics.topMm),
                     (metrics.rightMm, metrics.topMm)
                 }, true, Localization.StringTable.TextResource145());
                 if (shp != null) { corel.host.CopyOutline(shp, orig.origShape); metrics.weldParts.Add(shp); }
 
-                if (!profile.promoBar)
+                if (!options.promoBar)
                 {
                     metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm, metrics.topMm), (metrics.rightMm, metrics.topMm - metrics.markLength), (255, 0, 0), 1.0));
                     metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm, metrics.botMm), (metrics.rightMm, metrics.botMm + metrics.markLength), (255, 0, 0), 1.0));
                 }
 
-                if (metrics.hasSecondaryLR && !profile.promoBar)
+                if (metrics.hasSecondaryLR && !options.promoBar)
                 {
-                    double a = profile.flangeW, b = profile.secondaryLR;
-                    if (profile.chamfer)
+                    double a = options.flangeW, b = options.secondaryLR;
+                    if (options.chamfer)
                     {
                         var pts = new List<(double X, double Y)>
                         {
@@ -127,8 +127,8 @@ namespace SheetMetal.Addon
                         var sec = corel.host.CreatePolyline(corel.layer, pts, true, Localization.StringTable.TextResource145());
                         if (sec != null) { corel.host.CopyOutline(sec, orig.origShape); metrics.weldParts.Add(sec); }
                     }
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm + profile.flangeW, metrics.topMm), (metrics.rightMm + profile.flangeW, metrics.topMm - metrics.markLength), (255, 0, 0), 1.0));
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm + profile.flangeW, metrics.botMm), (metrics.rightMm + profile.flangeW, metrics.botMm + metrics.markLength), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm + options.flangeW, metrics.topMm), (metrics.rightMm + options.flangeW, metrics.topMm - metrics.markLength), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm + options.flangeW, metrics.botMm), (metrics.rightMm + options.flangeW, metrics.botMm + metrics.markLength), (255, 0, 0), 1.0));
                 }
             }
             if (top)
@@ -137,8 +137,8 @@ namespace SheetMetal.Addon
                 {
                     (metrics.leftMm, metrics.topMm),
                     (metrics.rightMm, metrics.topMm),
-                    (metrics.rightMm, metrics.topMm + profile.flangeW),
-                    (metrics.leftMm, metrics.topMm + profile.flangeW),
+                    (metrics.rightMm, metrics.topMm + options.flangeW),
+                    (metrics.leftMm, metrics.topMm + options.flangeW),
                     (metrics.leftMm, metrics.topMm)
                 }, true, Localization.StringTable.TextResource145());
                 if (shp != null) { corel.host.CopyOutline(shp, orig.origShape); metrics.weldParts.Add(shp); }
@@ -151,8 +151,8 @@ namespace SheetMetal.Addon
                 // left and right settings.
                 if (metrics.hasSecondaryTB)
                 {
-                    double a = profile.flangeW, b = profile.secondaryTB;
-                    if (profile.chamfer)
+                    double a = options.flangeW, b = options.secondaryTB;
+                    if (options.chamfer)
                     {
                         // Here the chamfer pulls the outer edge in along X by b at each end.
                         var pts = new List<(double X, double Y)>
@@ -178,19 +178,19 @@ namespace SheetMetal.Addon
                         var sec = corel.host.CreatePolyline(corel.layer, pts, true, Localization.StringTable.TextResource145());
                         if (sec != null) { corel.host.CopyOutline(sec, orig.origShape); metrics.weldParts.Add(sec); }
                     }
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.topMm + profile.flangeW), (metrics.leftMm + metrics.markLength, metrics.topMm + profile.flangeW), (255, 0, 0), 1.0));
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.markLength, metrics.topMm + profile.flangeW), (metrics.rightMm, metrics.topMm + profile.flangeW), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.topMm + options.flangeW), (metrics.leftMm + metrics.markLength, metrics.topMm + options.flangeW), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.markLength, metrics.topMm + options.flangeW), (metrics.rightMm, metrics.topMm + options.flangeW), (255, 0, 0), 1.0));
                 }
             }
             if (bot)
             {
                 var shp = corel.host.CreatePolyline(corel.layer, new List<(double X, double Y)>
                 {
-                    (metrics.leftMm, metrics.botMm - profile.flangeW),
-                    (metrics.rightMm, metrics.botMm - profile.flangeW),
+                    (metrics.leftMm, metrics.botMm - options.flangeW),
+                    (metrics.rightMm, metrics.botMm - options.flangeW),
                     (metrics.rightMm, metrics.botMm),
                     (metrics.leftMm, metrics.botMm),
-                    (metrics.leftMm, metrics.botMm - profile.flangeW)
+                    (metrics.leftMm, metrics.botMm - options.flangeW)
                 }, true, Localization.StringTable.TextResource145());
                 if (shp != null) { corel.host.CopyOutline(shp, orig.origShape); metrics.weldParts.Add(shp); }
 
@@ -199,8 +199,8 @@ namespace SheetMetal.Addon
 
                 if (metrics.hasSecondaryTB)
                 {
-                    double a = profile.flangeW, b = profile.secondaryTB;
-                    if (profile.chamfer)
+                    double a = options.flangeW, b = options.secondaryTB;
+                    if (options.chamfer)
                     {
                         // The points are listed outer edge first, the reverse of the top case, but
                         // they describe the same trapezoid mirrored downward.
@@ -227,8 +227,8 @@ namespace SheetMetal.Addon
                         var sec = corel.host.CreatePolyline(corel.layer, pts, true, Localization.StringTable.TextResource145());
                         if (sec != null) { corel.host.CopyOutline(sec, orig.origShape); metrics.weldParts.Add(sec); }
                     }
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.botMm - profile.flangeW), (metrics.leftMm + metrics.markLength, metrics.botMm - profile.flangeW), (255, 0, 0), 1.0));
-                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.markLength, metrics.botMm - profile.flangeW), (metrics.rightMm, metrics.botMm - profile.flangeW), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.leftMm, metrics.botMm - options.flangeW), (metrics.leftMm + metrics.markLength, metrics.botMm - options.flangeW), (255, 0, 0), 1.0));
+                    metrics.markShapes.Add(corel.host.AddMarkLine(metrics.markLayer, (metrics.rightMm - metrics.markLength, metrics.botMm - options.flangeW), (metrics.rightMm, metrics.botMm - options.flangeW), (255, 0, 0), 1.0));
                 }
             }
         }

@@ -556,8 +556,7 @@ public class VGCorelHost : SheetMetal.Core.Corel.ICorelHost
 
         // A polyline whose ends meet is treated as closed
         var pts = polyline;
-        // Distance returns the distance itself, not its square, so ends closer than 0.1 mm count as
-        // closed.
+        // Ends closer than 0.1 mm count as closed.
         bool isClosed = Distance(pts[0], pts[pts.Count - 1]) < 0.1;
         int n = pts.Count;
         if (n < 2) return null;
@@ -1268,9 +1267,6 @@ double widthDocUnit, (int R, int G, int B) color)
         return false;
     }
 
-    /// <summary>
-    /// The result is the Euclidean distance, not its square.
-    /// </summary>
     private static double Distance((double X, double Y) a, (double X, double Y) b)
         => Math.Sqrt(Math.Pow(a.X - b.X, 2) + Math.Pow(a.Y - b.Y, 2));
 
