@@ -55,10 +55,10 @@ namespace SheetMetal.Tests
         {
             // OnLoaded and EnsureConnected take the application only when it has a document.
             var app = new Corel.Interop.VGCore.Application();
-            Assert.False(AppValidator.TryInitializeApplication(app, out string error));
+            Assert.False(AppValidator.TryCheckActiveDocument(app, out string error));
             Assert.Contains("没有打开的文档", error);
             app.CreateDocument();
-            Assert.True(AppValidator.TryInitializeApplication(app, out error));
+            Assert.True(AppValidator.TryCheckActiveDocument(app, out error));
             Assert.Empty(error);
         }
 

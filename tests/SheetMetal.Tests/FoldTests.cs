@@ -6,7 +6,7 @@ using Xunit;
 namespace SheetMetal.Tests
 {
     /// <summary>
-    /// Box and base folds, through the host calls CreateBoxFolds and ProcessSelection() build
+    /// Box and base folds, through the host calls CreateBoxFolds and RunBaseFold build
     /// them from.
     /// </summary>
     public class FoldTests

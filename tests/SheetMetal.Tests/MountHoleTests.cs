@@ -12,10 +12,10 @@ namespace SheetMetal.Tests
         [Fact]
         public void SelectedRectangleGetsHolesAtTheEdgeOffsetGroupedWithIt()
         {
-            // As ShowProcessingResult: count first, then process (offset 10, 2 holes a side, Ø5).
+            // As RunMountHoles: count first, then process (offset 10, 2 holes a side, Ø5).
             var doc = new TestDocument();
             var part = doc.Rectangle(0, 0, 100, 50);
-            var summary = MountHoleProcessor.CountMountHoles(doc.App);
+            var summary = MountHoleProcessor.CountTargetShapes(doc.App);
             Assert.Equal(1, summary.EligibleCount);
 
             var result = MountHoleProcessor.ProcessMountHoles(doc.App, 10, 2, 2, 5);
@@ -51,7 +51,7 @@ namespace SheetMetal.Tests
         public void WithoutASelectionThePageIsUsedAndAnEmptyPageIsAnError()
         {
             var doc = new TestDocument();
-            Assert.Equal(0, MountHoleProcessor.CountMountHoles(doc.App).EligibleCount);
+            Assert.Equal(0, MountHoleProcessor.CountTargetShapes(doc.App).EligibleCount);
             var empty = MountHoleProcessor.ProcessMountHoles(doc.App, 10, 2, 2, 5);
             Assert.Equal("TextResource379", empty.Error);
             Assert.Empty(doc.AllShapes);
@@ -59,7 +59,7 @@ namespace SheetMetal.Tests
             // Nothing selected but two parts on the page: both get their holes.
             doc.Rectangle(0, 0, 100, 50, select: false);
             doc.Rectangle(200, 0, 100, 50, select: false);
-            Assert.Equal(2, MountHoleProcessor.CountMountHoles(doc.App).EligibleCount);
+            Assert.Equal(2, MountHoleProcessor.CountTargetShapes(doc.App).EligibleCount);
             var result = MountHoleProcessor.ProcessMountHoles(doc.App, 10, 2, 2, 5);
             Assert.Equal((2, 16), (result.ProcessedShapes, result.HoleCount));
             Assert.All(doc.AllShapes, s => Assert.Equal(cdrShapeType.cdrGroupShape, s.Type));

@@ -147,7 +147,7 @@ namespace Support
         /// Counts the shapes the hole command would work on. Guidelines are already excluded by
         /// CollectShapes, and a shape whose type cannot be read is not counted.
         /// </summary>
-        public static SelectionReports.SelectionResult CountMountHoles(Application application)
+        public static SelectionReports.SelectionResult CountTargetShapes(Application application)
         {
             System.Collections.Generic.List<Shape> shapes = CollectShapes(application);
             int count = System.Linq.Enumerable.Count(shapes, s => {
@@ -167,7 +167,7 @@ namespace Support
         /// Adds mounting holes to each selected shape, or to every shape on the page when nothing
         /// is selected, inside one undo scope, and groups each hole curve with its part.
         /// </summary>
-        public static MountHoleResult ProcessMountHoles(Application application, double edgeOffsetMm, int minHoles, int maxHoles, double holeDiameterMm)
+        public static MountHoleResult ProcessMountHoles(Application application, double edgeOffsetMm, int topBottomHoles, int leftRightHoles, double holeDiameterMm)
         {
             VGCorelHost host = new VGCorelHost(application);
             System.Collections.Generic.List<Shape> original = CollectShapes(application);
@@ -199,7 +199,7 @@ namespace Support
                         {
                             double cx = host.DocUnitToMm(target.CenterX), cy = host.DocUnitToMm(target.CenterY);
                             double width = host.DocUnitToMm(target.SizeWidth), height = host.DocUnitToMm(target.SizeHeight);
-                            centers = host.GetMountHoleCentersFromBBoxMm(cx - width / 2, cx + width / 2, cy - height / 2, cy + height / 2, edgeOffsetMm, minHoles, maxHoles);
+                            centers = host.GetMountHoleCentersFromBBoxMm(cx - width / 2, cx + width / 2, cy - height / 2, cy + height / 2, edgeOffsetMm, topBottomHoles, leftRightHoles);
                         }
                         else
                         {
@@ -209,7 +209,7 @@ namespace Support
                                 skipped++;
                                 continue;
                             }
-                            centers = host.GetMountHoleCentersMm(outline, edgeOffsetMm, minHoles, maxHoles);
+                            centers = host.GetMountHoleCentersMm(outline, edgeOffsetMm, topBottomHoles, leftRightHoles);
                         }
 
                         if (centers.Count == 0)

@@ -8,7 +8,7 @@ namespace SheetMetal.Addon
     /// </summary>
     public static class AppValidator
     {
-        public static bool TryInitializeApplication(CorelApplication application, out string error)
+        public static bool TryCheckActiveDocument(CorelApplication application, out string error)
         {
             error = string.Empty;
             try

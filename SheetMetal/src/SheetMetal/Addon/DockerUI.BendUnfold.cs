@@ -35,7 +35,7 @@ namespace SheetMetal.Addon
             };
             // A cancelled dialog returns before anything in the document is touched.
             if (thicknessDialog.ShowDialog() != true) return;
-            options.flangeW = thicknessDialog.ThicknessMm;
+            options.flangeW = thicknessDialog.FlangeWidthMm;
             options.secondaryLR = thicknessDialog.SecondaryLRMm;
             options.secondaryTB = thicknessDialog.SecondaryTBMm;
             options.chamfer = thicknessDialog.ChamferEnabled;

@@ -38,7 +38,7 @@ namespace SheetMetal.Addon
                 TitleText.Text = Strings.TextResource194();
                 return false;
             }
-            if (!AppValidator.TryInitializeApplication(app, out string initErr))
+            if (!AppValidator.TryCheckActiveDocument(app, out string initErr))
             {
                 TitleText.Text = initErr;
                 return false;
@@ -123,10 +123,10 @@ namespace SheetMetal.Addon
             {
                 Owner = Window.GetWindow(this),
                 OnModeChosen = ApplyBendMode,
-                OnPromoBarRequested = StartBendMode,
+                OnPromoBarRequested = StartPromoBar,
                 OnBoxRequested = CreateBoxFolds,
                 OnCanopyRequested = CreateCanopyFolds,
-                OnBaseFoldRequested = ProcessSelection,
+                OnBaseFoldRequested = RunBaseFold,
                 OnWeldMarkRequested = ShowWeldMarkDialog,
                 OnLineToDashRequested = RunLineToDash,
             };
@@ -138,7 +138,7 @@ namespace SheetMetal.Addon
 
         private void OnPipeHoleClick(object sender, RoutedEventArgs e) => RunPipeHole();
 
-        private void OnSlopedLetterClick(object sender, RoutedEventArgs e) => ProcessSelection2();
+        private void OnSlopedLetterClick(object sender, RoutedEventArgs e) => RunSlopedLetters();
 
         private void OnActivationClick(object sender, RoutedEventArgs e) => ShowAccountDialog();
 
@@ -153,7 +153,7 @@ namespace SheetMetal.Addon
         {
             var dialog = new MountHoleDialog { Owner = Window.GetWindow(this) };
             if (dialog.ShowDialog() == true)
-                ShowProcessingResult(dialog.EdgeOffsetMm, dialog.TopBottomHoles, dialog.LeftRightHoles, dialog.HoleDiameterMm);
+                RunMountHoles(dialog.EdgeOffsetMm, dialog.TopBottomHoles, dialog.LeftRightHoles, dialog.HoleDiameterMm);
         }
 
         /// <summary>
@@ -220,7 +220,7 @@ namespace SheetMetal.Addon
             {
                 try { _ = _app?.ActiveDocument; }
                 catch { _app = null; }
-                if (_app == null && AddonGlobals.TryConnect(out var app, out _) && AppValidator.TryInitializeApplication(app, out _))
+                if (_app == null && AddonGlobals.TryConnect(out var app, out _) && AppValidator.TryCheckActiveDocument(app, out _))
                     _app = app;
                 UpdateButtonStates();
                 ApplyThemeColors();

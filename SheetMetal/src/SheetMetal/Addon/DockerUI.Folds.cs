@@ -559,7 +559,7 @@ namespace SheetMetal.Addon
                 GroupConnectedShapes();
         }
 
-        private void ShowProcessingResult(double edgeOffsetMm, int topBottomHoles, int leftRightHoles, double holeDiameterMm)
+        private void RunMountHoles(double edgeOffsetMm, int topBottomHoles, int leftRightHoles, double holeDiameterMm)
         {
             if (!RefreshActivationState())
                 return;
@@ -574,7 +574,7 @@ namespace SheetMetal.Addon
 
             try
             {
-                var selectionSummary = MountHoleProcessor.CountMountHoles(_app);
+                var selectionSummary = MountHoleProcessor.CountTargetShapes(_app);
                 DiagnosticLog.WriteLog(Localization.StringTable.TextResource195(), selectionSummary.Summary);
 
                 // When nothing in the selection is eligible, the summary alone is shown and no

@@ -256,7 +256,7 @@ namespace SheetMetal.Addon
             return length;
         }
 
-        private void ProcessSelection2()
+        private void RunSlopedLetters()
         {
             if (!RefreshActivationState()) return;
             if (!EnsureConnected()) return;
@@ -426,7 +426,7 @@ namespace SheetMetal.Addon
 
             var marks = new List<Shape>();
             double totalLength = edges.Sum(edge => Math.Max(0.0, edge.LengthMm));
-            List<(double, double)> path = ClipPathToSegment(host, item, edges);
+            List<(double, double)> path = OrientPathToFirstEdge(host, item, edges);
             if (path.Count < 2 || totalLength <= 0.001) return false;
 
             var topPoints = new List<(double X, double Y)> { (startX, ComputeTopEdge(path[0].Item2, ref layout)) };

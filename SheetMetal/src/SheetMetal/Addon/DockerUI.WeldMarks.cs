@@ -50,7 +50,7 @@ namespace SheetMetal.Addon
             return host.CombineShapes(created.ToArray());
         }
 
-        private static List<(double, double)> ClipPathToSegment(VGCorelHost host, OutlineExtractor.SubPathInfo subPath, List<PolyEdge> edges)
+        private static List<(double, double)> OrientPathToFirstEdge(VGCorelHost host, OutlineExtractor.SubPathInfo subPath, List<PolyEdge> edges)
         {
             PathWalk sample = default;
             sample.item = subPath;
@@ -568,7 +568,7 @@ namespace SheetMetal.Addon
                 string initErr = string.Empty;
                 // If initialisation fails, _app is cleared so that later actions try to connect
                 // again instead of using this instance.
-                if (_app != null && !AppValidator.TryInitializeApplication(_app, out initErr))
+                if (_app != null && !AppValidator.TryCheckActiveDocument(_app, out initErr))
                 {
                     TitleText.Text = initErr;
                     DiagnosticLog.WriteLog(Strings.TextResource278(), Strings.TextResource279() + initErr);

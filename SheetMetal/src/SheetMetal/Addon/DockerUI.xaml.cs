@@ -26,13 +26,13 @@ namespace SheetMetal.Addon
             if (curve != null) target.Add(curve);
         }
 
-        private void StartBendMode()
+        private void StartPromoBar()
         {
             if (!RefreshActivationState()) return;
             ProcessSelection(BendMode.PromoFourSides, true);
         }
 
-        private void ProcessSelection()
+        private void RunBaseFold()
         {
             if (!RefreshActivationState()) return;
             if (!EnsureConnected()) return;

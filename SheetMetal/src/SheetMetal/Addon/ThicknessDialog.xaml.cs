@@ -11,7 +11,7 @@ namespace SheetMetal.Addon
         private readonly bool _showSecondaryLR;
         private readonly bool _showSecondaryTB;
 
-        public double ThicknessMm { get; private set; } = 20.0;
+        public double FlangeWidthMm { get; private set; } = 20.0;
         public double SecondaryLRMm { get; private set; }
         public double SecondaryTBMm { get; private set; }
         public bool ChamferEnabled { get; private set; }
@@ -56,7 +56,7 @@ namespace SheetMetal.Addon
                 return;
             }
 
-            ThicknessMm = flangeWidth;
+            FlangeWidthMm = flangeWidth;
             SecondaryLRMm = secondaryLR;
             SecondaryTBMm = secondaryTB;
             ChamferEnabled = ChamferBox.IsChecked == true;
